@@ -1,0 +1,3 @@
+namespace ObbeRex.Backend.Common;
+
+public sealed record ContentFilterTextRange(int start, int length);
