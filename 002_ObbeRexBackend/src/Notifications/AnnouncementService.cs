@@ -11,7 +11,7 @@ using ObbeRex.Backend.Common;
 
 public sealed class AnnouncementService(AppServiceClient api)
 {
-    public async Task<JsonNode[]> ReadAsync(CancellationToken ct) => ServerJson.Items(await api.SendAsync("v3/community/banners", ct: ct), "banners").ToArray();
+    public async Task<JsonNode[]> ReadAsync(CancellationToken ct) => ServerJson.Items(await api.SendAsync("v3/community/banners", cancellation: ct), "banners").ToArray();
     public async Task HideAsync(string id, string mode, CancellationToken ct)
     {
         // Only these two values are sent as duration_mode; anything else fails before any request.

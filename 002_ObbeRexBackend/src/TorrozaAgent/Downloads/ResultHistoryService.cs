@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ObbeRex.Backend.TorrozaAgent.Files;
 using ObbeRex.Backend.TorrozaAgent.Storage;
 using ObbeRex.Backend.Account.Login;
 using ObbeRex.Backend.Common;
