@@ -1,9 +1,257 @@
 // Stand-in for the company's API: the Administration routes of the server contract.
+using System.Globalization;
+using System.Text.Json.Nodes;
+
 namespace ObbeRex.StandInServer;
 
 public static partial class StandInServer
 {
     private static void MapAdministration(WebApplication app, State state)
     {
+        // Reads are open to admins and testers, writes to admins only.
+        Member? Reader(HttpContext context) => state.Caller(context) is { Role: "admin" or "tester" } member ? member : null;
+        Member? Writer(HttpContext context) => state.Caller(context) is { Role: "admin" } member ? member : null;
+        JsonArray ArrayOf(IEnumerable<JsonNode?> items) => new(items.ToArray());
+        JsonObject Point(string key, string label, double value, double? total = null)
+        {
+            var point = new JsonObject { ["key"] = key, ["label"] = label, ["value"] = value };
+            if (total is not null) point["total"] = total;
+            return point;
+        }
+
+        // AD1: statistics from the stand-in's own accounts and the learning activity events they sent.
+        JsonObject Dataset(List<Member> accounts, List<JsonObject> events, DateTimeOffset from, DateTimeOffset until)
+        {
+            var ids = accounts.Select(x => x.AccountId).ToHashSet();
+            events = events.Where(x => ids.Contains(x["account_id"]?.GetValue<string>() ?? "")).ToList();
+            var months = new List<DateTime>();
+            for (var month = new DateTime(from.Year, from.Month, 1); month < until.UtcDateTime; month = month.AddMonths(1)) months.Add(month);
+            int Age(Member x) => DateTime.TryParse(x.BirthDate, CultureInfo.InvariantCulture, out var birth) ? (int)((DateTime.UtcNow - birth).TotalDays / 365.25) : -1;
+            var platforms = events.GroupBy(x => x["platform"]?.GetValue<string>() ?? "other").Select(group => (JsonNode?)new JsonObject
+            {
+                ["key"] = group.Key, ["label"] = group.Key, ["event_count"] = group.Count(), ["input_tokens"] = 0, ["output_tokens"] = 0,
+                ["monthly_average_tokens"] = 0, ["token_monthly"] = new JsonArray(), ["token_leaders"] = new JsonArray(),
+            }).Prepend(new JsonObject
+            {
+                ["key"] = "all", ["label"] = "all", ["event_count"] = events.Count, ["input_tokens"] = 0, ["output_tokens"] = 0,
+                ["monthly_average_tokens"] = 0, ["token_monthly"] = new JsonArray(), ["token_leaders"] = new JsonArray(),
+            });
+            return new JsonObject
+            {
+                ["summary"] = new JsonObject
+                {
+                    ["accounts"] = accounts.Count, ["new_accounts"] = accounts.Count(x => x.CreatedAt >= from && x.CreatedAt < until),
+                    ["active_accounts"] = events.Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count(),
+                },
+                ["monthly_average_tokens"] = 0,
+                ["usage_platforms"] = ArrayOf(platforms),
+                ["signups_monthly"] = ArrayOf(months.Select(month => Point(month.ToString("yyyy-MM"), month.ToString("yyyy-MM"), accounts.Count(x => x.CreatedAt.UtcDateTime.Year == month.Year && x.CreatedAt.UtcDateTime.Month == month.Month)))),
+                ["age_groups"] = ArrayOf(accounts.Where(x => Age(x) >= 0).GroupBy(x => Age(x) / 10 * 10).OrderBy(x => x.Key).Select(group => Point(group.Key + "s", group.Key + "대", group.Count(), accounts.Count))),
+                ["academy_completion"] = ArrayOf(events.GroupBy(x => x["content_id"]?.GetValue<string>() ?? "").Where(x => x.Key != "").Select(group => Point(group.Key, group.Key,
+                    group.Where(x => x["event_type"]?.GetValue<string>() == "content_finished").Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count(),
+                    group.Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count()))),
+                ["event_participation"] = ArrayOf(state.Posts.Where(x => x.Board == "events" && !x.Removed).Select(post => Point(post.Id, post.Title, post.Joined.Count(x => ids.Contains(x.AccountId)), accounts.Count))),
+                ["device_families"] = ArrayOf(events.GroupBy(x => x["platform"]?.GetValue<string>() ?? "other").Select(group => Point(group.Key, group.Key, group.Count()))),
+                ["hourly_active_accounts"] = ArrayOf(Enumerable.Range(0, 24).Select(hour => Point(hour.ToString("D2"), hour + "시",
+                    events.Where(x => DateTimeOffset.TryParse(x["occurred_at"]?.GetValue<string>(), out var at) && at.UtcDateTime.Hour == hour).Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count()))),
+                ["token_monthly"] = new JsonArray(), ["token_leaders"] = new JsonArray(), ["access_streaks"] = new JsonArray(),
+                ["page_time"] = new JsonArray(), ["acquisition_sources"] = new JsonArray(),
+            };
+        }
+        app.MapGet("/v3/admin/operations/statistics", (HttpContext context) =>
+        {
+            if (!DateOnly.TryParseExact(context.Request.Query["start_date"], "yyyy-MM-dd", out var start) || !DateOnly.TryParseExact(context.Request.Query["end_date"], "yyyy-MM-dd", out var end) || end < start)
+                return Fail(400, "bad_request", "조회 기간을 확인해 주세요.");
+            var from = new DateTimeOffset(start.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero);
+            var until = new DateTimeOffset(end.AddDays(1).ToDateTime(TimeOnly.MinValue), TimeSpan.Zero);
+            lock (state.Gate)
+            {
+                if (Reader(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                var events = state.ActivityEvents.Where(x => DateTimeOffset.TryParse(x["occurred_at"]?.GetValue<string>(), out var at) && at >= from && at < until).ToList();
+                var accounts = state.Members.Where(x => x.Status != "withdrawn").ToList();
+                return Ok(new JsonObject
+                {
+                    ["members"] = Dataset(accounts.Where(x => x.Role is "student" or "teacher").ToList(), events, from, until),
+                    ["administrator_statistics"] = Dataset(accounts.Where(x => x.Role is not ("student" or "teacher")).ToList(), events, from, until),
+                });
+            }
+        });
+
+        // AD2: members found by email or name, with membership, restrictions and live grants.
+        app.MapGet("/v3/admin/operations/members", (HttpContext context) =>
+        {
+            var search = context.Request.Query["search"].ToString().Trim();
+            lock (state.Gate)
+            {
+                if (Reader(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                JsonArray Restrictions(Member member, string kind) => ArrayOf(state.ActiveRestrictions(member, kind).Select(x => (JsonNode?)new JsonObject { ["reason"] = x.Reason, ["ends_at"] = x.EndsAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") }));
+                var members = state.Members.Where(x => search == "" || x.Email.Contains(search, StringComparison.OrdinalIgnoreCase) || x.Name.Contains(search, StringComparison.OrdinalIgnoreCase) || x.RealName.Contains(search, StringComparison.OrdinalIgnoreCase));
+                return Ok(new JsonObject
+                {
+                    ["members"] = ArrayOf(members.Select(x => (JsonNode?)new JsonObject
+                    {
+                        ["id"] = x.AccountId, ["real_name"] = x.RealName, ["name"] = x.Name, ["email"] = x.Email, ["nickname"] = x.Name, ["role"] = x.Role, ["status"] = x.Status,
+                        ["membership"] = new JsonObject { ["plan"] = State.IsPaid(x) ? x.Plan : "free", ["expires_at"] = State.IsPaid(x) ? x.PaidUntil!.Value.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : null },
+                        ["restrictions"] = Restrictions(x, "restrictions"), ["access_restrictions"] = Restrictions(x, "access-restrictions"),
+                        ["admin_grants"] = ArrayOf(state.LiveGrants(x).Select(grant => (JsonNode?)new JsonObject { ["id"] = grant.Id, ["ends_at"] = grant.EndsAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") })),
+                    })),
+                });
+            }
+        });
+
+        // AD3: every class.
+        app.MapGet("/v3/admin/operations/classes", (HttpContext context) =>
+        {
+            lock (state.Gate)
+            {
+                if (Reader(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                return Ok(new JsonObject { ["classes"] = ArrayOf(state.Classes.Select(x => (JsonNode?)new JsonObject { ["id"] = x.Id, ["name"] = x.Name, ["institution_name"] = x.InstitutionName, ["class_status"] = x.Status })) });
+            }
+        });
+
+        // AD4: the content filter terms.
+        JsonObject Term(FilterTerm x) => new()
+        {
+            ["id"] = x.Id, ["term"] = x.Term, ["language"] = x.Language, ["match_mode"] = x.MatchMode, ["enabled"] = x.Enabled,
+            ["scopes"] = ArrayOf(x.Scopes.Select(scope => (JsonNode?)scope)), ["revision"] = x.Revision,
+        };
+        app.MapGet("/v3/admin/content-filter", (HttpContext context) =>
+        {
+            lock (state.Gate)
+            {
+                if (Reader(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                return Ok(new JsonObject { ["terms"] = ArrayOf(state.FilterTerms.Select(x => (JsonNode?)Term(x))) });
+            }
+        });
+
+        // AD5: community reports in one state, with an excerpt of what they point at.
+        app.MapGet("/v3/admin/community/reports", (HttpContext context) =>
+        {
+            var report_state = context.Request.Query["state"].ToString() is { Length: > 0 } asked ? asked : "open";
+            lock (state.Gate)
+            {
+                if (Reader(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                string Excerpt(CommunityReport report)
+                {
+                    var text = report.TargetKind == "post"
+                        ? state.Posts.FirstOrDefault(x => x.Id == report.TargetId) is { } post ? post.Title + " · " + post.Body : ""
+                        : state.Posts.SelectMany(x => x.Comments).FirstOrDefault(x => x.Id == report.TargetId)?.Body ?? "";
+                    return text.Length > 120 ? text[..120] : text;
+                }
+                return Ok(new JsonObject
+                {
+                    ["reports"] = ArrayOf(state.Reports.Where(x => x.State == report_state).Select(x => (JsonNode?)new JsonObject
+                    {
+                        ["id"] = x.Id, ["reason"] = x.ReasonCode, ["detail"] = x.Detail, ["content_excerpt"] = Excerpt(x), ["target_kind"] = x.TargetKind, ["state"] = x.State, ["allowed_actions"] = new JsonArray(),
+                    })),
+                });
+            }
+        });
+
+        // AD6: approving a pending operator or mentor.
+        app.MapPost("/v3/admin/operations/members/{userId}/approve", (HttpContext context, string userId) =>
+        {
+            lock (state.Gate)
+            {
+                if (Writer(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                if (state.FindById(userId) is not { } member) return NotFound();
+                if (member.Role is not ("operator" or "mentor") || member.Status is not ("pending" or "approved")) return Fail(400, "not_pending", "승인할 가입 신청이 아닙니다.");
+                member.Status = "approved";
+                return Ok(new JsonObject { ["saved"] = true });
+            }
+        });
+
+        // AD7 and AD8: membership grants; the member is paid until the latest end of their live grants.
+        app.MapPost("/v3/admin/operations/members/{userId}/membership-grants", async (HttpContext context, string userId) =>
+        {
+            var body = await Body(context);
+            lock (state.Gate)
+            {
+                if (Writer(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                if (state.FindById(userId) is not { } member) return NotFound();
+                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                if (state.Grants.Any(x => x.Member == member && x.RequestId == request_id && request_id != "")) return Ok(new JsonObject { ["saved"] = true });
+                var reason = body["reason"]?.GetValue<string>()?.Trim() ?? "";
+                if (!DateTimeOffset.TryParse(body["starts_at"]?.GetValue<string>(), CultureInfo.InvariantCulture, out var start) || !DateTimeOffset.TryParse(body["ends_at"]?.GetValue<string>(), CultureInfo.InvariantCulture, out var end) || end <= start || reason == "")
+                    return Fail(400, "invalid_grant", "지급 기간과 사유를 입력해 주세요.");
+                var grant = new MembershipGrant { Member = member, RequestId = request_id, StartsAt = start, EndsAt = end, Reason = reason };
+                state.Grants.Add(grant);
+                state.RecomputeMembership(member);
+                return Ok(new JsonObject { ["saved"] = true, ["grant_id"] = grant.Id });
+            }
+        });
+        app.MapDelete("/v3/admin/operations/members/{userId}/membership-grants/{grantId}", (HttpContext context, string userId, string grantId) =>
+        {
+            lock (state.Gate)
+            {
+                if (Writer(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                if (state.Grants.FirstOrDefault(x => x.Id == grantId && x.Member.AccountId == userId) is not { } grant) return NotFound();
+                state.Grants.Remove(grant);
+                state.RecomputeMembership(grant.Member);
+                return Ok(new JsonObject { ["revoked"] = true });
+            }
+        });
+
+        // AD9: a community or app restriction for some days; admins cannot be restricted.
+        app.MapPost("/v3/admin/operations/members/{userId}/{kind}", async (HttpContext context, string userId, string kind) =>
+        {
+            var body = await Body(context);
+            lock (state.Gate)
+            {
+                if (Writer(context) is not { } admin) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                if (kind is not ("restrictions" or "access-restrictions") || state.FindById(userId) is not { } member) return NotFound();
+                if (member.Role == "admin" || member == admin) return Fail(403, "forbidden", "관리자와 본인에게는 제한을 적용할 수 없습니다.");
+                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                if (state.Restrictions.FirstOrDefault(x => x.Member == member && x.RequestId == request_id && request_id != "") is { } earlier)
+                    return Ok(new JsonObject { ["saved"] = true, ["ends_at"] = earlier.EndsAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") });
+                var days = body["days"]?.GetValue<int>() ?? 0;
+                var reason = body["reason"]?.GetValue<string>()?.Trim() ?? "";
+                if (days is < 1 or > 365 || reason == "") return Fail(400, "invalid_restriction", "제한 종류·기간·사유를 확인해 주세요.");
+                var restriction = new MemberRestriction { Member = member, Kind = kind, RequestId = request_id, Reason = reason, EndsAt = DateTimeOffset.UtcNow.AddDays(days) };
+                state.Restrictions.Add(restriction);
+                return Ok(new JsonObject { ["saved"] = true, ["ends_at"] = restriction.EndsAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") });
+            }
+        });
+
+        // AD10: a report decision; "hidden" hides the reported post or comment.
+        app.MapPut("/v3/admin/community/reports/{reportId}", async (HttpContext context, string reportId) =>
+        {
+            var body = await Body(context);
+            lock (state.Gate)
+            {
+                if (Writer(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                if (state.Reports.FirstOrDefault(x => x.Id == reportId) is not { } report) return NotFound();
+                var action = body["action_taken"]?.GetValue<string>();
+                if (action is not ("reviewed" or "dismissed" or "hidden")) return Fail(400, "invalid_action", "신고 처리 종류를 확인해 주세요.");
+                report.State = action;
+                if (action == "hidden")
+                {
+                    if (state.Posts.FirstOrDefault(x => x.Id == report.TargetId) is { } post) post.Removed = true;
+                    if (state.Posts.SelectMany(x => x.Comments).FirstOrDefault(x => x.Id == report.TargetId) is { } comment) comment.Removed = true;
+                }
+                return Ok(new JsonObject { ["resolved"] = true });
+            }
+        });
+
+        // AD11: editing a filter term at the revision the admin saw; a stale revision is answered
+        // with a 200 conflict and the current term, and nothing is saved.
+        app.MapPut("/v3/admin/content-filter", async (HttpContext context) =>
+        {
+            var body = await Body(context);
+            lock (state.Gate)
+            {
+                if (Writer(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
+                if (state.FilterTerms.FirstOrDefault(x => x.Id == body["id"]?.GetValue<string>()) is not { } term) return NotFound();
+                if (body["revision"]?.GetValue<int>() != term.Revision) return Ok(new JsonObject { ["status"] = "conflict", ["saved"] = false, ["term"] = Term(term) });
+                var text = body["term"]?.GetValue<string>()?.Trim() ?? "";
+                var language = body["language"]?.GetValue<string>();
+                var mode = body["match_mode"]?.GetValue<string>();
+                var scopes = (body["scopes"] as JsonArray ?? []).Select(x => x?.GetValue<string>() ?? "").Distinct().ToList();
+                if (text.Length is < 1 or > 80 || language is not ("ko" or "en") || mode is not ("word" or "contains") || scopes.Any(x => x is not ("community" or "agent" or "project")))
+                    return Fail(400, "invalid_term", "금칙어 항목을 확인해 주세요.");
+                term.Term = text; term.Language = language; term.MatchMode = mode; term.Enabled = body["enabled"]?.GetValue<bool>() == true; term.Scopes = scopes; term.Revision++;
+                return Ok(new JsonObject { ["status"] = "saved", ["saved"] = true, ["term"] = Term(term) });
+            }
+        });
     }
 }
