@@ -106,6 +106,10 @@ public abstract class ProductPage : ScrollViewer, IDisposable, INotifyPropertyCh
         // margin on the first size change.
         SizeChanged += (_, _) => Body.Margin = ActualWidth < 700 ? new Thickness(18, 20, 18, 28) : new Thickness(32, 26, 32, 36);
     }
+    // Pages of a product area: the introduction pages have no heading of their own, and the others
+    // are titled from a ko/en pair.
+    protected ProductPage(ObbeRex.Frontend.App.AppServices services, FrontendExperienceArea area) : this(services, "") { }
+    protected ProductPage(ObbeRex.Frontend.App.AppServices services, string title_ko, string title_en, FrontendExperienceArea area) : this(services, services.Preferences.Text(title_ko, title_en)) { }
 
     public void prepare_for_modal() => page_title.Visibility = Visibility.Collapsed;
 
@@ -240,6 +244,64 @@ public abstract class ProductPage : ScrollViewer, IDisposable, INotifyPropertyCh
         return input;
     }    protected bool Confirm(string message) => ProductDialog.show(Window.GetWindow(this), message, "ObbeRex", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
+    // Layout helpers for pages built from ko/en pairs (ExperienceIntroductionPage, MembershipPage):
+    // every text helper localizes through T, and automation ids name the parts for UI automation.
+    protected static StackPanel PageStack(params UIElement[] children)
+    {
+        StackPanel stack = new();
+        foreach (UIElement child in children) stack.Children.Add(child);
+        return stack;
+    }
+    protected TextBlock PageSubtitle(string ko, string en, PageSubtitleHeights height = PageSubtitleHeights.Card) => ProductTheme.Text(T(ko, en), height == PageSubtitleHeights.Title ? 32 : 22, true);
+    // The weight is an OpenType weight, 400 being normal.
+    protected static TextBlock Copy(string text, double size, double weight)
+    {
+        TextBlock copy = ProductTheme.Text(text, size);
+        copy.FontWeight = FontWeight.FromOpenTypeWeight((int)weight);
+        return copy;
+    }
+    protected Button Button(string ko, string en) => new() { Content = T(ko, en) };
+    protected TextBlock Label(string ko, string en, bool bold) => ProductTheme.Text(T(ko, en), 16, bold);
+    protected TextBlock Line(string ko, string en) => ProductTheme.Text(T(ko, en));
+    protected void Add(UIElement element) => Body.Children.Add(element);
+    // An empty lead pair adds no lead line.
+    protected StackPanel Area(string lead_ko, string lead_en, params UIElement[] children)
+    {
+        StackPanel area = PageStack(children);
+        if (T(lead_ko, lead_en).Length > 0)
+        {
+            TextBlock lead = ProductTheme.Text(T(lead_ko, lead_en));
+            lead.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
+            area.Children.Insert(0, lead);
+        }
+        return area;
+    }
+    protected static UIElement Id(string automation_id, UIElement element)
+    {
+        AutomationProperties.SetAutomationId(element, automation_id);
+        return element;
+    }
+    protected static void Item(string automation_id, UIElement element) => AutomationProperties.SetAutomationId(element, automation_id);
+    protected static StackPanel Safety(params UIElement[] lines) => PageStack(lines);
+    protected void AddCard(string title_ko, string title_en, UIElement content, bool grouped) => Add(Card(PageStack(PageSubtitle(title_ko, title_en), content), grouped));
+    // Without the flag this is ProductTheme.Card, so pages that call Card(x) through a using static
+    // of ProductTheme keep the same card.
+    protected static Border Card(UIElement child, bool grouped = false) => grouped ? ProductTheme.grouped_card_create(child) : ProductTheme.Card(child);
+    protected Expander DisclosurePanel(string title_ko, string title_en, string body_ko, string body_en)
+    {
+        Expander disclosure = new() { Header = T(title_ko, title_en), Content = ProductTheme.Text(T(body_ko, body_en)), Margin = new Thickness(0, 0, 0, 12) };
+        disclosure.SetResourceReference(ForegroundProperty, "TextBrush");
+        return disclosure;
+    }
+    protected string PurchaseNotice() => T("결제는 브라우저의 결제 창에서 진행되고, 완료 후 이용권 다시 확인을 눌러야 반영돼요.", "Payment is made in your browser's checkout window; select Refresh membership afterwards to apply it.");
+    protected static Button Support(string automation_id, UIElement content)
+    {
+        Button support = new() { Content = content };
+        support.SetResourceReference(StyleProperty, "PlainButtonStyle");
+        AutomationProperties.SetAutomationId(support, automation_id);
+        return support;
+    }
+
     public virtual void Dispose()
     {
         // Repeated calls do nothing, so the token source is cancelled and disposed once.
@@ -251,3 +313,9 @@ public abstract class ProductPage : ScrollViewer, IDisposable, INotifyPropertyCh
         finally { lifetime.Dispose(); }
     }
 }
+
+/// <summary>The product area a page belongs to.</summary>
+public enum FrontendExperienceArea { TorrozaAgent, TorrozaProject, Billing }
+
+/// <summary>Sizes of PageSubtitle: a card heading, or a heading as large as a page title.</summary>
+public enum PageSubtitleHeights { Card, Title }

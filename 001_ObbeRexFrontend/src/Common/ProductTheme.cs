@@ -119,6 +119,22 @@ public static class ProductTheme
         plainButtonStyle.Setters.Add(new Setter(Control.PaddingProperty, new System.Windows.Thickness(10.0, 8.0, 10.0, 8.0)));
         plainButtonStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new System.Windows.Thickness(0.0)));
         app.Resources["PlainButtonStyle"] = plainButtonStyle;
+        // The branded call to action keeps the pill template but is filled with the accent colour.
+        var brandedPrimaryButtonStyle = new Style(typeof(System.Windows.Controls.Button), buttonStyle);
+        brandedPrimaryButtonStyle.Setters.Add(new Setter(Control.BackgroundProperty, app.Resources["AccentBrush"]));
+        app.Resources["TORROZA_branded_primary_button"] = brandedPrimaryButtonStyle;
+        // Plan prices, and the secondary lead line under a card heading.
+        var priceHeaderStyle = new Style(typeof(System.Windows.Controls.TextBlock), textStyle);
+        priceHeaderStyle.Setters.Add(new Setter(System.Windows.Controls.TextBlock.FontSizeProperty, 30.0));
+        priceHeaderStyle.Setters.Add(new Setter(System.Windows.Controls.TextBlock.FontWeightProperty, System.Windows.FontWeights.Bold));
+        priceHeaderStyle.Setters.Add(new Setter(System.Windows.Controls.TextBlock.ForegroundProperty, app.Resources["TextBrush"]));
+        priceHeaderStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new System.Windows.Thickness(0, 4, 0, 12)));
+        app.Resources["ProductPriceHeader"] = priceHeaderStyle;
+        var cardLeadStyle = new Style(typeof(System.Windows.Controls.TextBlock), textStyle);
+        cardLeadStyle.Setters.Add(new Setter(System.Windows.Controls.TextBlock.ForegroundProperty, app.Resources["SecondaryTextBrush"]));
+        cardLeadStyle.Setters.Add(new Setter(System.Windows.Controls.TextBlock.TextWrappingProperty, System.Windows.TextWrapping.Wrap));
+        cardLeadStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new System.Windows.Thickness(0, 4, 0, 12)));
+        app.Resources["ProductCardLead"] = cardLeadStyle;
         // Text input: padded, rounded corners, hint text while empty.
         var textBoxStyle = new Style(typeof(System.Windows.Controls.TextBox));
         textBoxStyle.Setters.Add(new Setter(Control.PaddingProperty, new System.Windows.Thickness(12.0)));
@@ -398,15 +414,17 @@ public static class ProductTheme
     }
 
     /// <summary>
-    /// This builds a wrapping TextBlock with the app's bottom spacing. The foreground is a resource
-    /// reference, so the block follows a later Apply call that replaces TextBrush.
+    /// This builds a wrapping TextBlock with the app's bottom spacing. Without a foreground the
+    /// colour is a resource reference, so the block follows a later Apply call that replaces
+    /// TextBrush; a given foreground brush is kept as it is.
     /// </summary>
-    public static System.Windows.Controls.TextBlock Text(string text, double size = 16.0, bool bold = false)
+    public static System.Windows.Controls.TextBlock Text(string text, double size = 16.0, bool bold = false, System.Windows.Media.Brush? foreground = null)
     {
         var block = new System.Windows.Controls.TextBlock { Text = text, TextWrapping = System.Windows.TextWrapping.Wrap, FontSize = size };
         block.FontWeight = bold ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
         block.Margin = new System.Windows.Thickness(0, 4, 0, 12);
-        block.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "TextBrush");
+        if (foreground is null) block.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "TextBrush");
+        else block.Foreground = foreground;
         return block;
     }
     /// <summary>
@@ -440,6 +458,33 @@ public static class ProductTheme
             Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["CardBrush"]
         };
     }
+    /// <summary>
+    /// A card headed by a bold title and, when not empty, a secondary subtitle, followed by the
+    /// children. The result is a ContentControl whose Content is that StackPanel, so callers can
+    /// append lines to the panel later. The frame follows later Apply calls through resource
+    /// references.
+    /// </summary>
+    public static System.Windows.Controls.ContentControl Card(string title, string subtitle, params System.Windows.UIElement[] children)
+    {
+        var panel = new System.Windows.Controls.StackPanel();
+        panel.Children.Add(Text(title, 20, true));
+        if (subtitle.Length > 0)
+        {
+            var subtitle_text = Text(subtitle, 15);
+            subtitle_text.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "SecondaryTextBrush");
+            panel.Children.Add(subtitle_text);
+        }
+        foreach (var child in children) panel.Children.Add(child);
+        var frame = new FrameworkElementFactory(typeof(System.Windows.Controls.Border));
+        frame.SetValue(System.Windows.Controls.Border.PaddingProperty, new System.Windows.Thickness(22));
+        frame.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new System.Windows.CornerRadius(18));
+        frame.SetValue(System.Windows.Controls.Border.BorderThicknessProperty, new System.Windows.Thickness(1));
+        frame.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "OutlineBrush");
+        frame.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "CardBrush");
+        frame.AppendChild(new FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter)));
+        return new System.Windows.Controls.ContentControl { Content = panel, Margin = new System.Windows.Thickness(0, 0, 0, 18), Focusable = false, Template = new System.Windows.Controls.ControlTemplate(typeof(System.Windows.Controls.ContentControl)) { VisualTree = frame } };
+    }
+    public static System.Windows.Controls.ContentControl Card(string title, params System.Windows.UIElement[] children) => Card(title, "", children);
     /// <summary>
     /// Like Card, this reads GroupedCardBrush once, at creation time, and draws no border.
     /// </summary>
@@ -475,4 +520,25 @@ public static class ProductTheme
     /// This returns the selected Key, or an empty string when nothing is selected.
     /// </summary>
     public static string Selected(System.Windows.Controls.ComboBox box) => box.SelectedValue as string ?? "";
+    /// <summary>
+    /// A date picker showing the given day, in the implicit DatePicker style.
+    /// </summary>
+    public static System.Windows.Controls.DatePicker Date(System.DateTime date) => new() { SelectedDate = date };
+    /// <summary>
+    /// An empty vertical group for a block of controls.
+    /// </summary>
+    public static System.Windows.Controls.StackPanel Section() => new();
+    /// <summary>
+    /// A community board's label in "en" or, for any other language, Korean, with the words the
+    /// community board tabs use. An unknown code is returned as it is.
+    /// </summary>
+    public static string PostBoardText(string code, string language)
+    {
+        string[] codes = ["notices", "events", "everyday", "tips", "questions", "suggestions", "bookmarks"];
+        string[] labels = language == "en"
+            ? ["Notices", "Events", "Everyday", "Agent tips", "Q&A", "Suggestions", "My bookmarks"]
+            : ["공지사항", "이벤트", "이모저모", "Agent 활용 꿀팁", "Q&A", "건의사항", "내 북마크"];
+        int index = System.Array.IndexOf(codes, code);
+        return index < 0 ? code : labels[index];
+    }
 }
