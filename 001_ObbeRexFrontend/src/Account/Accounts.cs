@@ -43,7 +43,7 @@ public sealed class PasswordRecoveryPage : ProductPage
         {
             s.Navigate(new LoginPage(s));
             return System.Threading.Tasks.Task.CompletedTask;
-        }, ghost: true);
+        }, secondary: true);
         close.Background = System.Windows.Media.Brushes.Transparent; close.BorderThickness = new System.Windows.Thickness(0);
         close.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["AccentBrush"];
         close.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
@@ -103,7 +103,7 @@ public sealed class RegistrationPage : ProductPage
                 // gets its own request id.
                 s.Navigate(new RegistrationPage(s, show_manual_form: true));
                 return System.Threading.Tasks.Task.CompletedTask;
-            }, ghost: true);
+            }, secondary: true);
             email_method.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             Body.Children.Add(email_method);
             Body.Children.Add(ProductTheme.Text(T("이름·생년월일·휴대전화번호는 직접 입력하며 미인증 정보로 저장돼요. 가입 직업은 운영 권한을 부여하지 않아요.", "Name, birth date and phone are self-reported and unverified. Your occupation does not grant administrative permissions."), 16));
@@ -111,7 +111,7 @@ public sealed class RegistrationPage : ProductPage
             {
                 s.Navigate(new LoginPage(s));
                 return System.Threading.Tasks.Task.CompletedTask;
-            }, ghost: true));
+            }, secondary: true));
             // The social-choice view ends here, so none of the email form below is built.
             return;
         }
@@ -124,7 +124,7 @@ public sealed class RegistrationPage : ProductPage
             Notice(await s.Registration.CheckEmailAsync(email_input.Text, Cancellation)
                 ? T("이미 가입한 이메일이에요.", "This email is already registered.")
                 : T("사용할 수 있는 이메일이에요.", "This email is available."));
-        }, ghost: true));
+        }, secondary: true));
         Body.Children.Add(ProductTheme.Text(T("비밀번호 (8자 이상)", "Password (at least 8 characters)"), 16));
         // The password is read from PasswordBox.Password only at submit and is capped at 1024
         // characters.
@@ -229,7 +229,7 @@ public sealed class RegistrationPage : ProductPage
                     ServerJson.Text(item, "name") + " · " + ServerJson.Text(item, "region")))
                 .ToArray();
             return System.Threading.Tasks.Task.CompletedTask;
-        }, ghost: true));
+        }, secondary: true));
         System.Action conditional_fields_update = () =>
         {
             string? occupation = ProductTheme.Selected(occupation_input);
@@ -279,11 +279,11 @@ public sealed class RegistrationPage : ProductPage
         {
             s.open_modal(new AccountInformationPage(s, "terms"));
             return System.Threading.Tasks.Task.CompletedTask;
-        }, ghost: true), Action(T("개인정보처리방침", "Privacy Policy"), () =>
+        }, secondary: true), Action(T("개인정보처리방침", "Privacy Policy"), () =>
         {
             s.open_modal(new AccountInformationPage(s, "privacy"));
             return System.Threading.Tasks.Task.CompletedTask;
-        }, ghost: true)));
+        }, secondary: true)));
         Body.Children.Add(terms_input);
         Body.Children.Add(privacy_input);
         Body.Children.Add(age_input);
@@ -319,7 +319,7 @@ public sealed class RegistrationPage : ProductPage
         {
             s.Navigate(new LoginPage(s));
             return System.Threading.Tasks.Task.CompletedTask;
-        }, ghost: true);
+        }, secondary: true);
         close.Background = System.Windows.Media.Brushes.Transparent; close.BorderThickness = new System.Windows.Thickness(0);
         close.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["AccentBrush"];
         close.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;

@@ -1,4 +1,4 @@
-using System.Windows; using System.Windows.Automation; using System.Windows.Controls; using System.Windows.Media; using ObbeRex.Core; using ObbeRex.Frontend.App; using ObbeRex.Frontend.Common;
+using System.Windows; using System.Windows.Automation; using System.Windows.Controls; using System.Windows.Media; using ObbeRex.Frontend.App; using ObbeRex.Frontend.Common;
 namespace ObbeRex.Frontend.Account;
 internal sealed class SocialProviderOptions : StackPanel
 {

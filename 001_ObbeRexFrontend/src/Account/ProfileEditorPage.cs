@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using ObbeRex.Backend.Common;
@@ -12,7 +13,7 @@ namespace ObbeRex.Frontend.Account;
 /// </summary>
 public sealed class ProfileEditorPage : ProductPage
 {
-    public ProfileEditorPage(AppServices s)
+    public ProfileEditorPage(AppServices s) : base(s, s.Preferences.Text("프로필 수정", "Edit Profile"), "")
     {
         var profile_request_started = false;
         // Captured at construction so a sign-out or account switch during any await aborts the

@@ -1,10 +1,10 @@
 using ObbeRex.Backend.TorrozaAgent.Storage;
 using ObbeRex.Backend.Common;
-using ObbeRex.Frontend.Accessibility;
 using ObbeRex.Frontend.Common;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace ObbeRex.Frontend.Account;
 
@@ -21,7 +21,7 @@ public sealed partial class ProfilePage
         var name = new TextBlock
         {
             Text = header,
-            FontSize = ProductTheme.ScaledFont(15),
+            FontSize = 15,
             FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap,
@@ -43,14 +43,24 @@ public sealed partial class ProfilePage
         {
             Margin = new Thickness(0, 9, 0, 0),
             Padding = new Thickness(14, 10, 14, 10),
-            BorderBrush = ProductTheme.Border,
+            BorderBrush = (Brush)Application.Current.Resources["OutlineBrush"],
             BorderThickness = new Thickness(1),
-            Background = ProductTheme.Surface,
+            Background = (Brush)Application.Current.Resources["CardBrush"],
             Child = grid
         };
 
         string? LinkedAccessibilityText(DependencyObject element) =>
-            LinkTargetAccessibility.Text(AutomationProperties.GetLabeledBy(element));
+            (AutomationProperties.GetLabeledBy(element) as TextBlock)?.Text;
+    }
+
+    /// <summary>
+    /// Shows the default profile picture above the account cards.
+    /// </summary>
+    private static UIElement ShellHeader()
+    {
+        var avatar = VectorIconView.Create("profile_default", 72);
+        avatar.HorizontalAlignment = HorizontalAlignment.Left;
+        return avatar;
     }
 
     /// <summary>

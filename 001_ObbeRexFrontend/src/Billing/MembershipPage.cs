@@ -19,7 +19,7 @@ namespace ObbeRex.Frontend.Billing;public sealed class MembershipPage:ProductPag
 public MembershipPage(AppServices services):base(services,"요금제","Plans",FrontendExperienceArea.Billing){
  // Captured once at construction; every VerifyGeneration call compares against it, so a session
  // change while a request is pending is caught before the page acts on the stale result.
- long expected_generation=Services.Account.session_generation;
+ long expected_generation=Services.Session.Generation;
  // Paid plans stay unconfirmed until the catalog supplies a valid price. Each plan gets one
  // checkout request id for the page's lifetime, so repeated clicks on the same button send the
  // same id.
