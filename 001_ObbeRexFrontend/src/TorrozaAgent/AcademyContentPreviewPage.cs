@@ -49,8 +49,8 @@ public sealed class AcademyContentPreviewPage : ProductPage
                     Notice(T("이 미리보기 이용권에서는 잠긴 콘텐츠입니다. 실제 이용은 모든 권한으로 돌아가 주세요.", "This content is locked for the preview plan. Return to All access to use it."));
                     return;
                 }
-                // No account opens login; an account without rights opens the membership page.
-                services.open_modal(services.Session.Account is null ? new LoginPage(services) : new MembershipPage(services));
+                // No account opens login; an account without rights opens the upgrade gate, which leads to the plans.
+                services.open_modal(services.Session.Account is null ? new LoginPage(services) : new MembershipUpgradePage(services));
                 return;
             }
             services.Navigate(new LessonPage(services, learning_pack));

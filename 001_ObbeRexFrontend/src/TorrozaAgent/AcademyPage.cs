@@ -23,13 +23,20 @@ public sealed class AcademyPage : ProductPage {
             () => { Services.Navigate(new AgentResultsPage(Services)); return Task.CompletedTask; },
             true);
         var synchronize_button = Action(T("다시 불러오기", "Refresh"), synchronization_refresh, true);
+        var own_project = Action(
+            T("나만의 프로젝트", "My own project"),
+            () => { Services.open_modal(new NewAgentProjectPage(Services)); return Task.CompletedTask; },
+            true);
+        own_project.Margin = new Thickness(8, 0, 0, 0);
+        own_project.VerticalAlignment = VerticalAlignment.Top;
+        AutomationProperties.SetAutomationId(own_project, "academy_own_project");
         my_results.Margin = new Thickness(0);
         synchronize_button.Margin = new Thickness(8, 0, 0, 0);
         my_results.VerticalAlignment = VerticalAlignment.Top;
         synchronize_button.VerticalAlignment = VerticalAlignment.Top;
         AutomationProperties.SetAutomationId(my_results, "academy_my_results");
         AutomationProperties.SetAutomationId(synchronize_button, "academy_refresh");
-        page_heading_actions_set(my_results, synchronize_button);
+        page_heading_actions_set(my_results, own_project, synchronize_button);
         synchronization_status = ProductTheme.Text(
             services.AccessPreview.is_active
                 ? T("권한 미리보기입니다. 실제 학습·동기화·저장은 모든 권한으로 돌아간 뒤 이용해 주세요.",

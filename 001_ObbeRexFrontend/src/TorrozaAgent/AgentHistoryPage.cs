@@ -8,7 +8,7 @@ namespace ObbeRex.Frontend.TorrozaAgent;
 
 public sealed class AgentHistoryPage : ProductPage
 {
-    public AgentHistoryPage(AppServices services) : base(services,"ABCD에이전트 기록",true)
+    public AgentHistoryPage(AppServices services) : base(services,services.Preferences.Text("나의 기록","My history"))
     {
         // Records are fetched each time the page is loaded.
         Loaded += async (_, _) => await Run(async()=>{

@@ -11,7 +11,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ObbeRex.Core;
 using Microsoft.Win32;
 using ObbeRex.Frontend.Common;
 

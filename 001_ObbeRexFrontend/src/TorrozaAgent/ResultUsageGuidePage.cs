@@ -16,7 +16,21 @@ public sealed class ResultRunPage : ProductPage
     /// <summary>
     /// A fixed starting height; preview_layout_apply replaces it once the page is laid out.
     /// </summary>
-    readonly PreviewView preview_view = new() { DataContext = core(), Height = 640 };
+    readonly PreviewView preview_view = new() { Height = 640 };
+    public ResultRunPage(AppServices services, string html, string title) : base(services, title)
+    {
+        preview_view.language_code = services.Preferences.Language;
+        Body.Children.Add(ProductTheme.Row(
+            Action(T("전체화면", "Fullscreen"), () => { preview_view.ToggleFullscreen(Window.GetWindow(this)); return Task.CompletedTask; }, true),
+            Action(T("다시 실행", "Run again"), () => preview_view.ShowHtmlAsync(html, Services.DataRoot, Cancellation), true)));
+        Body.Children.Add(preview_view);
+        SizeChanged += (_, _) => preview_layout_apply();
+        Loaded += async (_, _) =>
+        {
+            preview_layout_apply();
+            await Run(() => preview_view.ShowHtmlAsync(html, Services.DataRoot, Cancellation));
+        };
+    }
     void preview_layout_apply()
     {
         // Layout math assumes the preview sits directly in Body; when it has been moved elsewhere,

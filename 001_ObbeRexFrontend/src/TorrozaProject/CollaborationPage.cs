@@ -12,7 +12,7 @@ public sealed class CollaborationPage : ProductPage
     /// The id is used both to read the collaboration and to create invitations for the same
     /// project.
     /// </summary>
-    public CollaborationPage(AppServices services, string id)
+    public CollaborationPage(AppServices services, string id) : base(services, services.Preferences.Text("공동 작업·초대", "Collaboration and invites"))
     {
         // Runs on every Loaded, so re-attaching the page appends the member list again.
         Loaded += async (_, _) => await Run(async () =>

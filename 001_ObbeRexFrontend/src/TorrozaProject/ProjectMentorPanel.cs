@@ -17,7 +17,7 @@ namespace ObbeRex.Frontend.TorrozaProject;
 internal sealed class ProjectMentorPanel : System.Windows.Controls.Border, IDisposable
 {
     private readonly AppServices services;
-    private readonly Func<string, string> answer_context_receive;
+    private readonly Func<string?, string> answer_context_receive;
     private readonly CancellationToken page_cancellation;
     private CancellationTokenSource step_lifetime;
     private readonly long account_generation;
@@ -44,7 +44,7 @@ internal sealed class ProjectMentorPanel : System.Windows.Controls.Border, IDisp
     public bool has_running_request => request_running;
     public event Action? close_requested;
 
-    public ProjectMentorPanel(AppServices services, Func<string, string> answer_context_receive, CancellationToken page_cancellation)
+    public ProjectMentorPanel(AppServices services, Func<string?, string> answer_context_receive, CancellationToken page_cancellation)
     {
         this.services = services;
         this.answer_context_receive = answer_context_receive;
@@ -213,7 +213,7 @@ internal sealed class ProjectMentorPanel : System.Windows.Controls.Border, IDisp
         suggestions.Children.Add(panel);
     }
 
-    public async Task review_start(string question_id)
+    public async Task review_start(string? question_id)
     {
         if (request_running) return;
         // The answer is checked before the review prompt replaces the input, so an empty answer

@@ -6,7 +6,6 @@ using ObbeRex.Backend.Common;
 using ObbeRex.Frontend.App;
 using ObbeRex.Frontend.Common;
 using ObbeRex.Frontend.Account;
-using ObbeRex.Frontend.Worksheet;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -53,7 +52,7 @@ public sealed class ProjectListPage : ProductPage
         hero_copy.Children.Add(ProductTheme.Text(T(
             "관심 있는 문제를 고르고, 생각을 하나씩 적어 봐요.\nAI·데이터·코딩으로 해결할 방법을 함께 찾아요.",
             "Choose a problem and write down your ideas.\nExplore solutions with AI, data and coding."), 17));
-        Button start_button = Action(T("첫 프로젝트 만들기 →", "Create your first project →"), () => { project_form_open(joining: false); return Task.CompletedTask; }, new_page: false);
+        Button start_button = Action(T("첫 프로젝트 만들기 →", "Create your first project →"), () => { project_form_open(joining: false); return Task.CompletedTask; });
         start_button.HorizontalAlignment = HorizontalAlignment.Left; start_button.MaxWidth = 420;
         start_button.Margin = new(0, 10, 0, 0); start_button.Padding = new(24, 15, 24, 15);
         hero_copy.Children.Add(start_button);
@@ -187,7 +186,7 @@ public sealed class NewProjectPage : ProductPage
             // before the form disappears and the user can retry with the same request ID.
             services.close_modal(this);
             services.Navigate(new WorksheetPage(services, id, name));
-        }, new_page: false));
+        }));
     }
 }
 /// <summary>초대 코드만으로 권한 부여 검증(보내지 않은 사용자 ID)을 서버에 맡깁니다.</summary>
@@ -205,6 +204,6 @@ public sealed class ProjectJoinPage : ProductPage
             await services.Projects.JoinAsync(invitation_code.Text, Cancellation);
             // A fresh list page is opened so the joined project shows up in a newly loaded list.
             services.close_modal(this); services.Navigate(new ProjectListPage(services));
-        }, new_page: false));
+        }));
     }
 }

@@ -39,6 +39,64 @@ public sealed class WorksheetPage : ProductPage
     readonly bool opened_in_preview;
     bool worksheet_preview_read_only => opened_in_preview || Services.AccessPreview.is_active;
 
+    public WorksheetPage(AppServices services, string project_id, string project_name) : base(services, project_name)
+    {
+        this.project_id = project_id;
+        account_generation = services.Session.Generation;
+        opened_in_preview = services.AccessPreview.is_active;
+        save_changes_button = new Button { Content = T("변경 사항 저장", "Save changes"), IsEnabled = false };
+        save_changes_button.Click += async (_, _) => await Run(pending_answers_upload);
+        // Typing restarts the timer, so the upload runs once typing pauses.
+        debounce_timer.Interval = TimeSpan.FromSeconds(2);
+        debounce_timer.Tick += async (_, _) => await Run(pending_answers_upload);
+        compact_course_selector.DisplayMemberPath = "Value";
+        compact_course_selector.SelectedValuePath = "Key";
+        // Like the group buttons, this jumps to the first section of the chosen group; section_render
+        // setting the same group again is ignored.
+        compact_course_selector.SelectionChanged += (_, _) =>
+        {
+            if (compact_course_selector.SelectedValue is not string group_id || sections.Count == 0 || sections[selected_section_index].group_id == group_id) return;
+            selected_section_index = sections.FindIndex(section => section.group_id == group_id);
+            section_render();
+            navigation_render();
+        };
+        worksheet_document_scroll.Content = selected_questions;
+        worksheet_layout.Children.Add(course_navigation);
+        Grid.SetColumn(worksheet_document_scroll, 1);
+        worksheet_layout.Children.Add(worksheet_document_scroll);
+        // The mentor keeps its conversations per account, so it is only built while signed in.
+        if (services.Session.Account is not null)
+        {
+            var panel = new ProjectMentorPanel(services, mentor_answer_context_receive, Cancellation) { Width = 380 };
+            panel.close_requested += () => panel.Visibility = Visibility.Collapsed;
+            mentor_panel = panel;
+            worksheet_layout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            Grid.SetColumn(panel, 2);
+            worksheet_layout.Children.Add(panel);
+        }
+        page_heading_actions_set(
+            Action(T("다시 불러오기", "Refresh"), worksheet_open, true),
+            Action(T("공동 작업·초대", "Collaboration and invites"), () => { Services.open_modal(new CollaborationPage(Services, project_id)); return Task.CompletedTask; }, true));
+        Body.Children.Add(ProductTheme.Row(save_changes_button, save_status));
+        Body.Children.Add(conflict_choices);
+        Body.Children.Add(compact_course_selector);
+        Body.Children.Add(worksheet_layout);
+        SizeChanged += (_, _) =>
+        {
+            // Below 900 pixels the course list gives way to the selector above the worksheet.
+            var compact = ActualWidth < 900;
+            course_navigation.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+            compact_course_selector.Visibility = compact ? Visibility.Visible : Visibility.Collapsed;
+            worksheet_layout.ColumnDefinitions[0].Width = new GridLength(compact ? 0 : 250);
+            // The worksheet fills the window below its top, so the document and the mentor scroll
+            // on their own; it never goes below 280.
+            var viewport_height = ViewportHeight > 0 ? ViewportHeight : ActualHeight;
+            var worksheet_top = worksheet_layout.TranslatePoint(new Point(), this).Y + VerticalOffset;
+            worksheet_layout.Height = Math.Max(280, viewport_height - worksheet_top - Body.Margin.Bottom - 2);
+        };
+        Loaded += async (_, _) => await Run(worksheet_open);
+    }
+
     async Task worksheet_open()
     {
         if (Services.AccessPreview.is_active && !Services.AccessPreview.can_view_own_data) return;
