@@ -38,30 +38,8 @@ public sealed class AdministrationPage : ProductPage
         HorizontalAlignment = HorizontalAlignment.Left,
         Width = 960
     };
-    private readonly ComboBox report_state = ProductTheme.Choice(new[]
-    {
-            new KeyValuePair<string, string>("open", T("접수됨", "Open")),
-            new KeyValuePair<string, string>("reviewed", T("검토 완료", "Reviewed")),
-            new KeyValuePair<string, string>("dismissed", T("반려", "Dismissed")),
-            new KeyValuePair<string, string>("hidden", T("숨김", "Hidden"))
-        });
-    private readonly ComboBox statistics_audience = ProductTheme.Choice(new[]
-    {
-            new KeyValuePair<string, string>("members", T("회원", "Members")),
-            new KeyValuePair<string, string>("administrators", T("관리자", "Administrators"))
-        });
-    private readonly ComboBox usage_platform = ProductTheme.Choice(new[]
-    {
-            new KeyValuePair<string, string>("student_app", "Student App"),
-            new KeyValuePair<string, string>("admin_app", "Admin App"),
-            new KeyValuePair<string, string>("test_harness", "Test Harness")
-        });
-    private readonly ComboBox filter_language = ProductTheme.Choice(new[]
-    {
-            new KeyValuePair<string, string>("ko", T("한국어", "Korean")),
-            new KeyValuePair<string, string>("en", "English")
-        });
-    private readonly TextBox search_input = ProductTheme.Input();
+    private readonly ComboBox report_state, statistics_audience, usage_platform, filter_language;
+    private readonly TextBox search_input;
     private readonly DatePicker start_date = ProductTheme.Date(DateTime.Today.AddDays(-6)), end_date = ProductTheme.Date(DateTime.Today);
     private readonly WrapPanel initial_filters = new();
     private readonly StackPanel statistics_controls = ProductTheme.Section(), filter_controls = ProductTheme.Section();
@@ -70,6 +48,61 @@ public sealed class AdministrationPage : ProductPage
     private JsonNode? current_response; private CancellationTokenSource? query_cancellation; private int latest_request_version; private bool controls_are_updating, page_is_disposed;
     private readonly List<UniformGrid> responsive_grids = [];
     private readonly List<WrapPanel> responsive_chart_panels = [];
+
+    public AdministrationPage(AppServices s) : base(s, s.Preferences.Text("운영 관리", "Operations"), "")
+    {
+        SetResourceReference(BackgroundProperty, "GroupedPageBrush");
+        // The choices use T, so they are built here rather than in field initializers. Reports
+        // start on "open" so the first read never sends an empty state.
+        report_state = ProductTheme.Select(new[]
+        {
+            new KeyValuePair<string, string>("open", T("접수됨", "Open")),
+            new KeyValuePair<string, string>("reviewed", T("검토 완료", "Reviewed")),
+            new KeyValuePair<string, string>("dismissed", T("반려", "Dismissed")),
+            new KeyValuePair<string, string>("hidden", T("숨김", "Hidden"))
+        }, "open");
+        statistics_audience = ProductTheme.Select(new[]
+        {
+            new KeyValuePair<string, string>("members", T("회원", "Members")),
+            new KeyValuePair<string, string>("administrators", T("관리자", "Administrators"))
+        }, "members");
+        usage_platform = ProductTheme.Select(new[]
+        {
+            new KeyValuePair<string, string>("student_app", "Student App"),
+            new KeyValuePair<string, string>("admin_app", "Admin App"),
+            new KeyValuePair<string, string>("test_harness", "Test Harness")
+        });
+        filter_language = ProductTheme.Select(new[]
+        {
+            new KeyValuePair<string, string>("ko", T("한국어", "Korean")),
+            new KeyValuePair<string, string>("en", "English")
+        }, s.Preferences.Language);
+        search_input = ProductTheme.Input(T("검색", "Search"));
+        if (!s.AccessPreview.can_read_administration) { Notice(T("현재 권한으로 운영 관리를 볼 수 없어요. 모든 권한으로 돌아가 주세요.", "Operations management is unavailable. Return to All access.")); return; }
+        audience_segments.Children.Add(statistics_audience); audience_segments.Children.Add(usage_platform);
+        statistics_controls.Children.Add(ProductTheme.Row(start_date, end_date)); statistics_controls.Children.Add(audience_segments);
+        filter_controls.Children.Add(filter_language); filter_controls.Children.Add(initial_filters);
+        var query_content = new StackPanel(); query_content.Children.Add(search_input); query_content.Children.Add(report_state); query_content.Children.Add(filter_controls);
+        query_card.Child = query_content; query_card.SetResourceReference(Border.BackgroundProperty, "GroupedCardBrush");
+        Body.Children.Add(navigation_tabs); Body.Children.Add(statistics_controls); Body.Children.Add(query_card); Body.Children.Add(results);
+        navigation_rebuild(); initial_filters_rebuild();
+        report_state.SelectionChanged += async (_, _) => await Run(operations_receive_from_server);
+        start_date.SelectedDateChanged += async (_, _) => await Run(operations_receive_from_server);
+        end_date.SelectedDateChanged += async (_, _) => await Run(operations_receive_from_server);
+        // Audience and platform only pick from the statistics already read, so they re-render
+        // without a server read. Rebuilding the platform list raises controls_are_updating, and
+        // the selection changes it causes are ignored here.
+        statistics_audience.SelectionChanged += (_, _) => { if (!controls_are_updating) { platform_choices_rebuild(); statistics_render(); } };
+        usage_platform.SelectionChanged += (_, _) => { if (!controls_are_updating) statistics_render(); };
+        filter_language.SelectionChanged += (_, _) => { selected_initial = ""; initial_filters_rebuild(); filter_terms_render(); };
+        // Members are searched on the server; filter terms are filtered locally.
+        search_input.TextChanged += async (_, _) => { if (selected_section == "filter") filter_terms_render(); else if (selected_section == "members") await Run(operations_receive_from_server); };
+        // Open reports are re-read every 15 seconds while the reports tab is shown and the window
+        // is active.
+        report_refresh_timer.Tick += async (_, _) => { if (selected_section == "reports" && Window.GetWindow(this)?.IsActive == true) await Run(operations_receive_from_server); };
+        SizeChanged += (_, _) => responsive_columns_update();
+        Loaded += async (_, _) => { await Run(operations_receive_from_server); report_refresh_timer.Start(); };
+    }
 
     private void navigation_rebuild()
     {

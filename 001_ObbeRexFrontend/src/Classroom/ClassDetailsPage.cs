@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ObbeRex.Backend.Common;
 using ObbeRex.Frontend.Common;
-using static ObbeRex.Frontend.App.Localization;
 
 namespace ObbeRex.Frontend.Classroom;
 

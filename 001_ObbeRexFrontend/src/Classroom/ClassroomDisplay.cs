@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using static ObbeRex.Frontend.App.Localization;
 
 namespace ObbeRex.Frontend.Classroom;
 

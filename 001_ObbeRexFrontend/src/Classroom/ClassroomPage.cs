@@ -9,8 +9,8 @@ namespace ObbeRex.Frontend.Classroom;
 /// <summary>Join surface for a learner.</summary>
 public sealed class ClassroomPage : ObbeRex.Frontend.Common.ProductPage
 {
-    private readonly StackPanel class_cards;
-    private readonly System.Windows.Threading.DispatcherTimer refresh_timer;
+    private readonly StackPanel class_cards = new();
+    private readonly System.Windows.Threading.DispatcherTimer refresh_timer = new() { Interval = TimeSpan.FromSeconds(15) };
     private readonly Button create_button;
     private bool refresh_in_progress;
     private bool page_is_disposed;

@@ -21,7 +21,7 @@ public sealed class CreateClassPage : ProductPage
             Body.Children.Add(new Button { Content = T("수업 만들기", "Create class"), IsEnabled = false });
             return;
         }
-        Account? account = s.AccessPreview.visible_account;
+        ObbeRex.Backend.Account.Login.Account? account = s.AccessPreview.visible_account;
         // The tester check also applies to accounts allowed to create classes; a null account
         // fails the first test.
         if (account?.CanCreateClasses != true || account.IsTester) throw new UnauthorizedAccessException();

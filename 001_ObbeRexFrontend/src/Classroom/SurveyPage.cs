@@ -16,6 +16,13 @@ namespace ObbeRex.Frontend.Classroom;
 
 public sealed class SurveyPage : ProductPage
 {
+    // refresh appends to Body and never clears it, so it runs once here rather than on Loaded.
+    public SurveyPage(AppServices s, Guid classId, bool results, bool manage_preview) : base(s, results ? s.Preferences.Text("설문 결과", "Survey results") : manage_preview ? s.Preferences.Text("설문 확인·시작", "Review and start survey") : s.Preferences.Text("설문 참여", "Take survey"), "")
+    {
+        SetResourceReference(BackgroundProperty, "GroupedPageBrush");
+        refresh(s, results, manage_preview, classId);
+    }
+
     void survey_results_render(JsonNode data)
     {
         StackPanel hero = new();
@@ -248,7 +255,7 @@ public sealed class SurveyPage : ProductPage
                 if (comment_prompt.Length > 0 && !manage_preview)
                 {
                     StackPanel source_comment = new();
-                    TextBox comment = Field(source_comment, $"{comment_prompt}{T(" · 선택", " · optional")}", "", singleline: true);
+                    TextBox comment = Field(source_comment, $"{comment_prompt}{T(" · 선택", " · optional")}", "");
                     comment.MaxLength = 3000;
                     source_comment.Children.Add(ProductTheme.Text(T("비워 두면 수집하지 않아요. 이름·연락처 같은 개인정보는 적지 말아 주세요.", "Empty responses are not collected. Do not include your name or contact information."), 12));
                     section_comments.Add(KeyValuePair.Create(title, comment));
@@ -283,7 +290,7 @@ public sealed class SurveyPage : ProductPage
             // In English, the final prompt falls back to the non-English prompt when no English
             // one is given. A default prompt is used when both are empty.
             string final_prompt = s.Preferences.Language == "en" ? ServerJson.Text(presentation, "comment_prompt_en", ServerJson.Text(data!, "comment_prompt")) : ServerJson.Text(data!, "comment_prompt");
-            final_comment = Field(Body, $"{(final_prompt.Length > 0 ? final_prompt : T("더 나누고 싶은 의견", "Anything else you would like to share"))}{T(" · 선택", " · optional")}", "", singleline: true);
+            final_comment = Field(Body, $"{(final_prompt.Length > 0 ? final_prompt : T("더 나누고 싶은 의견", "Anything else you would like to share"))}{T(" · 선택", " · optional")}", "");
             final_comment.MaxLength = 3000;
             final_comment.TextChanged += (_, _) => update_submit();
             Body.Children.Add(ProductTheme.Text(T("선택 항목이에요. 개인정보는 적지 말아 주세요. 전체 의견은 제목을 포함해 3,000자 이내예요.", "Optional. Do not include personal information. All written feedback, including section titles, must fit within 3,000 characters."), 12));

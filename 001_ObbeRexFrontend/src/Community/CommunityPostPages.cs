@@ -34,13 +34,12 @@ public sealed class PostEditorPage:ProductPage{
             return false;
         }
     }
-    public PostEditorPage(AppServices s):base(s,s.Preferences.Text("글쓰기","Write post")){
-        // Signed-in members resume only their own latest draft. Signed-out users take the last
-        // draft of any account.
-        var drafts=s.Community.ListDrafts();var draft=drafts.LastOrDefault(d=>!s.AccessPreview.effective_signed_in||d.AccountId==s.Accounts.ActiveAccountId);
-        var board_labels=CommunityDisplay.post_editor_board_codes_get(s).ToDictionary(code=>code,code=>ProductTheme.PostBoardText(code,s.Preferences.LanguageCode));
+    public PostEditorPage(AppServices s,string initial_board):base(s,s.Preferences.Text("글쓰기","Write post")){
+        var board_labels=CommunityDisplay.post_editor_board_codes_get(s).ToDictionary(code=>code,code=>ProductTheme.PostBoardText(code,s.Preferences.Language));
         Body.MaxWidth=760;Body.HorizontalAlignment=HorizontalAlignment.Center;
-        if(!s.AccessPreview.can_write_community){
+        // Writing is allowed exactly when the account has a board to write to; signed-out users
+        // and testers have none.
+        if(board_labels.Count==0){
             Notice(s.AccessPreview.is_active?
                 T("이 권한 미리보기에서는 글을 작성할 수 없어요. 모든 권한에서 확인해 주세요.","Posting is unavailable in this access preview. Check from All access."):
                 s.AccessPreview.effective_signed_in?
@@ -48,19 +47,23 @@ public sealed class PostEditorPage:ProductPage{
                     T("로그인한 회원만 글을 쓸 수 있어요.","Sign in to publish posts."));
             return;
         }
-        var status=ProductTheme.Text(T("게시 전에는 서버에 올라가지 않아요.","Nothing is uploaded until you publish."),11,false,AppTheme.Muted);
-        Body.Children.Add(status);var policy=new Border{Padding=new(14),Margin=new(0,0,0,10),Background=AppTheme.SurfaceSecondary,BorderBrush=AppTheme.Border,BorderThickness=new(1)};
+        // Members resume only their own draft (ReadDraft checks the owner); without one a new
+        // draft starts on the requested board.
+        var draft=s.Community.ReadDraft()??new CommunityDraft(s.Session.Account!.AccountId,Guid.NewGuid(),initial_board,"","",[]);
+        var status=ProductTheme.Text(T("게시 전에는 서버에 올라가지 않아요.","Nothing is uploaded until you publish."),11,false,(System.Windows.Media.Brush)Application.Current.Resources["SecondaryTextBrush"]);
+        Body.Children.Add(status);var policy=new Border{Padding=new(14),Margin=new(0,0,0,10),Background=(System.Windows.Media.Brush)Application.Current.Resources["GroupedCardBrush"],BorderBrush=(System.Windows.Media.Brush)Application.Current.Resources["OutlineBrush"],BorderThickness=new(1)};
         policy.Child=ProductTheme.Text(T("모두가 안심할 수 있는 게시판으로 운영해요. 정책 위반 글은 삭제될 수 있고, 계정 제한으로 이어질 수 있어요.",
             "This board keeps trust and privacy first. Posts that violate policy may be removed, and account restrictions may follow."),11);
         Body.Children.Add(policy);
         var rejected_terms_text=ProductTheme.Text("",11);
-        var rejected_terms_banner=new Border{Padding=new(12,9,12,9),Margin=new(0,0,0,10),Background=AppTheme.DangerBackground,CornerRadius=new(AppTheme.BorderRadius),Visibility=Visibility.Collapsed,Child=rejected_terms_text};
+        // The banner is tinted with the red of the page's error line (ProductPage.Run).
+        var rejected_terms_banner=new Border{Padding=new(12,9,12,9),Margin=new(0,0,0,10),Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x26,190,57,55)),CornerRadius=new(12),Visibility=Visibility.Collapsed,Child=rejected_terms_text};
         Body.Children.Add(rejected_terms_banner);
         var board=ProductTheme.Select(board_labels.Keys.Select(code=>KeyValuePair.Create(code,board_labels[code])),draft?.Board);
         board.Width=220;board.HorizontalAlignment=HorizontalAlignment.Left;Body.Children.Add(board);
-        var title=Field(Body,T("제목","Title"),"",draft?.Title??"");title.MaxLength=ContentAttachmentService.TitleLimit;var body=Field(Body,T("내용","Body"),"",draft?.Body??"",true,360);body.MaxLength=ContentAttachmentService.BodyLimit;
+        var title=Field(Body,T("제목","Title"),"",draft?.Title??"");title.MaxLength=120;var body=Field(Body,T("내용","Body"),"",draft?.Body??"",true);body.MinHeight=360;body.MaxLength=20000;
         var title_underlines=new ContentFilterUnderlineAdorner(title);var body_underlines=new ContentFilterUnderlineAdorner(body);
-        var images=ProductTheme.Text(string.Join("\n",draft?.AttachmentPaths.Select(Path.GetFileName)??Array.Empty<string>()),11,false,AppTheme.Muted);
+        var images=ProductTheme.Text(string.Join("\n",draft?.AttachmentPaths.Select(Path.GetFileName)??Array.Empty<string>()),11,false,(System.Windows.Media.Brush)Application.Current.Resources["SecondaryTextBrush"]);
         var choose=Action(T("사진 선택","Choose photos"),()=>{
             if(post_submission_in_progress)return Task.CompletedTask;
             if(s.AccessPreview.is_active)throw new InvalidOperationException(T("미리보기에서는 사진을 선택하지 않아요.","Photo selection is disabled in preview."));
@@ -72,8 +75,7 @@ public sealed class PostEditorPage:ProductPage{
                 draft=draft!with{AttachmentPaths=dialog.FileNames.ToList(),RequestId=Guid.NewGuid()};images.Text=string.Join("\n",draft.AttachmentPaths.Select(Path.GetFileName));
             }return Task.CompletedTask;
         },false);
-        // These handlers assume a draft already exists. The null-forgiving operator throws if
-        // ListDrafts returned none that matched.
+        // These handlers rely on the draft made above, which always exists.
         title.TextChanged+=(_,_)=>draft=draft!with{RequestId=Guid.NewGuid()};
         body.TextChanged+=(_,_)=>draft=draft!with{RequestId=Guid.NewGuid()};
         board.SelectionChanged+=(_,_)=>draft=draft!with{RequestId=Guid.NewGuid()};

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json.Nodes;
 using System.Windows.Automation;
 using System.Windows.Media.Imaging;
@@ -11,6 +12,11 @@ namespace ObbeRex.Frontend.Community;
 public sealed partial class PostPage:ProductPage
 {
 TextBox? comment_input;
+// The title stays empty until rendered replaces it with the post's title.
+public PostPage(AppServices s,string id):base(s,"","")
+{
+rendered(s,id);
+}
 public override async Task<bool>prepare_for_application_update_async()
 {
 // Blocks an update while actions are still running, and also while the comment box holds unsent
@@ -99,7 +105,7 @@ image.StreamSource=stream;image.EndInit();image.Freeze();
 Body.Children.Add(new Image
 {Source=image,MaxWidth=700,MaxHeight=520,Stretch=System.Windows.Media.Stretch.Uniform,
 HorizontalAlignment=HorizontalAlignment.Left,Margin=new(0,0,0,18)});}}Cancellation.ThrowIfCancellationRequested();
-Account? account=s.AccessPreview.visible_account;
+ObbeRex.Backend.Account.Login.Account? account=s.AccessPreview.visible_account;
 if(account is not null)
 {
     WrapPanel actions=new()
