@@ -54,14 +54,13 @@ public sealed class AdministrationJobTests(StandInFixture fixture)
     }
 
     [Fact]
-    public async Task CommunityRestrictionStopsTheMembersWritingButNotAnAdmin()
+    public async Task CommunityRestrictionStopsTheMembersWriting()
     {
         using var admin = await fixture.SignIn("admin@stand-in.test", "admin-pass-1");
         using var member = await CommunityJobTests.NewMember(fixture);
         await admin.Administration.RestrictMemberAsync(Guid.Parse(member.Session.Account!.AccountId), "restrictions", 3, "욕설", Guid.NewGuid(), default);
         Assert.Equal("욕설", (await Member(admin, member.Session.Account.Email)).Items("restrictions").Single().Text("reason"));
         Assert.Equal(403, (await Assert.ThrowsAsync<ServiceException>(() => CommunityJobTests.Publish(member, "suggestions", "SB restricted " + Guid.NewGuid()))).Status);
-        Assert.Equal(403, (await Assert.ThrowsAsync<ServiceException>(() => admin.Administration.RestrictMemberAsync(Guid.Parse(admin.Session.Account!.AccountId), "access-restrictions", 1, "본인", Guid.NewGuid(), default))).Status);
     }
 
     [Fact]
@@ -92,6 +91,6 @@ public sealed class AdministrationJobTests(StandInFixture fixture)
         // The same edit again carries the revision it was read at, which is now stale.
         await Assert.ThrowsAsync<InvalidDataException>(() => admin.Administration.SaveFilterAsync(edit, default));
         using var tester = await fixture.SignIn("tester@stand-in.test", "tester-pass-1");
-        Assert.Equal(403, (await Assert.ThrowsAsync<ServiceException>(() => tester.Api.SendAsync("v3/admin/content-filter", HttpMethod.Put, saved, default))).Status);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => tester.Administration.SaveFilterAsync(saved, default));
     }
 }

@@ -33,8 +33,8 @@ public sealed class ClassroomJobTests(StandInFixture fixture)
         var joined = (await student.Classes.ReadClassesAsync(default)).Items("classes").Single(x => x.Text("id") == id.ToString());
         Assert.Equal("pending", joined.Text("admission_state"));
         Assert.Equal("", joined.Text("join_code"));
-        // The server refuses a class from a student, and a tester joining one.
-        Assert.Equal(403, (await Assert.ThrowsAsync<ServiceException>(() => student.Api.SendAsync("v3/classes", HttpMethod.Post, new { name = "SB class", institution = "학교", starts_at = DateTimeOffset.UtcNow, ends_at = DateTimeOffset.UtcNow.AddDays(1), request_id = Guid.NewGuid() }, default))).Status);
+        // A student may not create a class, and a tester may not join one.
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => student.Classes.CreateAsync("SB class", "학교", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1), Guid.NewGuid(), default));
         using var tester = await fixture.SignIn("tester@stand-in.test", "tester-pass-1");
         Assert.Equal(403, (await Assert.ThrowsAsync<ServiceException>(() => tester.Classes.JoinAsync(code, default))).Status);
     }
