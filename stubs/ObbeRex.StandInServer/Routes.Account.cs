@@ -227,6 +227,7 @@ public static partial class StandInServer
                 {
                     Email = email, Password = password, Name = Text(profile, "real_name").Trim(), RealName = Text(profile, "real_name").Trim(),
                     BirthDate = Text(profile, "birth_date"), Phone = Text(profile, "phone_number"), Occupation = Text(body, "occupation"), InstitutionName = Text(body, "company_name"),
+                    AcquisitionSource = Text(body, "acquisition_source"),
                 });
                 Console.WriteLine($"[stand-in] registered {email}: the confirmation mail is not sent, the address counts as confirmed");
                 state.Replies[key] = reply = new JsonObject { ["account_created"] = true, ["email_confirmation_required"] = true };

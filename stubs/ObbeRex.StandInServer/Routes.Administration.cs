@@ -53,9 +53,10 @@ public static partial class StandInServer
                 ["event_participation"] = ArrayOf(state.Posts.Where(x => x.Board == "events" && !x.Removed).Select(post => Point(post.Id, post.Title, post.Joined.Count(x => ids.Contains(x.AccountId)), accounts.Count))),
                 ["device_families"] = ArrayOf(events.GroupBy(x => x["platform"]?.GetValue<string>() ?? "other").Select(group => Point(group.Key, group.Key, group.Count()))),
                 ["hourly_active_accounts"] = ArrayOf(Enumerable.Range(0, 24).Select(hour => Point(hour.ToString("D2"), hour + "시",
-                    events.Where(x => DateTimeOffset.TryParse(x["occurred_at"]?.GetValue<string>(), out var at) && at.UtcDateTime.Hour == hour).Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count()))),
+                    events.Where(x => DateTimeOffset.TryParse(x["occurred_at"]?.GetValue<string>(), out var at) && at.ToOffset(TimeSpan.FromHours(9)).Hour == hour).Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count()))),
                 ["token_monthly"] = new JsonArray(), ["token_leaders"] = new JsonArray(), ["access_streaks"] = new JsonArray(),
-                ["page_time"] = new JsonArray(), ["acquisition_sources"] = new JsonArray(),
+                ["page_time"] = new JsonArray(),
+                ["acquisition_sources"] = ArrayOf(accounts.Where(x => x.AcquisitionSource != "").GroupBy(x => x.AcquisitionSource).Select(group => Point(group.Key, group.Key, group.Count()))),
             };
         }
         app.MapGet("/v3/admin/operations/statistics", (HttpContext context) =>

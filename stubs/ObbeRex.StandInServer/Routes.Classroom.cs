@@ -81,14 +81,14 @@ public static partial class StandInServer
             }
         });
 
-        // C4: admissions, roster and closure, for the class's managers.
+        // C4: admissions, roster and closure, for the class's managers; testers read them from the administration page.
         app.MapGet("/v3/classes/{classId}/{section}", (HttpContext context, string classId, string section) =>
         {
             lock (state.Gate)
             {
                 if (state.Caller(context) is not { } caller) return Unauthorized();
                 if (state.FindClass(classId) is not { } classroom) return NotFound();
-                if (!State.Manages(caller, classroom)) return Forbidden();
+                if (!State.Manages(caller, classroom) && caller.Role != "tester") return Forbidden();
                 var members = new JsonArray();
                 switch (section)
                 {
@@ -101,7 +101,8 @@ public static partial class StandInServer
                             members.Add(new JsonObject { ["real_name"] = x.Member.RealName, ["email"] = x.Member.Email, ["nickname"] = x.Member.Name, ["is_online"] = state.ServiceTokens.ContainsValue(x.Member), ["worksheets"] = new JsonArray(), ["progress"] = new JsonArray() });
                         return Ok(new JsonObject { ["members"] = members });
                     case "closure":
-                        return Ok(new JsonObject { ["can_close"] = classroom.Status == "open" });
+                        // Closable once the survey runs and every approved member has answered it.
+                        return Ok(new JsonObject { ["can_close"] = classroom.Status == "open" && classroom.Survey.State == "active" && classroom.Admissions.Where(x => x.State == "approved").All(x => classroom.Survey.Submissions.ContainsKey(x.Member)) });
                     default:
                         return NotFound();
                 }
@@ -156,7 +157,7 @@ public static partial class StandInServer
                 if (state.FindClass(classId) is not { } classroom) return NotFound();
                 if (!State.Manages(caller, classroom)) return Forbidden();
                 if (body["confirmed"]?.GetValue<bool>() != true) return Fail(400, "confirmation_required", "마감 확인이 필요합니다.");
-                classroom.Status = "closed";
+                classroom.Status = "closed"; classroom.Survey.State = "closed";
                 return Ok(new JsonObject { ["class_id"] = classroom.Id, ["class_status"] = classroom.Status });
             }
         });
@@ -228,7 +229,7 @@ public static partial class StandInServer
                 var questions = (body["questions"] as JsonArray ?? []).Select(x => x?.GetValue<string>() ?? "").ToList();
                 if (questions.Count == 0 || questions.Any(string.IsNullOrWhiteSpace)) return Fail(400, "invalid_survey", "설문 문항을 확인해 주세요.");
                 var survey = classroom.Survey;
-                if (survey.State != "active")
+                if (survey.State == "not_started")
                 {
                     survey.Title = body["title"]?.GetValue<string>() ?? survey.Title; survey.Questions = questions;
                     survey.CommentPrompt = body["comment_prompt"]?.GetValue<string>() ?? ""; survey.State = "active";

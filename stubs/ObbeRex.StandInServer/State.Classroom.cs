@@ -31,7 +31,7 @@ public sealed class Admission
     public string State { get; set; } = "pending";
 }
 
-/// <summary>A class's completion survey: not_started until the manager starts it, then active.</summary>
+/// <summary>A class's completion survey: not_started until the manager starts it, then active, and closed with its class.</summary>
 public sealed class ClassSurvey
 {
     public string State { get; set; } = "not_started";

@@ -22,6 +22,8 @@ public sealed class Member
     public string Occupation { get; set; } = "";
     public string InstitutionName { get; set; } = "";
     public string AvatarUrl { get; set; } = "";
+    /// <summary>The acquisition_source given at registration; empty for seeded accounts.</summary>
+    public string AcquisitionSource { get; set; } = "";
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
     /// <summary>Paid access: only an admin membership grant (or a test's own call) sets it.</summary>
     public string Plan { get; set; } = "free";

@@ -23,6 +23,7 @@ public sealed class AdministrationJobTests(StandInFixture fixture)
         Assert.True(int.Parse(statistics["members"]!["summary"]!["new_accounts"]!.ToString()) >= 1);
         Assert.True(int.Parse(statistics["members"]!["summary"]!["active_accounts"]!.ToString()) >= 1);
         Assert.True(statistics["members"].Items("usage_platforms").Single(x => x.Text("key") == "windows").Number("event_count") >= 1);
+        Assert.True(statistics["members"].Items("acquisition_sources").Single(x => x.Text("key") == "website")["value"]!.GetValue<double>() >= 1);
         Assert.True(int.Parse(statistics["administrator_statistics"]!["summary"]!["accounts"]!.ToString()) >= 3);
     }
 

@@ -37,6 +37,8 @@ public sealed class ClassroomJobTests(StandInFixture fixture)
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => student.Classes.CreateAsync("SB class", "학교", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1), Guid.NewGuid(), default));
         using var tester = await fixture.SignIn("tester@stand-in.test", "tester-pass-1");
         Assert.Equal(403, (await Assert.ThrowsAsync<ServiceException>(() => tester.Classes.JoinAsync(code, default))).Status);
+        // The tester reads the admissions from the administration page, without deciding them.
+        Assert.Equal("pending", (await tester.Classes.ReadClassDetailsAsync(id, "admissions", default)).Items("members").Single().Text("state"));
     }
 
     [Fact]
@@ -63,6 +65,9 @@ public sealed class ClassroomJobTests(StandInFixture fixture)
         using var teacher = await fixture.SignIn("teacher@stand-in.test", "teacher-pass-1");
         using var student = await fixture.SignIn("student@stand-in.test", "student-pass-1");
         var (id, code) = await NewClass(teacher);
+        // Closable only once the survey runs and every approved member has answered.
+        Assert.False((await teacher.Classes.ReadClassDetailsAsync(id, "closure", default)).Flag("can_close"));
+        await teacher.Surveys.StartAsync(id, default);
         Assert.True((await teacher.Classes.ReadClassDetailsAsync(id, "closure", default)).Flag("can_close"));
         await teacher.Classes.CloseAsync(id, true, default);
         Assert.Equal("closed", (await teacher.Classes.ReadClassesAsync(default)).Items("classes").Single(x => x.Text("id") == id.ToString()).Text("class_status"));
