@@ -143,12 +143,14 @@ public sealed class MainWindow : Window
     }
 
     // Signing in or out and a preview-mode change cancel every page. A sign-in raises both events, so
-    // the page is built again once, after both.
+    // the page is built again once, after both. A page that navigates on right after the change (the
+    // registration page after a browser sign-in) was built for the new state and stays.
     private void page_rebuild_request(object? sender, EventArgs arguments)
     {
         if (rebuild_is_pending) return;
         rebuild_is_pending = true;
-        Dispatcher.InvokeAsync(() => { rebuild_is_pending = false; page_rebuild(); });
+        ProductPage? changed_page = current_page;
+        Dispatcher.InvokeAsync(() => { rebuild_is_pending = false; if (current_page == changed_page) page_rebuild(); else bar_rebuild(); });
     }
 
     // A destination whose gate no longer holds falls back to Home.
