@@ -101,7 +101,8 @@ public sealed class AdministrationPage : ProductPage
         // is active.
         report_refresh_timer.Tick += async (_, _) => { if (selected_section == "reports" && Window.GetWindow(this)?.IsActive == true) await Run(operations_receive_from_server); };
         SizeChanged += (_, _) => responsive_columns_update();
-        Loaded += async (_, _) => { await Run(operations_receive_from_server); report_refresh_timer.Start(); };
+        // A page disposed during the first read never starts the timer.
+        Loaded += async (_, _) => { await Run(operations_receive_from_server); if (!page_is_disposed) report_refresh_timer.Start(); };
     }
 
     private void navigation_rebuild()

@@ -130,6 +130,15 @@ public sealed class MainWindow : Window
         overlay.Children.Add(dialog);
         modals.Add((page, overlay));
         layers.Children.Add(overlay);
+        layers_show_top();
+    }
+
+    // A page's HTML preview is a native window drawn over any WPF content, so only the top layer
+    // stays visible; the layers below keep their layout.
+    private void layers_show_top()
+    {
+        for (int index = 0; index < layers.Children.Count; index++)
+            layers.Children[index].Visibility = index == layers.Children.Count - 1 ? Visibility.Visible : Visibility.Hidden;
     }
 
     // Closing a page that is not open does nothing: a session change may already have closed it.
@@ -139,6 +148,7 @@ public sealed class MainWindow : Window
         if (index < 0) return;
         layers.Children.Remove(modals[index].overlay);
         modals.RemoveAt(index);
+        layers_show_top();
         page.Dispose();
     }
 

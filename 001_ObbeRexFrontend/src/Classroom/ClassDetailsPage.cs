@@ -112,11 +112,11 @@ public sealed class ClassDetailsPage : ProductPage
                 await Run(class_details_receive_from_server);
         };
         // The timer starts only after the first load finishes, so the first tick comes at least 15
-        // seconds after that load.
+        // seconds after that load. A page closed during that load never starts it.
         Loaded += async (_, _) =>
         {
             await Run(class_details_receive_from_server);
-            refresh_timer.Start();
+            if (!page_is_disposed) refresh_timer.Start();
         };
     }
 

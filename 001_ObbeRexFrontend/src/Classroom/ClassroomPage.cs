@@ -69,8 +69,8 @@ public sealed class ClassroomPage : ObbeRex.Frontend.Common.ProductPage
         // GetWindow then gives null.
         refresh_timer.Tick += async (_, _) => { if (System.Windows.Window.GetWindow(this)?.IsActive == true) await Run(classes_receive_from_server); };
         // The first load runs before the timer starts, so the first tick cannot overlap the
-        // initial fetch.
-        Loaded += async (_, _) => { await Run(classes_receive_from_server); refresh_timer.Start(); };
+        // initial fetch. A page disposed during that fetch never starts it.
+        Loaded += async (_, _) => { await Run(classes_receive_from_server); if (!page_is_disposed) refresh_timer.Start(); };
     }
 
     private async System.Threading.Tasks.Task classes_receive_from_server()

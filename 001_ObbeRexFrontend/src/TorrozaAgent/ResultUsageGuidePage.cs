@@ -24,7 +24,9 @@ public sealed class ResultRunPage : ProductPage
             Action(T("전체화면", "Fullscreen"), () => { preview_view.ToggleFullscreen(Window.GetWindow(this)); return Task.CompletedTask; }, true),
             Action(T("다시 실행", "Run again"), () => preview_view.ShowHtmlAsync(html, Services.DataRoot, Cancellation), true)));
         Body.Children.Add(preview_view);
-        SizeChanged += (_, _) => preview_layout_apply();
+        // In a modal the page is as tall as its content, so a height change it caused itself
+        // would shrink the preview again; only a new width lays it out anew.
+        SizeChanged += (_, size) => { if (size.WidthChanged) preview_layout_apply(); };
         Loaded += async (_, _) =>
         {
             preview_layout_apply();
