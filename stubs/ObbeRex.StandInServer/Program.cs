@@ -73,7 +73,16 @@ public static partial class StandInServer
     /// <summary>This server's own origin as the client addressed it (all three origins share it).</summary>
     public static string Origin(HttpContext context) => context.Request.Scheme + "://" + context.Request.Host;
 
-    public static string NewToken() => "abcdat_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+    public static string NewToken() => "abcdat_" + Hex();
+
+    /// <summary>64 random lowercase hex digits.</summary>
+    public static string Hex() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+
+    /// <summary>A string member of a JSON object, or "" when it or the object is missing.</summary>
+    public static string Text(JsonNode? node, string key) => node?[key]?.GetValue<string>() ?? "";
+
+    /// <summary>A time as the client writes and reads it: UTC with milliseconds.</summary>
+    public static string? When(DateTimeOffset? time) => time?.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
     private static X509Certificate2 MakeCertificate()
     {

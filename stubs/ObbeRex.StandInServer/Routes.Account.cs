@@ -12,10 +12,7 @@ public static partial class StandInServer
 {
     private static void MapAccount(WebApplication app, State state)
     {
-        static string Text(JsonObject body, string key) => body[key]?.GetValue<string>() ?? "";
         static bool Yes(JsonObject body, string key) => body[key]?.GetValue<bool>() == true;
-        static string Hex() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
-        static string? When(DateTimeOffset? time) => time?.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         static JsonObject Data(string file) => JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, file)))!.AsObject();
         static bool Loopback(string callback) => Uri.TryCreate(callback, UriKind.Absolute, out var target) && target.Scheme == "http" && target.Host == "127.0.0.1" && target.AbsolutePath == "/callback" && target.Query.Length == 0;
         // The account an email and password sign in with; a withdrawn account no longer signs in.

@@ -23,7 +23,7 @@ public static partial class StandInServer
         JsonObject Dataset(List<Member> accounts, List<JsonObject> events, DateTimeOffset from, DateTimeOffset until)
         {
             var ids = accounts.Select(x => x.AccountId).ToHashSet();
-            events = events.Where(x => ids.Contains(x["account_id"]?.GetValue<string>() ?? "")).ToList();
+            events = events.Where(x => ids.Contains(Text(x, "account_id"))).ToList();
             var months = new List<DateTime>();
             for (var month = new DateTime(from.Year, from.Month, 1); month < until.UtcDateTime; month = month.AddMonths(1)) months.Add(month);
             int Age(Member x) => DateTime.TryParse(x.BirthDate, CultureInfo.InvariantCulture, out var birth) ? (int)((DateTime.UtcNow - birth).TotalDays / 365.25) : -1;
@@ -47,7 +47,7 @@ public static partial class StandInServer
                 ["usage_platforms"] = ArrayOf(platforms),
                 ["signups_monthly"] = ArrayOf(months.Select(month => Point(month.ToString("yyyy-MM"), month.ToString("yyyy-MM"), accounts.Count(x => x.CreatedAt.UtcDateTime.Year == month.Year && x.CreatedAt.UtcDateTime.Month == month.Month)))),
                 ["age_groups"] = ArrayOf(accounts.Where(x => Age(x) >= 0).GroupBy(x => Age(x) / 10 * 10).OrderBy(x => x.Key).Select(group => Point(group.Key + "s", group.Key + "대", group.Count(), accounts.Count))),
-                ["academy_completion"] = ArrayOf(events.GroupBy(x => x["content_id"]?.GetValue<string>() ?? "").Where(x => x.Key != "").Select(group => Point(group.Key, group.Key,
+                ["academy_completion"] = ArrayOf(events.GroupBy(x => Text(x, "content_id")).Where(x => x.Key != "").Select(group => Point(group.Key, group.Key,
                     group.Where(x => x["event_type"]?.GetValue<string>() == "content_finished").Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count(),
                     group.Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count()))),
                 ["event_participation"] = ArrayOf(state.Posts.Where(x => x.Board == "events" && !x.Removed).Select(post => Point(post.Id, post.Title, post.Joined.Count(x => ids.Contains(x.AccountId)), accounts.Count))),
@@ -85,16 +85,16 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 if (Reader(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
-                JsonArray Restrictions(Member member, string kind) => ArrayOf(state.ActiveRestrictions(member, kind).Select(x => (JsonNode?)new JsonObject { ["reason"] = x.Reason, ["ends_at"] = x.EndsAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") }));
+                JsonArray Restrictions(Member member, string kind) => ArrayOf(state.ActiveRestrictions(member, kind).Select(x => (JsonNode?)new JsonObject { ["reason"] = x.Reason, ["ends_at"] = When(x.EndsAt) }));
                 var members = state.Members.Where(x => search == "" || x.Email.Contains(search, StringComparison.OrdinalIgnoreCase) || x.Name.Contains(search, StringComparison.OrdinalIgnoreCase) || x.RealName.Contains(search, StringComparison.OrdinalIgnoreCase));
                 return Ok(new JsonObject
                 {
                     ["members"] = ArrayOf(members.Select(x => (JsonNode?)new JsonObject
                     {
                         ["id"] = x.AccountId, ["real_name"] = x.RealName, ["name"] = x.Name, ["email"] = x.Email, ["nickname"] = x.Name, ["role"] = x.Role, ["status"] = x.Status,
-                        ["membership"] = new JsonObject { ["plan"] = State.IsPaid(x) ? x.Plan : "free", ["expires_at"] = State.IsPaid(x) ? x.PaidUntil!.Value.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") : null },
+                        ["membership"] = new JsonObject { ["plan"] = State.IsPaid(x) ? x.Plan : "free", ["expires_at"] = State.IsPaid(x) ? When(x.PaidUntil!.Value) : null },
                         ["restrictions"] = Restrictions(x, "restrictions"), ["access_restrictions"] = Restrictions(x, "access-restrictions"),
-                        ["admin_grants"] = ArrayOf(state.LiveGrants(x).Select(grant => (JsonNode?)new JsonObject { ["id"] = grant.Id, ["ends_at"] = grant.EndsAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") })),
+                        ["admin_grants"] = ArrayOf(state.LiveGrants(x).Select(grant => (JsonNode?)new JsonObject { ["id"] = grant.Id, ["ends_at"] = When(grant.EndsAt) })),
                     })),
                 });
             }
@@ -170,7 +170,7 @@ public static partial class StandInServer
             {
                 if (Writer(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
                 if (state.FindById(userId) is not { } member) return NotFound();
-                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                var request_id = Text(body, "request_id");
                 if (state.Grants.Any(x => x.Member == member && x.RequestId == request_id && request_id != "")) return Ok(new JsonObject { ["saved"] = true });
                 var reason = body["reason"]?.GetValue<string>()?.Trim() ?? "";
                 if (!DateTimeOffset.TryParse(body["starts_at"]?.GetValue<string>(), CultureInfo.InvariantCulture, out var start) || !DateTimeOffset.TryParse(body["ends_at"]?.GetValue<string>(), CultureInfo.InvariantCulture, out var end) || end <= start || reason == "")
@@ -202,15 +202,15 @@ public static partial class StandInServer
                 if (Writer(context) is not { } admin) return state.Caller(context) is null ? Unauthorized() : Forbidden();
                 if (kind is not ("restrictions" or "access-restrictions") || state.FindById(userId) is not { } member) return NotFound();
                 if (member.Role == "admin" || member == admin) return Fail(403, "forbidden", "관리자와 본인에게는 제한을 적용할 수 없습니다.");
-                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                var request_id = Text(body, "request_id");
                 if (state.Restrictions.FirstOrDefault(x => x.Member == member && x.RequestId == request_id && request_id != "") is { } earlier)
-                    return Ok(new JsonObject { ["saved"] = true, ["ends_at"] = earlier.EndsAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") });
+                    return Ok(new JsonObject { ["saved"] = true, ["ends_at"] = When(earlier.EndsAt) });
                 var days = body["days"]?.GetValue<int>() ?? 0;
                 var reason = body["reason"]?.GetValue<string>()?.Trim() ?? "";
                 if (days is < 1 or > 365 || reason == "") return Fail(400, "invalid_restriction", "제한 종류·기간·사유를 확인해 주세요.");
                 var restriction = new MemberRestriction { Member = member, Kind = kind, RequestId = request_id, Reason = reason, EndsAt = DateTimeOffset.UtcNow.AddDays(days) };
                 state.Restrictions.Add(restriction);
-                return Ok(new JsonObject { ["saved"] = true, ["ends_at"] = restriction.EndsAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") });
+                return Ok(new JsonObject { ["saved"] = true, ["ends_at"] = When(restriction.EndsAt) });
             }
         });
 

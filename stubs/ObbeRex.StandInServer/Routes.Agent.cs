@@ -58,7 +58,7 @@ public static partial class StandInServer
                     {
                         ["title"] = title ?? "제목 없음",
                         ["download_count"] = state.Downloads.Values.Count(x => x["account_id"]!.GetValue<string>() == account && x["project_id"]!.GetValue<string>() == project),
-                        ["uploaded_at"] = uploaded.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                        ["uploaded_at"] = When(uploaded),
                     });
                 }
                 return Ok(new JsonObject { ["records"] = records });
@@ -72,8 +72,8 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 if (state.Caller(context) is not { } member) return Unauthorized();
-                var event_id = body["event_id"]?.GetValue<string>() ?? "";
-                var project_id = body["project_id"]?.GetValue<string>() ?? "";
+                var event_id = Text(body, "event_id");
+                var project_id = Text(body, "project_id");
                 if (!Guid.TryParse(event_id, out _) || !Guid.TryParse(project_id, out _)) return Fail(400, "bad_request", "저장 기록 값이 올바르지 않습니다.");
                 if (state.Downloads.TryGetValue(event_id, out var known))
                 {
@@ -123,7 +123,7 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 if (state.Caller(context) is not { } member) return Unauthorized();
-                body["received_at"] = DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                body["received_at"] = When(DateTimeOffset.UtcNow);
                 state.Presence[member.AccountId] = body;
                 return Ok(new JsonObject { ["status"] = "recorded" });
             }
@@ -163,7 +163,7 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 if (state.Caller(context) is not { } member) return Unauthorized();
-                var mutation_id = body["mutation_id"]?.GetValue<string>() ?? "";
+                var mutation_id = Text(body, "mutation_id");
                 if (body["payload"] is not JsonObject payload || !Guid.TryParse(mutation_id, out _)) return Fail(400, "bad_request", "진행 기록 값이 올바르지 않습니다.");
                 var expected = body["expected_revision"]?.GetValue<int>() ?? 0;
                 var records = state.ProgressOf(member);

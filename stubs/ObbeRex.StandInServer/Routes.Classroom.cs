@@ -42,7 +42,7 @@ public static partial class StandInServer
             {
                 if (state.Caller(context) is not { } caller) return Unauthorized();
                 if (caller.Role == "tester") return Forbidden();
-                var code = body["code"]?.GetValue<string>() ?? "";
+                var code = Text(body, "code");
                 var classroom = state.Classes.FirstOrDefault(x => x.JoinCode == code && x.Status == "open");
                 if (classroom is null) return Fail(404, "class_not_found", "수업 코드를 찾을 수 없습니다.");
                 if (classroom.Manager == caller) return Fail(400, "own_class", "담당 수업에는 신청할 수 없습니다.");
@@ -64,14 +64,14 @@ public static partial class StandInServer
             {
                 if (state.Caller(context) is not { } caller) return Unauthorized();
                 if (caller.Role is not ("admin" or "teacher")) return Forbidden();
-                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                var request_id = Text(body, "request_id");
                 var classroom = state.Classes.FirstOrDefault(x => x.Manager == caller && x.RequestId == request_id && request_id != "");
                 if (classroom is null)
                 {
                     var name = body["name"]?.GetValue<string>()?.Trim() ?? "";
                     var institution = body["institution"]?.GetValue<string>()?.Trim() ?? "";
-                    var starts_at = body["starts_at"]?.GetValue<string>() ?? "";
-                    var ends_at = body["ends_at"]?.GetValue<string>() ?? "";
+                    var starts_at = Text(body, "starts_at");
+                    var ends_at = Text(body, "ends_at");
                     if (name == "" || institution == "" || !DateTimeOffset.TryParse(starts_at, out var start) || !DateTimeOffset.TryParse(ends_at, out var end) || end <= start)
                         return Fail(400, "invalid_class", "수업명·기관명·시작과 종료 시간을 확인해 주세요.");
                     classroom = new SchoolClass { Manager = caller, RequestId = request_id, Name = name, InstitutionName = institution, StartsAt = starts_at, EndsAt = ends_at, JoinCode = state.NewJoinCode() };
@@ -129,7 +129,7 @@ public static partial class StandInServer
             if (week_pass)
             {
                 // Seven days after the member's existing access, as a grant the admin can revoke.
-                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                var request_id = Text(body, "request_id");
                 var start = admission.Member.PaidUntil > DateTimeOffset.UtcNow ? admission.Member.PaidUntil.Value : DateTimeOffset.UtcNow;
                 state.Grants.Add(new MembershipGrant { Member = admission.Member, RequestId = request_id, StartsAt = start, EndsAt = start.AddDays(7), Reason = "수업 승인 7일 이용권" });
                 state.RecomputeMembership(admission.Member);
@@ -232,7 +232,7 @@ public static partial class StandInServer
                 if (survey.State == "not_started")
                 {
                     survey.Title = body["title"]?.GetValue<string>() ?? survey.Title; survey.Questions = questions;
-                    survey.CommentPrompt = body["comment_prompt"]?.GetValue<string>() ?? ""; survey.State = "active";
+                    survey.CommentPrompt = Text(body, "comment_prompt"); survey.State = "active";
                 }
                 return Ok(new JsonObject { ["state"] = survey.State });
             }

@@ -40,7 +40,7 @@ public static partial class StandInServer
                 foreach (var post in posts)
                     list.Add(new JsonObject
                     {
-                        ["id"] = post.Id, ["title"] = post.Title, ["body"] = post.Body, ["author_name"] = post.Author.Name, ["created_at"] = post.CreatedAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                        ["id"] = post.Id, ["title"] = post.Title, ["body"] = post.Body, ["author_name"] = post.Author.Name, ["created_at"] = When(post.CreatedAt),
                         ["like_count"] = post.Likes.Count, ["comment_count"] = VisibleComments(post, caller).Count(),
                     });
                 return Ok(new JsonObject { ["can_write"] = state.CanWrite(caller, board), ["posts"] = list });
@@ -62,7 +62,7 @@ public static partial class StandInServer
                     ["post"] = new JsonObject
                     {
                         ["title"] = post.Title, ["body"] = post.Body, ["author_name"] = post.Author.Name, ["author_id"] = post.Author.AccountId,
-                        ["created_at"] = post.CreatedAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"), ["board"] = post.Board,
+                        ["created_at"] = When(post.CreatedAt), ["board"] = post.Board,
                     },
                     ["attachments"] = new JsonArray(post.Photos.Select(x => (JsonNode?)new JsonObject { ["url"] = PhotoUrl(context, x) }).ToArray()),
                     ["can_react"] = caller is not null && caller.Role != "tester",
@@ -81,14 +81,14 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 if (state.Caller(context) is not { } caller) return Unauthorized();
-                var board = body["board"]?.GetValue<string>() ?? "";
+                var board = Text(body, "board");
                 if (!State.CommunityBoards.Contains(board)) return Fail(400, "invalid_board", "게시판을 확인해 주세요.");
                 if (!state.CanWrite(caller, board)) return Fail(403, "forbidden", "현재 계정으로 이 게시판에 작성할 수 없습니다.");
-                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                var request_id = Text(body, "request_id");
                 if (state.Posts.FirstOrDefault(x => x.Author == caller && x.RequestId == request_id && request_id != "") is { } earlier)
                     return Ok(new JsonObject { ["server_post_id"] = earlier.Id });
                 var title = body["title"]?.GetValue<string>()?.Trim() ?? "";
-                var text = body["body"]?.GetValue<string>() ?? "";
+                var text = Text(body, "body");
                 var attachments = body["inline_attachments"] as JsonArray ?? [];
                 if (title.Length is < 3 or > 120 || string.IsNullOrWhiteSpace(text) || text.Length > 20000 || attachments.Count > 3)
                     return Fail(400, "invalid_post", "제목은 3~120자, 사진은 최대 3장으로 작성해 주세요.");
@@ -99,8 +99,8 @@ public static partial class StandInServer
                 var post = new CommunityPost { Author = caller, RequestId = request_id, Board = board, Title = title, Body = text };
                 foreach (var attachment in attachments)
                 {
-                    var content_type = attachment?["content_type"]?.GetValue<string>() ?? "";
-                    var data = Convert.FromBase64String(attachment?["image_data"]?.GetValue<string>() ?? "");
+                    var content_type = Text(attachment, "content_type");
+                    var data = Convert.FromBase64String(Text(attachment, "image_data"));
                     if (content_type is not ("image/png" or "image/jpeg" or "image/webp") || data.Length is 0 or > 5_000_000)
                         return Fail(400, "invalid_attachment", "사진은 PNG/JPEG/WebP, 장당 5MB 이하로 선택해 주세요.");
                     var extension = content_type["image/".Length..].Replace("jpeg", "jpg");
@@ -137,10 +137,10 @@ public static partial class StandInServer
                 if (state.Caller(context) is not { } caller) return Unauthorized();
                 if (state.FindPost(postId) is not { } post) return NotFound();
                 if (!state.CanComment(caller)) return Fail(403, "forbidden", "현재 계정으로 댓글을 쓸 수 없습니다.");
-                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                var request_id = Text(body, "request_id");
                 if (post.Comments.FirstOrDefault(x => x.Author == caller && x.RequestId == request_id && request_id != "") is { } earlier)
                     return Ok(new JsonObject { ["comment_id"] = earlier.Id });
-                var text = body["body"]?.GetValue<string>() ?? "";
+                var text = Text(body, "body");
                 var parent = body["parent_comment_id"]?.GetValue<string>();
                 if (string.IsNullOrWhiteSpace(text) || text.Length > 2000) return Fail(400, "invalid_comment", "댓글을 2,000자 이내로 입력해 주세요.");
                 if (parent is not null && !post.Comments.Any(x => x.Id == parent && !x.Removed)) return Fail(400, "invalid_parent", "답글을 달 댓글을 찾을 수 없습니다.");
@@ -170,11 +170,11 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 if (state.Caller(context) is not { } caller) return Unauthorized();
-                var request_id = body["request_id"]?.GetValue<string>() ?? "";
+                var request_id = Text(body, "request_id");
                 if (state.Reports.Any(x => x.Reporter == caller && x.RequestId == request_id && request_id != "")) return Ok(new JsonObject { ["received"] = true });
-                var kind = body["target_kind"]?.GetValue<string>() ?? "";
-                var target = body["target_id"]?.GetValue<string>() ?? "";
-                var reason = body["reason_code"]?.GetValue<string>() ?? "";
+                var kind = Text(body, "target_kind");
+                var target = Text(body, "target_id");
+                var reason = Text(body, "reason_code");
                 if (reason is not ("harassment" or "hate" or "spam" or "sexual" or "violence" or "privacy" or "other")) return Fail(400, "invalid_reason", "신고 항목을 확인해 주세요.");
                 var found = kind switch
                 {
@@ -183,7 +183,7 @@ public static partial class StandInServer
                     _ => false,
                 };
                 if (!found) return NotFound();
-                state.Reports.Add(new CommunityReport { Reporter = caller, RequestId = request_id, TargetKind = kind, TargetId = target, ReasonCode = reason, Detail = body["detail_text"]?.GetValue<string>() ?? "" });
+                state.Reports.Add(new CommunityReport { Reporter = caller, RequestId = request_id, TargetKind = kind, TargetId = target, ReasonCode = reason, Detail = Text(body, "detail_text") });
                 return Ok(new JsonObject { ["received"] = true });
             }
         });

@@ -28,7 +28,7 @@ public static partial class StandInServer
             {
                 if (state.Caller(context) is not { } member) return Unauthorized();
                 var name = body["name"]?.GetValue<string>()?.Trim() ?? "";
-                var request = body["client_request_id"]?.GetValue<string>() ?? "";
+                var request = Text(body, "client_request_id");
                 if (name.Length == 0 || name.Length > 100) return Fail(400, "bad_request", "프로젝트 이름을 100자 이내로 입력해 주세요.");
                 if (request.Length > 0 && state.ClientRequests.TryGetValue((member.AccountId, request), out var known)) return Ok((JsonObject)known.DeepClone());
                 var project = new WorkProject { Name = name };
@@ -81,7 +81,7 @@ public static partial class StandInServer
                 if (state.Caller(context) is not { } member) return Unauthorized();
                 if (state.ProjectOf(member, id, out var role) is not { } project) return NotFound();
                 if (role is not ("owner" or "editor")) return Forbidden();
-                var sent = (body["responses"] as JsonArray ?? []).Select(x => (question: x?["question_id"]?.GetValue<string>() ?? "", content: x?["content"]?.GetValue<string>() ?? "", base_revision: x?["base_revision"]?.GetValue<int>() ?? 0, mutation: x?["mutation_id"]?.GetValue<string>() ?? "")).ToArray();
+                var sent = (body["responses"] as JsonArray ?? []).Select(x => (question: Text(x, "question_id"), content: Text(x, "content"), base_revision: x?["base_revision"]?.GetValue<int>() ?? 0, mutation: Text(x, "mutation_id"))).ToArray();
                 if (sent.Any(x => x.question.Length == 0 || x.content.Length > 10000 || x.mutation.Length == 0) || sent.DistinctBy(x => x.question).Count() != sent.Length)
                     return Fail(400, "bad_request", "답변 값이 올바르지 않습니다.");
                 var results = new JsonArray();
@@ -149,13 +149,13 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 if (state.Caller(context) is not { } member) return Unauthorized();
-                if (state.ProjectOf(member, body["project_id"]?.GetValue<string>() ?? "", out var role) is not { } project) return NotFound();
+                if (state.ProjectOf(member, Text(body, "project_id"), out var role) is not { } project) return NotFound();
                 if (role is not ("owner" or "editor")) return Forbidden();
-                var step = body["step"]?.GetValue<string>() ?? "";
+                var step = Text(body, "step");
                 var chat_id = body["chat_id"]?.GetValue<string>();
-                var content = body["content"]?.GetValue<string>() ?? "";
-                var mentor_context = body["context"]?.GetValue<string>() ?? "";
-                var request = body["client_request_id"]?.GetValue<string>() ?? "";
+                var content = Text(body, "content");
+                var mentor_context = Text(body, "context");
+                var request = Text(body, "client_request_id");
                 if (body["ai_sharing_allowed"]?.GetValue<bool>() != true) return Fail(400, "consent_required", "AI 정보 전송 동의를 먼저 확인해 주세요.");
                 if (step is not ("D" or "A" or "B" or "C" or "E" or "F") || content.Trim().Length == 0 || content.Length > 6000 || mentor_context.Length > 30000)
                     return Fail(400, "bad_request", "요청은 6,000자, 답변 문맥은 30,000자 이내로 줄여 주세요.");
