@@ -529,8 +529,8 @@ public static class ProductTheme
     /// </summary>
     public static System.Windows.Controls.StackPanel Section() => new();
     /// <summary>
-    /// A community board's label in "en" or, for any other language, Korean, with the words the
-    /// community board tabs use. An unknown code is returned as it is.
+    /// A community board's label in "en" or, for any other language, Korean: the words of the
+    /// community board tabs and the post editor's board choice. An unknown code is returned as it is.
     /// </summary>
     public static string PostBoardText(string code, string language)
     {

@@ -146,9 +146,7 @@ public sealed class CommunityPage : ProductPage {
 
     void board_navigation_rebuild() {
         board_tabs.Children.Clear();
-        string[] labels = Services.Preferences.Language == "en"
-            ? ["Notices", "Events", "Everyday", "Agent tips", "Q&A", "Suggestions", "My bookmarks"]
-            : ["공지사항", "이벤트", "이모저모", "Agent 활용 꿀팁", "Q&A", "건의사항", "내 북마크"];
+        string[] labels = board_codes.Select(code => PostBoardText(code, Services.Preferences.Language)).ToArray();
         // The labels must stay in the same order as board_codes, since the index of the board code
         // picks its label.
         page_title_text = labels[Array.IndexOf(board_codes, current_board)];
