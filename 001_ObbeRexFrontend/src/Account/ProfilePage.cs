@@ -152,6 +152,8 @@ public sealed partial class ProfilePage : ProductPage
                 // A response without a "profile" node is treated as an error rather than shown as
                 // empty fields.
                 var profile = response["profile"] ?? throw new InvalidDataException(T("프로필 정보를 확인하지 못했어요.", "Profile information was not confirmed."));
+                // The name saved on the server replaces the one read at sign-in, so a nickname edit shows at once.
+                ((TextBlock)((StackPanel)overview.Content).Children[1]).Text = ServerJson.Text(profile, "display_name", services.Session.Account!.DisplayName);
                 profileValuesPanel.Children.Add(AccountFieldLayout.row_create(T("이름", "Real name"), ProductTheme.Text(ServerJson.Text(profile, "real_name", "—"), 16), true));
                 profileValuesPanel.Children.Add(AccountFieldLayout.row_create(T("연락처", "Phone"), ProductTheme.Text(ServerJson.Text(profile, "phone", "—"), 16), false));
                 if (ServerJson.Text(profile, "avatar_url").Length > 0)

@@ -47,9 +47,10 @@ public sealed class PostEditorPage:ProductPage{
                     T("로그인한 회원만 글을 쓸 수 있어요.","Sign in to publish posts."));
             return;
         }
-        // Members resume only their own draft (ReadDraft checks the owner); without one a new
-        // draft starts on the requested board.
+        // Members resume only their own draft (ReadDraft checks the owner); without one, or with
+        // the emptied draft a publish leaves, the draft starts on the requested board.
         var draft=s.Community.ReadDraft()??new CommunityDraft(s.Session.Account!.AccountId,Guid.NewGuid(),initial_board,"","",[]);
+        if(draft.Title.Length==0&&draft.Body.Length==0&&draft.AttachmentPaths.Count==0)draft=draft with{Board=initial_board};
         var status=ProductTheme.Text(T("게시 전에는 서버에 올라가지 않아요.","Nothing is uploaded until you publish."),11,false,(System.Windows.Media.Brush)Application.Current.Resources["SecondaryTextBrush"]);
         Body.Children.Add(status);var policy=new Border{Padding=new(14),Margin=new(0,0,0,10),Background=(System.Windows.Media.Brush)Application.Current.Resources["GroupedCardBrush"],BorderBrush=(System.Windows.Media.Brush)Application.Current.Resources["OutlineBrush"],BorderThickness=new(1)};
         policy.Child=ProductTheme.Text(T("모두가 안심할 수 있는 게시판으로 운영해요. 정책 위반 글은 삭제될 수 있고, 계정 제한으로 이어질 수 있어요.",

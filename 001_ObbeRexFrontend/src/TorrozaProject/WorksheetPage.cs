@@ -216,7 +216,7 @@ public sealed class WorksheetPage : ProductPage
         var section_options = new ComboBox { MinHeight = 44, ItemsSource = sections.Select((section, index) => KeyValuePair.Create(index, section.group_id + " · " + (section.source?.Text("title") ?? section.questions[0].Text("label")))).ToArray(), DisplayMemberPath = "Value", SelectedValuePath = "Key", SelectedValue = selected_section_index, Margin = new Thickness(0, 10, 0, 20) };
         // The index check stops the loop where setting SelectedValue during render would fire
         // SelectionChanged again.
-        section_options.SelectionChanged += (_, _) => { if (section_options.SelectedValue is int index && index != selected_section_index) { selected_section_index = index; section_render(); } };
+        section_options.SelectionChanged += (_, _) => { if (section_options.SelectedValue is int index && index != selected_section_index) { selected_section_index = index; section_render(); navigation_render(); } };
         selected_questions.Children.Add(section_options);
         selected_questions.Children.Add(ProductTheme.Text(section.source?.Text("title") ?? section.questions[0].Text("groupLabel"), 26, true));
         selected_questions.Children.Add(NativeMarkdownView.markdown_render(ProjectCurriculumPresentation.paragraphs_get(section.source?["goals"]), 16));
@@ -282,7 +282,7 @@ public sealed class WorksheetPage : ProductPage
         }
         // Moving between sections waits for a successful upload. If the upload fails or a conflict
         // appears, the user stays on the current section.
-        var previous = Action(T("← 이전 소단원", "← Previous section"), async () => { if (!await pending_answers_upload()) return; selected_section_index--; section_render(); worksheet_document_scroll.ScrollToTop(); }, true);
+        var previous = Action(T("← 이전 소단원", "← Previous section"), async () => { if (!await pending_answers_upload()) return; selected_section_index--; section_render(); navigation_render(); worksheet_document_scroll.ScrollToTop(); }, true);
         previous.IsEnabled = selected_section_index > 0;
         var next = Action(selected_section_index == sections.Count - 1 ? T("작성 현황으로", "Back to project home") : T("다음 소단원 →", "Next section →"), async () =>
         {
@@ -290,7 +290,7 @@ public sealed class WorksheetPage : ProductPage
             // The last section's Next button leaves the worksheet, but only after everything has
             // been saved.
             if (selected_section_index == sections.Count - 1) Services.Navigate(new ProjectListPage(Services));
-            else { selected_section_index++; section_render(); worksheet_document_scroll.ScrollToTop(); }
+            else { selected_section_index++; section_render(); navigation_render(); worksheet_document_scroll.ScrollToTop(); }
         });
         selected_questions.Children.Add(ProductTheme.Row(previous, next));
     }
