@@ -13,7 +13,9 @@ namespace ObbeRex.Frontend.App;public sealed class ExperienceIntroductionPage:Pr
 /// "project" selects the project area; any other experience string gets the agent area and agent
 /// copy.
 /// </summary>
+public string experience{get;}
 public ExperienceIntroductionPage(AppServices services,string experience,Rect? entrance_bounds=null):base(services,experience=="project"?FrontendExperienceArea.TorrozaProject:FrontendExperienceArea.TorrozaAgent){
+ this.experience=experience;
  var introduction=PageStack(
   PageSubtitle(experience=="project"?"TORROZA Project로 시작할게요":"Minecraft Agent Student Practice로 시작할게요",experience=="project"?"Start with TORROZA Project":"Start with Minecraft Agent Student Practice",PageSubtitleHeights.Title),
   Copy(experience=="project"?"이제 실제 실습을 위해, 먼저 짧은 수업과 진행 예정인 작업을 모아 둔 교실로 안내할게요. 작업은 교사가 만들고 공개할 때만 나타나요. 실제 결과물과 제출은 컴퓨터 안이 아니라 Minecraft Education 창에서만 이루어져요.":"이제 실제 실습을 위해, 먼저 짧은 수업과 밤에 하는 마인크래프트 공부를 모아 둔 교실로 안내할게요. 집에서 공부하는 마인크래프트는 자동으로 채점되지 않아요. 실제 결과물과 제출은 컴퓨터 안이 아니라 Minecraft Education 창에서만 이루어져요. 이 문과 강의실은 TORROZA Project에서 승급·시험을 볼 때 함께 쓰는 공간으로 이어져요.",22,400));

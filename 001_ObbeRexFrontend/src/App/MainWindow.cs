@@ -1,11 +1,15 @@
 using System.ComponentModel;
+using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
 using Velopack;
+using ObbeRex.Backend.Common;
 using ObbeRex.Frontend.Common;
 using ObbeRex.Frontend.Account;
 using ObbeRex.Frontend.Administration;
@@ -19,7 +23,8 @@ namespace ObbeRex.Frontend.App;
 /// <summary>
 /// The app's one window: a bar of destinations and settings above the current page, with modal
 /// pages stacked over it. With startup_checks set, it restores the saved session and looks for an
-/// update once it is shown.
+/// update once it is shown. While it is the foreground window it reports the page on screen as
+/// presence, and while notifications are on it announces new notices and events.
 /// </summary>
 public sealed class MainWindow : Window
 {
@@ -36,6 +41,11 @@ public sealed class MainWindow : Window
     private ProductPage? current_page;
     private (Func<bool> gate, Func<ProductPage> build) destination, home;
     private bool rebuild_is_pending;
+    private readonly DispatcherTimer presence_timer = new() { Interval = TimeSpan.FromSeconds(60) };
+    private readonly DispatcherTimer notice_timer = new() { Interval = TimeSpan.FromSeconds(60) };
+    // The notice and event posts seen since checking began; null while notifications are off.
+    private HashSet<string>? known_notice_ids;
+    private readonly Button notice_banner = new() { Visibility = Visibility.Collapsed, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(16, 8, 16, 8) };
 
     public MainWindow(AppServices services, bool startup_checks)
     {
@@ -53,15 +63,25 @@ public sealed class MainWindow : Window
         // The page row is bounded, so a page's own ScrollViewer does the scrolling.
         Grid layout = new();
         layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        Grid.SetRow(layers, 1);
-        layout.Children.Add(bar_border); layout.Children.Add(layers);
+        notice_banner.SetResourceReference(StyleProperty, "PlainButtonStyle");
+        AutomationProperties.SetAutomationId(notice_banner, "window_notice");
+        Grid.SetRow(notice_banner, 1); Grid.SetRow(layers, 2);
+        layout.Children.Add(bar_border); layout.Children.Add(notice_banner); layout.Children.Add(layers);
         Content = layout;
-        services.NavigationRequested += page_show;
+        services.NavigationRequested += page_navigate;
         services.modal_requested += modal_open;
         services.modal_close_requested += modal_close;
         services.Session.Changed += page_rebuild_request;
+        services.Session.Changed += session_begin;
         services.AccessPreview.Changed += page_rebuild_request;
+        presence_timer.Tick += async (_, _) => await presence_send();
+        Activated += (_, _) => presence_timer.Start();
+        Deactivated += (_, _) => { presence_timer.Stop(); services.Activity.PausePresence(); };
+        notice_timer.Tick += async (_, _) => await notices_check();
+        notice_timer.Start();
+        notice_banner.Click += (_, _) => { notice_banner.Visibility = Visibility.Collapsed; if (notice_banner.Tag is string id) services.Navigate(new PostPage(services, id)); };
         home = destination = (() => true, () => new HomePage(services));
         bar_rebuild();
         page_show(home.build());
@@ -96,6 +116,22 @@ public sealed class MainWindow : Window
         page.PropertyChanged += window_title_update;
         layers.Children.Insert(0, page);
         window_title_update(page, null);
+        if (page.entrance_card_bounds is Rect source && SystemParameters.ClientAreaAnimation) page.Loaded += entrance_play;
+        // A page opened from a Home card grows from the card over 440 ms, as the introduction page
+        // does for its own scene.
+        void entrance_play(object sender, RoutedEventArgs arguments)
+        {
+            page.Loaded -= entrance_play;
+            page.UpdateLayout();
+            Point target = page.TranslatePoint(new Point(0, 0), this);
+            ScaleTransform scale = new(1, 1); TranslateTransform move = new();
+            page.RenderTransform = new TransformGroup { Children = { scale, move } };
+            Duration duration = new(TimeSpan.FromMilliseconds(440)); CubicEase ease = new() { EasingMode = EasingMode.EaseOut };
+            scale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(Math.Clamp(source.Width / Math.Max(1, page.ActualWidth), .05, 1), 1, duration) { EasingFunction = ease });
+            scale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(Math.Clamp(source.Height / Math.Max(1, page.ActualHeight), .05, 1), 1, duration) { EasingFunction = ease });
+            move.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(source.X - target.X, 0, duration) { EasingFunction = ease });
+            move.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(source.Y - target.Y, 0, duration) { EasingFunction = ease });
+        }
     }
 
     private void window_title_update(object? sender, PropertyChangedEventArgs? arguments)
@@ -171,10 +207,70 @@ public sealed class MainWindow : Window
         page_show(destination.build());
     }
 
-    private void destination_open(Func<bool> gate, Func<ProductPage> build)
+    // A top-level page, however it was opened, becomes the destination a rebuild builds again;
+    // the pages inside a destination keep it.
+    private void page_navigate(ProductPage page)
     {
-        destination = (gate, build);
-        page_show(build());
+        if (destination_of(page) is { } found) destination = found;
+        page_show(page);
+    }
+
+    private ProductPage agent_page() => services.AccessPreview.effective_signed_in ? new AcademyPage(services) : new ExperienceIntroductionPage(services, "agent");
+
+    private (Func<bool> gate, Func<ProductPage> build)? destination_of(ProductPage page) => page switch
+    {
+        HomePage => home,
+        AcademyPage or ExperienceIntroductionPage { experience: not "project" } => (() => true, agent_page),
+        ExperienceIntroductionPage => (() => true, () => new ExperienceIntroductionPage(services, "project")),
+        AgentResultsPage => (() => true, () => new AgentResultsPage(services)),
+        CommunityPage community => (() => true, () => new CommunityPage(services, community.activity_board_code)),
+        ClassroomPage => (() => true, () => new ClassroomPage(services)),
+        MembershipPage => (() => true, () => new MembershipPage(services)),
+        AdministrationPage => (() => services.AccessPreview.can_read_administration, () => new AdministrationPage(services)),
+        InternalServicesPage => (() => services.Membership.CanPreviewUnreleased, () => new InternalServicesPage(services)),
+        _ => null,
+    };
+
+    // Presence names the page on screen, the top modal or else the page under it; a failed send
+    // is tried again at the next tick.
+    private async Task presence_send()
+    {
+        ProductPage? page = modals.Count > 0 ? modals[^1].page : current_page;
+        try { await services.Activity.FlushAsync(page?.GetType().Name, services.Session.Cancellation); }
+        catch (Exception) { }
+    }
+
+    // Every sign-in and every restored session begins with one app_open event.
+    private void session_begin(object? sender, EventArgs arguments)
+    {
+        if (services.Session.Account is null) return;
+        try { services.Activity.Record("app_open"); }
+        catch (Exception) { }
+    }
+
+    // The first check after notifications are turned on only learns the posts already there; a
+    // later check shows the newest post it has not seen. Turning notifications off forgets them.
+    private async Task notices_check()
+    {
+        if (!services.Preferences.NotificationsEnabled) { known_notice_ids = null; notice_banner.Visibility = Visibility.Collapsed; return; }
+        notice_timer.Stop();
+        try
+        {
+            List<(string board, JsonNode post)> posts = [];
+            foreach (string board in new[] { "notices", "events" })
+                posts.AddRange(ServerJson.Items(await services.Community.ListAsync(board, "", 1, false, services.Session.Cancellation), "posts").Select(post => (board, post)));
+            if (known_notice_ids is not null && posts.FirstOrDefault(item => !known_notice_ids.Contains(ServerJson.RequiredText(item.post, "id"))) is { post: not null } fresh)
+            {
+                string id = ServerJson.RequiredText(fresh.post, "id");
+                notice_banner.Content = (fresh.board == "notices" ? T("새 공지사항", "New notice") : T("새 이벤트", "New event")) + " · " + ServerJson.Text(fresh.post, "title");
+                notice_banner.Tag = id;
+                notice_banner.Visibility = Visibility.Visible;
+            }
+            known_notice_ids ??= [];
+            known_notice_ids.UnionWith(posts.Select(item => ServerJson.RequiredText(item.post, "id")));
+        }
+        catch (Exception) { }
+        finally { notice_timer.Start(); }
     }
 
     private void preferences_change(Action change)
@@ -190,17 +286,17 @@ public sealed class MainWindow : Window
     {
         destinations.Children.Clear();
         settings.Children.Clear();
-        Func<bool> always = () => true, administration = () => services.AccessPreview.can_read_administration, internal_preview = () => services.Membership.CanPreviewUnreleased;
-        destinations.Children.Add(bar_button("window_home", T("홈", "Home"), () => destination_open(always, () => new HomePage(services))));
+        Func<bool> administration = () => services.AccessPreview.can_read_administration, internal_preview = () => services.Membership.CanPreviewUnreleased;
+        destinations.Children.Add(bar_button("window_home", T("홈", "Home"), () => page_navigate(new HomePage(services))));
         destinations.Children.Add(bar_menu("window_agent", "TORROZA Agent",
-            menu_item("Academy", false, () => destination_open(always, () => services.AccessPreview.effective_signed_in ? new AcademyPage(services) : new ExperienceIntroductionPage(services, "agent"))),
-            menu_item(T("내 결과물 다운받기", "My results"), false, () => destination_open(always, () => new AgentResultsPage(services)))));
-        destinations.Children.Add(bar_button("window_project", "TORROZA Project", () => destination_open(always, () => new ExperienceIntroductionPage(services, "project"))));
-        destinations.Children.Add(bar_button("window_community", T("커뮤니티", "Community"), () => destination_open(always, () => new CommunityPage(services, "notices"))));
-        destinations.Children.Add(bar_button("window_classes", T("내 클래스", "My classes"), () => destination_open(always, () => new ClassroomPage(services))));
-        destinations.Children.Add(bar_button("window_plans", T("요금제", "Plans"), () => destination_open(always, () => new MembershipPage(services))));
-        if (administration()) destinations.Children.Add(bar_button("window_administration", T("관리", "Administration"), () => destination_open(administration, () => new AdministrationPage(services))));
-        if (internal_preview()) destinations.Children.Add(bar_button("window_internal_preview", T("비공개 서비스", "Internal preview"), () => destination_open(internal_preview, () => new InternalServicesPage(services))));
+            menu_item("Academy", false, () => page_navigate(agent_page())),
+            menu_item(T("내 결과물 다운받기", "My results"), false, () => page_navigate(new AgentResultsPage(services)))));
+        destinations.Children.Add(bar_button("window_project", "TORROZA Project", () => page_navigate(new ExperienceIntroductionPage(services, "project"))));
+        destinations.Children.Add(bar_button("window_community", T("커뮤니티", "Community"), () => page_navigate(new CommunityPage(services, "notices"))));
+        destinations.Children.Add(bar_button("window_classes", T("내 클래스", "My classes"), () => page_navigate(new ClassroomPage(services))));
+        destinations.Children.Add(bar_button("window_plans", T("요금제", "Plans"), () => page_navigate(new MembershipPage(services))));
+        if (administration()) destinations.Children.Add(bar_button("window_administration", T("관리", "Administration"), () => page_navigate(new AdministrationPage(services))));
+        if (internal_preview()) destinations.Children.Add(bar_button("window_internal_preview", T("비공개 서비스", "Internal preview"), () => page_navigate(new InternalServicesPage(services))));
         // Update appears when an update was found, or always when the app was not installed by
         // Velopack, where it explains how to install.
         if (!update_manager.IsInstalled || available_update is not null)
@@ -258,13 +354,18 @@ public sealed class MainWindow : Window
         if (!update_manager.IsInstalled) { modal_open(new WindowsUpdateInformationPage(services)); return; }
         if (available_update is not { } update || services.application_update_is_preparing) return;
         services.application_update_is_preparing = true;
+        // The layers under the top one are shown while the pages check, so typed text under a
+        // modal also stops the update.
+        foreach (UIElement layer in layers.Children) layer.Visibility = Visibility.Visible;
         foreach (ProductPage page in modals.Select(modal => modal.page).Prepend(current_page!).ToArray())
             if (!await page.prepare_for_application_update_async())
             {
+                layers_show_top();
                 services.application_update_is_preparing = false;
                 ProductDialog.show(this, T("저장하지 않은 입력이나 진행 중인 작업이 있어 업데이트하지 않았어요. 작업을 마친 뒤 다시 눌러 주세요.", "The update did not start because of unsaved input or work in progress. Finish it, then select Update again."), "ObbeRex", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
+        layers_show_top();
         try
         {
             await update_manager.DownloadUpdatesAsync(update);
@@ -280,11 +381,13 @@ public sealed class MainWindow : Window
     // Whatever is still open is disposed with the window; the services belong to Program.
     protected override void OnClosed(EventArgs arguments)
     {
-        services.NavigationRequested -= page_show;
+        services.NavigationRequested -= page_navigate;
         services.modal_requested -= modal_open;
         services.modal_close_requested -= modal_close;
         services.Session.Changed -= page_rebuild_request;
+        services.Session.Changed -= session_begin;
         services.AccessPreview.Changed -= page_rebuild_request;
+        presence_timer.Stop(); notice_timer.Stop();
         while (modals.Count > 0) modal_close(modals[^1].page);
         current_page?.Dispose();
         base.OnClosed(arguments);
