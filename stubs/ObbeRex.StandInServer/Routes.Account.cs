@@ -223,7 +223,7 @@ public static partial class StandInServer
                 state.Members.Add(new Member
                 {
                     Email = email, Password = password, Name = Text(profile, "real_name").Trim(), RealName = Text(profile, "real_name").Trim(),
-                    BirthDate = Text(profile, "birth_date"), Phone = Text(profile, "phone_number"), Occupation = Text(body, "occupation"), InstitutionName = Text(body, "company_name"),
+                    BirthDate = Text(profile, "birth_date"), Phone = Text(profile, "phone_number"), Occupation = Text(body, "occupation"), InstitutionName = State.SchoolName(Text(body, "school_level"), Text(body, "school_id")) ?? Text(body, "company_name"),
                     AcquisitionSource = Text(body, "acquisition_source"),
                 });
                 Console.WriteLine($"[stand-in] registered {email}: the confirmation mail is not sent, the address counts as confirmed");

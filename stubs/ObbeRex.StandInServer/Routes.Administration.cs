@@ -27,15 +27,39 @@ public static partial class StandInServer
             var months = new List<DateTime>();
             for (var month = new DateTime(from.Year, from.Month, 1); month < until.UtcDateTime; month = month.AddMonths(1)) months.Add(month);
             int Age(Member x) => DateTime.TryParse(x.BirthDate, CultureInfo.InvariantCulture, out var birth) ? (int)((DateTime.UtcNow - birth).TotalDays / 365.25) : -1;
-            var platforms = events.GroupBy(x => x["platform"]?.GetValue<string>() ?? "other").Select(group => (JsonNode?)new JsonObject
+            // Tokens of the whole months the period touches.
+            var tokens = state.Tokens.Where(x => ids.Contains(x.AccountId) && months.Any(month => month.ToString("yyyy-MM") == x.Month)).ToList();
+            JsonObject Usage(string key, int event_count, List<TokenCount> used) => new()
             {
-                ["key"] = group.Key, ["label"] = group.Key, ["event_count"] = group.Count(), ["input_tokens"] = 0, ["output_tokens"] = 0,
-                ["monthly_average_tokens"] = 0, ["token_monthly"] = new JsonArray(), ["token_leaders"] = new JsonArray(),
-            }).Prepend(new JsonObject
+                ["key"] = key, ["label"] = key, ["event_count"] = event_count, ["input_tokens"] = used.Sum(x => x.Input), ["output_tokens"] = used.Sum(x => x.Output),
+                ["monthly_average_tokens"] = used.Sum(x => x.Input + x.Output) / Math.Max(1, months.Count),
+                ["token_monthly"] = ArrayOf(months.Select(month => Point(month.ToString("yyyy-MM"), month.ToString("yyyy-MM"), used.Where(x => x.Month == month.ToString("yyyy-MM")).Sum(x => x.Input + x.Output)))),
+                ["token_leaders"] = ArrayOf(used.GroupBy(x => x.AccountId).OrderByDescending(group => group.Sum(x => x.Input + x.Output)).Take(10)
+                    .Select(group => Point(group.Key, state.FindById(group.Key)?.Name ?? "", group.Sum(x => x.Input + x.Output)))),
+            };
+            var all = Usage("all", events.Count, tokens);
+            var platforms = events.Select(x => x["platform"]?.GetValue<string>() ?? "other").Concat(tokens.Select(x => x.Platform)).Distinct()
+                .Select(key => (JsonNode?)Usage(key, events.Count(x => (x["platform"]?.GetValue<string>() ?? "other") == key), tokens.Where(x => x.Platform == key).ToList()))
+                .Prepend(all);
+            // Page time: the seconds between consecutive signals of one presence session within the
+            // period, given to the page of the earlier one; a longer gap than PresenceGap ends the stretch.
+            // The page shows value / 60 as minutes.
+            var page_seconds = new Dictionary<string, double>();
+            foreach (var session in state.Presence.Where(x => ids.Contains(x.AccountId)).GroupBy(x => (x.AccountId, x.SessionId)))
+                foreach (var (earlier, later) in session.OrderBy(x => x.At).Zip(session.OrderBy(x => x.At).Skip(1)))
+                    if (earlier.At >= from && earlier.At < until && later.At - earlier.At <= State.PresenceGap)
+                        page_seconds[earlier.PageId] = page_seconds.GetValueOrDefault(earlier.PageId) + (later.At - earlier.At).TotalSeconds;
+            // Access streak: the run of consecutive active days (Korean time) ending today, where a day
+            // is active with a learning activity event or a presence signal; 0 for a member without one today.
+            DateOnly Day(DateTimeOffset at) => DateOnly.FromDateTime(at.ToOffset(TimeSpan.FromHours(9)).DateTime);
+            int Streak(Member member)
             {
-                ["key"] = "all", ["label"] = "all", ["event_count"] = events.Count, ["input_tokens"] = 0, ["output_tokens"] = 0,
-                ["monthly_average_tokens"] = 0, ["token_monthly"] = new JsonArray(), ["token_leaders"] = new JsonArray(),
-            });
+                var days = state.ActivityEvents.Where(x => Text(x, "account_id") == member.AccountId).Select(x => DateTimeOffset.TryParse(x["occurred_at"]?.GetValue<string>(), out var at) ? Day(at) : default)
+                    .Concat(state.Presence.Where(x => x.AccountId == member.AccountId).Select(x => Day(x.At))).ToHashSet();
+                var streak = 0;
+                while (days.Contains(Day(DateTimeOffset.UtcNow).AddDays(-streak))) streak++;
+                return streak;
+            }
             return new JsonObject
             {
                 ["summary"] = new JsonObject
@@ -43,7 +67,7 @@ public static partial class StandInServer
                     ["accounts"] = accounts.Count, ["new_accounts"] = accounts.Count(x => x.CreatedAt >= from && x.CreatedAt < until),
                     ["active_accounts"] = events.Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count(),
                 },
-                ["monthly_average_tokens"] = 0,
+                ["monthly_average_tokens"] = all["monthly_average_tokens"]!.DeepClone(),
                 ["usage_platforms"] = ArrayOf(platforms),
                 ["signups_monthly"] = ArrayOf(months.Select(month => Point(month.ToString("yyyy-MM"), month.ToString("yyyy-MM"), accounts.Count(x => x.CreatedAt.UtcDateTime.Year == month.Year && x.CreatedAt.UtcDateTime.Month == month.Month)))),
                 ["age_groups"] = ArrayOf(accounts.Where(x => Age(x) >= 0).GroupBy(x => Age(x) / 10 * 10).OrderBy(x => x.Key).Select(group => Point(group.Key + "s", group.Key + "대", group.Count(), accounts.Count))),
@@ -54,8 +78,9 @@ public static partial class StandInServer
                 ["device_families"] = ArrayOf(events.GroupBy(x => x["platform"]?.GetValue<string>() ?? "other").Select(group => Point(group.Key, group.Key, group.Count()))),
                 ["hourly_active_accounts"] = ArrayOf(Enumerable.Range(0, 24).Select(hour => Point(hour.ToString("D2"), hour + "시",
                     events.Where(x => DateTimeOffset.TryParse(x["occurred_at"]?.GetValue<string>(), out var at) && at.ToOffset(TimeSpan.FromHours(9)).Hour == hour).Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count()))),
-                ["token_monthly"] = new JsonArray(), ["token_leaders"] = new JsonArray(), ["access_streaks"] = new JsonArray(),
-                ["page_time"] = new JsonArray(),
+                ["token_monthly"] = all["token_monthly"]!.DeepClone(), ["token_leaders"] = all["token_leaders"]!.DeepClone(),
+                ["access_streaks"] = ArrayOf(accounts.GroupBy(Streak).OrderBy(x => x.Key).Select(group => Point(group.Key.ToString(), group.Key + "일", group.Count()))),
+                ["page_time"] = ArrayOf(page_seconds.Select(x => Point(x.Key, x.Key, Math.Round(x.Value)))),
                 ["acquisition_sources"] = ArrayOf(accounts.Where(x => x.AcquisitionSource != "").GroupBy(x => x.AcquisitionSource).Select(group => Point(group.Key, group.Key, group.Count()))),
             };
         }
@@ -86,7 +111,8 @@ public static partial class StandInServer
             {
                 if (Reader(context) is null) return state.Caller(context) is null ? Unauthorized() : Forbidden();
                 JsonArray Restrictions(Member member, string kind) => ArrayOf(state.ActiveRestrictions(member, kind).Select(x => (JsonNode?)new JsonObject { ["reason"] = x.Reason, ["ends_at"] = When(x.EndsAt) }));
-                var members = state.Members.Where(x => search == "" || x.Email.Contains(search, StringComparison.OrdinalIgnoreCase) || x.Name.Contains(search, StringComparison.OrdinalIgnoreCase) || x.RealName.Contains(search, StringComparison.OrdinalIgnoreCase));
+                var members = state.Members.Where(x => search == "" || x.Email.Contains(search, StringComparison.OrdinalIgnoreCase) || x.Name.Contains(search, StringComparison.OrdinalIgnoreCase) || x.RealName.Contains(search, StringComparison.OrdinalIgnoreCase)).ToList();
+                foreach (var x in members) state.RecomputeMembership(x);
                 return Ok(new JsonObject
                 {
                     ["members"] = ArrayOf(members.Select(x => (JsonNode?)new JsonObject
@@ -162,7 +188,7 @@ public static partial class StandInServer
             }
         });
 
-        // AD7 and AD8: membership grants; the member is paid until the latest end of their live grants.
+        // AD7 and AD8: membership grants; the member is paid while their grants cover now (RecomputeMembership).
         app.MapPost("/v3/admin/operations/members/{userId}/membership-grants", async (HttpContext context, string userId) =>
         {
             var body = await Body(context);

@@ -17,7 +17,8 @@ public static partial class StandInServer
         // G1: NDJSON text pieces of {"explanation","html"}, then stop with reason end_turn.
         app.MapPost("v2/agent/stream", async (HttpContext context) =>
         {
-            lock (state.Gate) if (state.Caller(context) is null) return Unauthorized();
+            Member? member;
+            lock (state.Gate) if ((member = state.Caller(context)) is null) return Unauthorized();
             var body = await Body(context);
             var input = body["input"] is JsonArray items ? items.LastOrDefault(x => x?["role"]?.GetValue<string>() == "user") : null;
             var text = string.Concat((input?["content"] as JsonArray ?? []).Where(x => x?["type"]?.GetValue<string>() == "text").Select(x => x!["text"]?.GetValue<string>()));
@@ -29,6 +30,7 @@ public static partial class StandInServer
                 ["explanation"] = english ? "Here is a page that shows your request." : "요청하신 내용을 담은 페이지를 만들었어요.",
                 ["html"] = $"<!doctype html><html lang=\"{(english ? "en" : "ko")}\"><head><meta charset=\"utf-8\"><title>ObbeRex</title></head><body><h1>{(english ? "Your request" : "요청")}</h1><p>{WebUtility.HtmlEncode(message)}</p></body></html>",
             }.ToJsonString();
+            lock (state.Gate) state.CountTokens(member, text, reply);
             return Results.Stream(async stream =>
             {
                 var lines = new StringBuilder();
@@ -116,15 +118,14 @@ public static partial class StandInServer
             }
         });
 
-        // G5: the last presence report per account.
+        // G5: every presence signal, with the time it was received.
         app.MapPost("v3/account/presence", async (HttpContext context) =>
         {
             var body = await Body(context);
             lock (state.Gate)
             {
                 if (state.Caller(context) is not { } member) return Unauthorized();
-                body["received_at"] = When(DateTimeOffset.UtcNow);
-                state.Presence[member.AccountId] = body;
+                state.Presence.Add(new PresenceSignal(member.AccountId, Text(body, "session_id"), Text(body, "page_id"), DateTimeOffset.UtcNow));
                 return Ok(new JsonObject { ["status"] = "recorded" });
             }
         });

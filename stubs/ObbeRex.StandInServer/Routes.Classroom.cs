@@ -98,7 +98,7 @@ public static partial class StandInServer
                         return Ok(new JsonObject { ["members"] = members });
                     case "roster":
                         foreach (var x in classroom.Admissions.Where(x => x.State == "approved"))
-                            members.Add(new JsonObject { ["real_name"] = x.Member.RealName, ["email"] = x.Member.Email, ["nickname"] = x.Member.Name, ["is_online"] = state.ServiceTokens.ContainsValue(x.Member), ["worksheets"] = new JsonArray(), ["progress"] = new JsonArray() });
+                            members.Add(new JsonObject { ["real_name"] = x.Member.RealName, ["email"] = x.Member.Email, ["nickname"] = x.Member.Name, ["is_online"] = state.Presence.Any(p => p.AccountId == x.Member.AccountId && p.At > DateTimeOffset.UtcNow - State.PresenceGap), ["monthly_tokens"] = state.Tokens.Where(t => t.AccountId == x.Member.AccountId && t.Month == DateTimeOffset.UtcNow.ToString("yyyy-MM")).Sum(t => t.Input + t.Output), ["worksheets"] = state.WorksheetsOf(x.Member), ["progress"] = state.LearningOf(x.Member) });
                         return Ok(new JsonObject { ["members"] = members });
                     case "closure":
                         // Closable once the survey runs and every approved member has answered it.
@@ -164,8 +164,8 @@ public static partial class StandInServer
 
         JsonObject Presentation(ClassSurvey survey) => new()
         {
-            ["questions_en"] = new JsonArray(), ["comment_prompt_en"] = "",
-            ["sections"] = new JsonArray(new JsonObject { ["title"] = "수업 평가", ["title_en"] = "Class review", ["question_indices"] = new JsonArray(Enumerable.Range(0, survey.Questions.Count).Select(x => (JsonNode?)x).ToArray()), ["comment_prompt"] = "", ["comment_prompt_en"] = "" }),
+            ["questions_en"] = new JsonArray(survey.QuestionsEn.Select(x => (JsonNode?)x).ToArray()), ["comment_prompt_en"] = survey.CommentPromptEn,
+            ["sections"] = new JsonArray(new JsonObject { ["title"] = "수업 평가", ["title_en"] = "Class review", ["question_indices"] = new JsonArray(Enumerable.Range(0, survey.Questions.Count).Select(x => (JsonNode?)x).ToArray()), ["comment_prompt"] = survey.SectionPrompt, ["comment_prompt_en"] = survey.SectionPromptEn }),
         };
 
         // S1: the survey as a member or manager sees it.

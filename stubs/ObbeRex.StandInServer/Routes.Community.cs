@@ -11,6 +11,8 @@ public static partial class StandInServer
         const int PageSize = 20;
         string PhotoUrl(HttpContext context, CommunityPhoto photo) => Origin(context) + "/storage/v1/object/sign/native-community-images/" + photo.ObjectName + "?token=" + photo.Token;
         IEnumerable<CommunityComment> VisibleComments(CommunityPost post, Member? viewer) => post.Comments.Where(x => !x.Removed && !state.HasBlocked(viewer, x.Author));
+        // The top-level comment a reply's thread starts from (a reply's parent is always written before it).
+        CommunityComment Thread(CommunityPost post, CommunityComment comment) => post.Comments.FirstOrDefault(x => x.Id == comment.ParentId) is { } parent ? Thread(post, parent) : comment;
 
         // K1: a board's posts, newest first, 20 a page; searched, or the caller's bookmarks.
         app.MapGet("/v3/community/posts", (HttpContext context) =>
@@ -55,7 +57,8 @@ public static partial class StandInServer
                 var caller = state.Caller(context);
                 if (state.FindPost(postId) is not { } post) return NotFound();
                 var comments = new JsonArray();
-                foreach (var comment in VisibleComments(post, caller))
+                // Each thread in the order it was started, its replies after it in the order they were written.
+                foreach (var comment in VisibleComments(post, caller).OrderBy(x => post.Comments.IndexOf(Thread(post, x))))
                     comments.Add(new JsonObject { ["id"] = comment.Id, ["author_name"] = comment.Author.Name, ["body"] = comment.Body, ["parent_id"] = comment.ParentId });
                 return Ok(new JsonObject
                 {

@@ -165,6 +165,7 @@ public static partial class StandInServer
                 else if ((chat = state.MentorChats.FirstOrDefault(x => x.Id == chat_id && x.AccountId == member.AccountId && x.ProjectId == project.Id && x.Step == step)) is null) return NotFound();
                 chat.Messages.Add(new JsonObject { ["role"] = "user", ["content"] = mentor_context.Length > 0 ? mentor_context + "\n\n내 요청:\n" + content : content });
                 chat.Messages.Add(new JsonObject { ["role"] = "assistant", ["content"] = $"{step} 단계 멘토예요. \"{content.Trim()}\"에 대해 함께 생각해 봐요. 이 단계의 질문에 비추어 답을 한 문장씩 다듬고, 근거가 되는 예를 하나 덧붙여 보세요." });
+                state.CountTokens(member, Text(chat.Messages[^2], "content"), Text(chat.Messages[^1], "content"));
                 var reply = new JsonObject { ["chat"] = new JsonObject { ["id"] = chat.Id, ["title"] = chat.Title }, ["messages"] = new JsonArray([.. chat.Messages.Select(x => x.DeepClone())]) };
                 if (request.Length > 0) state.ClientRequests[(member.AccountId, request)] = (JsonObject)reply.DeepClone();
                 return Ok(reply);

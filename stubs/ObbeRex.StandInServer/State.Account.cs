@@ -24,4 +24,9 @@ public sealed partial class State
     public Dictionary<string, string> CheckoutPages { get; } = [];
     /// <summary>Banner hides by account id, then banner id: hidden until that time.</summary>
     public Dictionary<string, Dictionary<string, DateTimeOffset>> BannerHides { get; } = [];
+
+    /// <summary>The name of a school in the school catalog the app ships for its level, or null.</summary>
+    public static string? SchoolName(string level, string id) => level is "primary" or "middle" or "high" or "university"
+        ? AppFile($"backend/account/signup/school_catalog/registration_schools_{level}.json").AsArray().FirstOrDefault(x => StandInServer.Text(x, "id") == id)?["name"]?.GetValue<string>()
+        : null;
 }

@@ -47,12 +47,14 @@ public sealed partial class State
 
     public IEnumerable<MembershipGrant> LiveGrants(Member member) => Grants.Where(x => x.Member == member && x.EndsAt > DateTimeOffset.UtcNow);
 
-    /// <summary>A member is paid until the latest end of their live grants, and free without any.</summary>
+    /// <summary>A member is paid from now until the end of the grants that cover now without a gap, and free without one; a grant that starts later does not count yet.</summary>
     public void RecomputeMembership(Member member)
     {
-        var live = LiveGrants(member).ToList();
-        member.PaidUntil = live.Count == 0 ? null : live.Max(x => x.EndsAt);
-        member.Plan = live.Count == 0 ? "free" : "basic";
+        var now = DateTimeOffset.UtcNow;
+        var until = now;
+        while (LiveGrants(member).Where(x => x.StartsAt <= until && x.EndsAt > until).MaxBy(x => x.EndsAt) is { } grant) until = grant.EndsAt;
+        member.PaidUntil = until > now ? until : null;
+        member.Plan = until > now ? "basic" : "free";
     }
 
     public IEnumerable<MemberRestriction> ActiveRestrictions(Member member, string kind) => Restrictions.Where(x => x.Member == member && x.Kind == kind && x.EndsAt > DateTimeOffset.UtcNow);

@@ -1,5 +1,6 @@
 // Stand-in server state for classes and their surveys (in memory only).
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 
 namespace ObbeRex.StandInServer;
 
@@ -38,6 +39,10 @@ public sealed class ClassSurvey
     public string Title { get; set; } = "수업 만족도 설문";
     public List<string> Questions { get; set; } = ["수업 내용이 이해하기 쉬웠나요?", "수업 진행 속도가 알맞았나요?", "다른 친구에게 이 수업을 추천하고 싶나요?"];
     public string CommentPrompt { get; set; } = "수업에 대해 하고 싶은 말을 자유롭게 적어 주세요.";
+    public List<string> QuestionsEn { get; } = ["Was the class easy to understand?", "Was the pace of the class right?", "Would you recommend this class to a friend?"];
+    public string CommentPromptEn { get; } = "Feel free to write anything you want to say about the class.";
+    public string SectionPrompt { get; } = "수업 평가에 덧붙이고 싶은 의견이 있으면 적어 주세요.";
+    public string SectionPromptEn { get; } = "Add any comment on the class review.";
     public Dictionary<Member, (int[] Ratings, string? Comment)> Submissions { get; } = [];
 }
 
@@ -59,4 +64,38 @@ public sealed partial class State
 
     /// <summary>The class's teacher and every admin manage it.</summary>
     public static bool Manages(Member member, SchoolClass classroom) => classroom.Manager == member || member.Role == "admin";
+
+    /// <summary>A data file the app ships, read from the same place under the program's folder as the app reads it.</summary>
+    public static JsonNode AppFile(string path) => JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ObbeRex", path)))!;
+
+    /// <summary>The roster's worksheets: each project of the member, with its curriculum questions answered.</summary>
+    public JsonArray WorksheetsOf(Member member)
+    {
+        var questions = AppFile("product/torroza_project/curriculum/portal_project_content.json")["questions"]!.AsArray().Select(x => StandInServer.Text(x, "id")).ToList();
+        return new JsonArray([.. Projects.Where(x => x.Roles.ContainsKey(member.AccountId)).Select(x => (JsonNode)new JsonObject
+        {
+            ["name"] = x.Name, ["total_questions"] = questions.Count,
+            ["answered_questions"] = questions.Count(id => x.Answers.TryGetValue(id, out var answer) && answer.Content.Trim().Length > 0),
+        })]);
+    }
+
+    /// <summary>The roster's progress: each progress record of an Academy pack, with the pack's missions reviewed and the next one.</summary>
+    public JsonArray LearningOf(Member member)
+    {
+        var packs = AppFile("product/torroza_agent/learning_content/desktop_agent_content.json")["packs"]!.AsArray();
+        var progress = new JsonArray();
+        foreach (var payload in ProgressOf(member).Values.Select(x => x["payload"]))
+        {
+            if (packs.FirstOrDefault(x => StandInServer.Text(x, "id") == StandInServer.Text(payload, "learning_pack_id")) is not { } pack) continue;
+            var reviewed = (payload!["reviewed_mission_ids"] as JsonArray ?? []).Select(x => x?.GetValue<string>()).ToHashSet();
+            var missions = pack["missions"]!.AsArray();
+            progress.Add(new JsonObject
+            {
+                ["title"] = StandInServer.Text(payload, "title"), ["total_steps"] = missions.Count,
+                ["completed_steps"] = missions.Count(x => reviewed.Contains(StandInServer.Text(x, "id"))),
+                ["next_step"] = StandInServer.Text(missions.FirstOrDefault(x => !reviewed.Contains(StandInServer.Text(x, "id")))?["title"], "ko"),
+            });
+        }
+        return progress;
+    }
 }

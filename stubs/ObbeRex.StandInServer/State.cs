@@ -58,7 +58,10 @@ public sealed partial class State
     public Member? Caller(HttpContext context)
     {
         var token = StandInServer.Bearer(context);
-        return token is not null && ServiceTokens.TryGetValue(token, out var member) && member.Status != "withdrawn" ? member : null;
+        var caller = token is not null && ServiceTokens.TryGetValue(token, out var member) && member.Status != "withdrawn" ? member : null;
+        // A grant that starts later takes effect from the caller's first request after its start.
+        if (caller is not null) RecomputeMembership(caller);
+        return caller;
     }
 
     public Member? FindByEmail(string email) => Members.FirstOrDefault(x => string.Equals(x.Email, email.Trim(), StringComparison.OrdinalIgnoreCase));
