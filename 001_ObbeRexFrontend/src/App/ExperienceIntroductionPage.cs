@@ -30,19 +30,7 @@ public ExperienceIntroductionPage(AppServices services,string experience,Rect? e
  // The entrance plays only when client-area animation is enabled, source bounds were given and the
  // scene has a host window; otherwise the page appears at once.
  Loaded+=(_,_)=>{if(SystemParameters.ClientAreaAnimation&&entrance_bounds is Rect source&&Window.GetWindow(scene) is Window host){
-   // Layout is forced so ActualWidth and the window position are current before the start values
-   // are computed.
-   scene.UpdateLayout();var destination=scene.TranslatePoint(new(0,0),host);
-   var scale=new ScaleTransform(1,1);var move=new TranslateTransform();var group=new TransformGroup();group.Children.Add(scale);group.Children.Add(move);scene.RenderTransform=group;
-   var duration=new Duration(TimeSpan.FromMilliseconds(440));var ease=new CubicEase{EasingMode=EasingMode.EaseOut};
-   // The scene starts at the source's size relative to itself, clamped to 0.05–1. For example a
-   // 260px source over a 1040px scene starts at 0.25; Max(1, …) avoids dividing by zero.
-   scale.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(Math.Clamp(source.Width/Math.Max(1,scene.ActualWidth),.05,1),1,duration){EasingFunction=ease});
-   scale.BeginAnimation(ScaleTransform.ScaleYProperty,new DoubleAnimation(Math.Clamp(source.Height/Math.Max(1,scene.ActualHeight),.05,1),1,duration){EasingFunction=ease});
-   // Start offsets place the scene's top-left corner at the source's position, then move to zero
-   // over 440 ms.
-   move.BeginAnimation(TranslateTransform.XProperty,new DoubleAnimation(source.X-destination.X,0,duration){EasingFunction=ease});
-   move.BeginAnimation(TranslateTransform.YProperty,new DoubleAnimation(source.Y-destination.Y,0,duration){EasingFunction=ease});
+   ProductTheme.entrance_play(scene,source,host);var ease=new CubicEase{EasingMode=EasingMode.EaseOut};
    // Text fades in from 140 ms and finishes at 390 ms, before the 440 ms move ends.
    introduction.BeginAnimation(OpacityProperty,new DoubleAnimation(0,1,TimeSpan.FromMilliseconds(250)){BeginTime=TimeSpan.FromMilliseconds(140),EasingFunction=ease});
   }

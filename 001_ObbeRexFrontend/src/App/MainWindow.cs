@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Velopack;
 using ObbeRex.Backend.Common;
@@ -116,22 +115,10 @@ public sealed class MainWindow : Window
         page.PropertyChanged += window_title_update;
         layers.Children.Insert(0, page);
         window_title_update(page, null);
+        // A page opened from a Home card grows from the card, as the introduction page does for its
+        // own scene.
         if (page.entrance_card_bounds is Rect source && SystemParameters.ClientAreaAnimation) page.Loaded += entrance_play;
-        // A page opened from a Home card grows from the card over 440 ms, as the introduction page
-        // does for its own scene.
-        void entrance_play(object sender, RoutedEventArgs arguments)
-        {
-            page.Loaded -= entrance_play;
-            page.UpdateLayout();
-            Point target = page.TranslatePoint(new Point(0, 0), this);
-            ScaleTransform scale = new(1, 1); TranslateTransform move = new();
-            page.RenderTransform = new TransformGroup { Children = { scale, move } };
-            Duration duration = new(TimeSpan.FromMilliseconds(440)); CubicEase ease = new() { EasingMode = EasingMode.EaseOut };
-            scale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(Math.Clamp(source.Width / Math.Max(1, page.ActualWidth), .05, 1), 1, duration) { EasingFunction = ease });
-            scale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(Math.Clamp(source.Height / Math.Max(1, page.ActualHeight), .05, 1), 1, duration) { EasingFunction = ease });
-            move.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(source.X - target.X, 0, duration) { EasingFunction = ease });
-            move.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(source.Y - target.Y, 0, duration) { EasingFunction = ease });
-        }
+        void entrance_play(object sender, RoutedEventArgs arguments) { page.Loaded -= entrance_play; ProductTheme.entrance_play(page, source, this); }
     }
 
     private void window_title_update(object? sender, PropertyChangedEventArgs? arguments)

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 
 namespace ObbeRex.Frontend.Common;
 
@@ -485,6 +486,25 @@ public static class ProductTheme
         return new System.Windows.Controls.ContentControl { Content = panel, Margin = new System.Windows.Thickness(0, 0, 0, 18), Focusable = false, Template = new System.Windows.Controls.ControlTemplate(typeof(System.Windows.Controls.ContentControl)) { VisualTree = frame } };
     }
     public static System.Windows.Controls.ContentControl Card(string title, params System.Windows.UIElement[] children) => Card(title, "", children);
+    /// <summary>
+    /// Grows the element from the source bounds (relative to host) to its own place over 440 ms.
+    /// </summary>
+    public static void entrance_play(System.Windows.FrameworkElement element, System.Windows.Rect source, System.Windows.UIElement host)
+    {
+        // Layout is forced so ActualWidth and the window position are current before the start values
+        // are computed.
+        element.UpdateLayout();var destination=element.TranslatePoint(new(0,0),host);
+        var scale=new ScaleTransform(1,1);var move=new TranslateTransform();var group=new TransformGroup();group.Children.Add(scale);group.Children.Add(move);element.RenderTransform=group;
+        var duration=new Duration(System.TimeSpan.FromMilliseconds(440));var ease=new CubicEase{EasingMode=EasingMode.EaseOut};
+        // The element starts at the source's size relative to itself, clamped to 0.05–1. For example a
+        // 260px source over a 1040px scene starts at 0.25; Max(1, …) avoids dividing by zero.
+        scale.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(System.Math.Clamp(source.Width/System.Math.Max(1,element.ActualWidth),.05,1),1,duration){EasingFunction=ease});
+        scale.BeginAnimation(ScaleTransform.ScaleYProperty,new DoubleAnimation(System.Math.Clamp(source.Height/System.Math.Max(1,element.ActualHeight),.05,1),1,duration){EasingFunction=ease});
+        // Start offsets place the element's top-left corner at the source's position, then move to zero
+        // over 440 ms.
+        move.BeginAnimation(TranslateTransform.XProperty,new DoubleAnimation(source.X-destination.X,0,duration){EasingFunction=ease});
+        move.BeginAnimation(TranslateTransform.YProperty,new DoubleAnimation(source.Y-destination.Y,0,duration){EasingFunction=ease});
+    }
     /// <summary>
     /// Like Card, this reads GroupedCardBrush once, at creation time, and draws no border.
     /// </summary>
