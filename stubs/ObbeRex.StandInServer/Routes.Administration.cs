@@ -26,6 +26,7 @@ public static partial class StandInServer
             events = events.Where(x => ids.Contains(Text(x, "account_id"))).ToList();
             var months = new List<DateTime>();
             for (var month = new DateTime(from.Year, from.Month, 1); month < until.UtcDateTime; month = month.AddMonths(1)) months.Add(month);
+            string Platform(JsonObject x) => x["platform"]?.GetValue<string>() ?? "other";
             int Age(Member x) => DateTime.TryParse(x.BirthDate, CultureInfo.InvariantCulture, out var birth) ? (int)((DateTime.UtcNow - birth).TotalDays / 365.25) : -1;
             // Tokens of the whole months the period touches.
             var tokens = state.Tokens.Where(x => ids.Contains(x.AccountId) && months.Any(month => month.ToString("yyyy-MM") == x.Month)).ToList();
@@ -38,15 +39,15 @@ public static partial class StandInServer
                     .Select(group => Point(group.Key, state.FindById(group.Key)?.Name ?? "", group.Sum(x => x.Input + x.Output)))),
             };
             var all = Usage("all", events.Count, tokens);
-            var platforms = events.Select(x => x["platform"]?.GetValue<string>() ?? "other").Concat(tokens.Select(x => x.Platform)).Distinct()
-                .Select(key => (JsonNode?)Usage(key, events.Count(x => (x["platform"]?.GetValue<string>() ?? "other") == key), tokens.Where(x => x.Platform == key).ToList()))
+            var platforms = events.Select(Platform).Concat(tokens.Select(x => x.Platform)).Distinct()
+                .Select(key => (JsonNode?)Usage(key, events.Count(x => Platform(x) == key), tokens.Where(x => x.Platform == key).ToList()))
                 .Prepend(all);
             // Page time: the seconds between consecutive signals of one presence session within the
             // period, given to the page of the earlier one; a longer gap than PresenceGap ends the stretch.
             // The page shows value / 60 as minutes.
             var page_seconds = new Dictionary<string, double>();
-            foreach (var session in state.Presence.Where(x => ids.Contains(x.AccountId)).GroupBy(x => (x.AccountId, x.SessionId)))
-                foreach (var (earlier, later) in session.OrderBy(x => x.At).Zip(session.OrderBy(x => x.At).Skip(1)))
+            foreach (var session in state.Presence.Where(x => ids.Contains(x.AccountId)).GroupBy(x => (x.AccountId, x.SessionId)).Select(x => x.OrderBy(signal => signal.At).ToList()))
+                foreach (var (earlier, later) in session.Zip(session.Skip(1)))
                     if (earlier.At >= from && earlier.At < until && later.At - earlier.At <= State.PresenceGap)
                         page_seconds[earlier.PageId] = page_seconds.GetValueOrDefault(earlier.PageId) + (later.At - earlier.At).TotalSeconds;
             // Access streak: the run of consecutive active days (Korean time) ending today, where a day
@@ -75,7 +76,7 @@ public static partial class StandInServer
                     group.Where(x => x["event_type"]?.GetValue<string>() == "content_finished").Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count(),
                     group.Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count()))),
                 ["event_participation"] = ArrayOf(state.Posts.Where(x => x.Board == "events" && !x.Removed).Select(post => Point(post.Id, post.Title, post.Joined.Count(x => ids.Contains(x.AccountId)), accounts.Count))),
-                ["device_families"] = ArrayOf(events.GroupBy(x => x["platform"]?.GetValue<string>() ?? "other").Select(group => Point(group.Key, group.Key, group.Count()))),
+                ["device_families"] = ArrayOf(events.GroupBy(Platform).Select(group => Point(group.Key, group.Key, group.Count()))),
                 ["hourly_active_accounts"] = ArrayOf(Enumerable.Range(0, 24).Select(hour => Point(hour.ToString("D2"), hour + "시",
                     events.Where(x => DateTimeOffset.TryParse(x["occurred_at"]?.GetValue<string>(), out var at) && at.ToOffset(TimeSpan.FromHours(9)).Hour == hour).Select(x => x["account_id"]!.GetValue<string>()).Distinct().Count()))),
                 ["token_monthly"] = all["token_monthly"]!.DeepClone(), ["token_leaders"] = all["token_leaders"]!.DeepClone(),

@@ -67,11 +67,14 @@ public sealed partial class State
 
     /// <summary>A data file the app ships, read from the same place under the program's folder as the app reads it.</summary>
     public static JsonNode AppFile(string path) => JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ObbeRex", path)))!;
+    // The curriculum's question ids and the learning packs, read once for every roster.
+    private static readonly Lazy<List<string>> curriculum_question_ids = new(() => AppFile("product/torroza_project/curriculum/portal_project_content.json")["questions"]!.AsArray().Select(x => StandInServer.Text(x, "id")).ToList());
+    private static readonly Lazy<JsonArray> learning_packs = new(() => AppFile("product/torroza_agent/learning_content/desktop_agent_content.json")["packs"]!.AsArray());
 
     /// <summary>The roster's worksheets: each project of the member, with its curriculum questions answered.</summary>
     public JsonArray WorksheetsOf(Member member)
     {
-        var questions = AppFile("product/torroza_project/curriculum/portal_project_content.json")["questions"]!.AsArray().Select(x => StandInServer.Text(x, "id")).ToList();
+        var questions = curriculum_question_ids.Value;
         return new JsonArray([.. Projects.Where(x => x.Roles.ContainsKey(member.AccountId)).Select(x => (JsonNode)new JsonObject
         {
             ["name"] = x.Name, ["total_questions"] = questions.Count,
@@ -82,7 +85,7 @@ public sealed partial class State
     /// <summary>The roster's progress: each progress record of an Academy pack, with the pack's missions reviewed and the next one.</summary>
     public JsonArray LearningOf(Member member)
     {
-        var packs = AppFile("product/torroza_agent/learning_content/desktop_agent_content.json")["packs"]!.AsArray();
+        var packs = learning_packs.Value;
         var progress = new JsonArray();
         foreach (var payload in ProgressOf(member).Values.Select(x => x["payload"]))
         {
