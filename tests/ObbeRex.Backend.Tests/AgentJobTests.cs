@@ -78,6 +78,10 @@ public sealed class AgentJobTests(StandInFixture server)
         app.Activity.Record("content_finished", "minecraft-build");
         await app.Activity.FlushAsync("academy", none);
         Assert.Empty(new ScopedStorage(app.DataRoot).Read<List<LearningEvent>>(app.Session.Account!.AccountId, "activity", "pending")!);
+        // The server gets the pack's own id as the content id.
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        var statistics = await app.Administration.ReadAsync("statistics", "", "", today, today, none);
+        Assert.Contains(statistics["administrator_statistics"].Items("academy_completion"), x => x.Text("key") == "minecraft-build");
     }
 
     [Fact]

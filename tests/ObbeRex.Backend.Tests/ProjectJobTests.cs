@@ -63,6 +63,18 @@ public sealed class ProjectJobTests(StandInFixture server)
     }
 
     [Fact]
+    public async Task ReceiptArrivingAfterAnotherProjectOpenedIsNotApplied()
+    {
+        using var owner = await server.SignIn("teacher@stand-in.test", "teacher-pass-1");
+        var (first, second) = (await Create(owner, "첫째"), await Create(owner, "둘째"));
+        await owner.Projects.OpenAsync(first, none);
+        owner.Projects.SaveDraft("D1", "첫째 답");
+        var upload = owner.Projects.UploadAsync(none);
+        await owner.Projects.OpenAsync(second, none);
+        await Assert.ThrowsAsync<OperationCanceledException>(() => upload);
+    }
+
+    [Fact]
     public async Task MentorAnswersAndKeepsTheChatPerStep()
     {
         using var owner = await server.SignIn("teacher@stand-in.test", "teacher-pass-1");

@@ -26,10 +26,6 @@ public sealed class LearningActivityService(AppServiceClient api, UserSession se
 
         if (type is not ("app_open" or "content_view" or "step_view" or "step_answer_saved" or "step_self_reviewed" or "login_gate_view" or "content_finished")) throw new ArgumentException("학습 행동 종류가 올바르지 않습니다.");
 
-        // Content IDs are normalized to one prefix so the workspace lookup and the server see a
-        // single key per item.
-        if (contentId is not null && !contentId.StartsWith("agent_")) contentId = "agent_" + contentId;
-
         if (contentId is not null && workspaceId is null) { workspaceId = storage.Read<Guid?>(session.Account.AccountId, "learning_workspaces", contentId) ?? Guid.NewGuid(); storage.Write(session.Account.AccountId, "learning_workspaces", contentId, workspaceId); }
 
         System.Collections.Generic.List<LearningEvent> queue = storage.Read<List<LearningEvent>>(session.Account.AccountId, "activity", "pending") ?? [];
