@@ -22,7 +22,7 @@ public ExperienceIntroductionPage(AppServices services,string experience,Rect? e
  introduction.Width=520;introduction.HorizontalAlignment=HorizontalAlignment.Center;introduction.VerticalAlignment=VerticalAlignment.Center;
  var scene=new Grid();scene.Children.Add(introduction);
  // Keeps the 520 width within the page width minus a 64 margin, but never below 180.
- introduction.SizeChanged+=(_,_)=>introduction.MaxWidth=Math.Max(180,ActualWidth-64);
+ SizeChanged+=(_,_)=>introduction.MaxWidth=Math.Max(180,ActualWidth-64);
  Button back=Button("이전 페이지로","Back");back.HorizontalAlignment=HorizontalAlignment.Center;back.Click+=async(_,_)=>await Run(()=>{Services.Navigate(new HomePage(Services));return Task.CompletedTask;});
  // Signed-out agent users go straight to the "minecraft-build" lesson pack; First throws if that
  // pack is missing.
@@ -31,8 +31,8 @@ public ExperienceIntroductionPage(AppServices services,string experience,Rect? e
  // scene has a host window; otherwise the page appears at once.
  Loaded+=(_,_)=>{if(SystemParameters.ClientAreaAnimation&&entrance_bounds is Rect source&&Window.GetWindow(scene) is Window host){
    ProductTheme.entrance_play(scene,source,host);var ease=new CubicEase{EasingMode=EasingMode.EaseOut};
-   // Text fades in from 140 ms and finishes at 390 ms, before the 440 ms move ends.
-   introduction.BeginAnimation(OpacityProperty,new DoubleAnimation(0,1,TimeSpan.FromMilliseconds(250)){BeginTime=TimeSpan.FromMilliseconds(140),EasingFunction=ease});
+   // Text stays hidden, then fades in from 140 ms and finishes at 390 ms, before the 440 ms move ends.
+   introduction.Opacity=0;introduction.BeginAnimation(OpacityProperty,new DoubleAnimation(0,1,TimeSpan.FromMilliseconds(250)){BeginTime=TimeSpan.FromMilliseconds(140),EasingFunction=ease});
   }
  };
  Button access=Button(experience=="project"?"TORROZA Project 입문하기":"Minecraft Agent Student Practice 시작하기",experience=="project"?"Open TORROZA Project":"Open Minecraft Agent");access.Style=(Style)FindResource("TORROZA_branded_primary_button");access.HorizontalAlignment=HorizontalAlignment.Center;access.Click+=async(_,_)=>await Run(open_current_experience);

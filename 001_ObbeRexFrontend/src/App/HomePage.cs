@@ -181,7 +181,7 @@ internal sealed class HomeLayoutPanel : System.Windows.Controls.Panel
     {
         // This must use the same 680 and 1.15 thresholds as the page's SizeChanged handler, or the
         // reading width and artwork sizing will disagree.
-        bool tall = available_size.Width >= 680 && viewport_height > available_size.Width * 1.15;
+        bool tall = available_size.Width - 28 >= 680 && viewport_height > available_size.Width * 1.15;
         // Same measure rule as the page: 28 DIP padding, then 98% or 88% of the rest, capped at
         // 2200.
         reading_width = Math.Min(2200, Math.Max(1, (available_size.Width - 28) * (tall ? 0.98 : 0.88)));

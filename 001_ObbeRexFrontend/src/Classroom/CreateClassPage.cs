@@ -105,11 +105,11 @@ public sealed class CreateClassPage : ProductPage
             if (start_date.SelectedDate is not DateTime start_day || end_date.SelectedDate is not DateTime end_day ||
                 !TimeOnly.TryParseExact(start_time.Text, "HH:mm", out var parsed_start) || !TimeOnly.TryParseExact(end_time.Text, "HH:mm", out var parsed_end))
                 throw new ArgumentException(T("시작과 종료 날짜·시간을 확인해 주세요.", "Check the start and end dates and times."));
-            // Each end takes the local UTC offset of its own day, so a range that crosses a
+            // Each end takes the local UTC offset of its own date and time, so a range that crosses a
             // daylight-saving change keeps the wall-clock times typed, e.g. 09:00 stays 09:00 on
             // either side of the shift.
-            DateTimeOffset starts_at = new(start_day.Date + parsed_start.ToTimeSpan(), TimeZoneInfo.Local.GetUtcOffset(start_day));
-            DateTimeOffset ends_at = new(end_day.Date + parsed_end.ToTimeSpan(), TimeZoneInfo.Local.GetUtcOffset(end_day));
+            DateTimeOffset starts_at = new(start_day.Date + parsed_start.ToTimeSpan(), TimeZoneInfo.Local.GetUtcOffset(start_day.Date + parsed_start.ToTimeSpan()));
+            DateTimeOffset ends_at = new(end_day.Date + parsed_end.ToTimeSpan(), TimeZoneInfo.Local.GetUtcOffset(end_day.Date + parsed_end.ToTimeSpan()));
             // An equal start and end is rejected as well, so a class always has a positive length.
             if (ends_at <= starts_at) throw new ArgumentException(T("종료는 시작보다 뒤여야 해요.", "The end must be after the start."));
             await s.Classes.CreateAsync(name_input.Text, institution_input.Text, starts_at, ends_at, request_id, Cancellation);

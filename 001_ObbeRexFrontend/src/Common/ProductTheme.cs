@@ -84,15 +84,19 @@ public static class ProductTheme
         var disabledTrigger = new Trigger { Property = Control.IsEnabledProperty, Value = false };
         disabledTrigger.Setters.Add(new Setter(Control.OpacityProperty, 0.42));
         buttonStyle.Triggers.Add(disabledTrigger);
-        // The accent border appears only for keyboard focus, not for mouse clicks. The template
-        // border binds BorderBrush and BorderThickness, so this trigger widens the border to 2.
-        var keyboardFocusTrigger = new Trigger { Property = Control.IsKeyboardFocusedProperty, Value = true };
+        // The accent border appears only for keyboard focus, not for mouse clicks: it is the
+        // button's focus visual, which WPF draws only when focus arrives from the keyboard, as a
+        // 2-wide border over the button's own.
+        var keyboardFocusBorder = new FrameworkElementFactory(typeof(Border));
+        keyboardFocusBorder.SetValue(Border.CornerRadiusProperty, new System.Windows.CornerRadius(22.0));
         // This reads AccentBrush from the resources, so the brushes above must be stored before
-        // any style is built. Setters keep the brush object they were given, so calling Apply
+        // any style is built. The border keeps the brush object it was given, so calling Apply
         // again only affects controls that pick up the newly stored style.
-        keyboardFocusTrigger.Setters.Add(new Setter(Control.BorderBrushProperty, app.Resources["AccentBrush"]));
-        keyboardFocusTrigger.Setters.Add(new Setter(Control.BorderThicknessProperty, new System.Windows.Thickness(2.0)));
-        buttonStyle.Triggers.Add(keyboardFocusTrigger);
+        keyboardFocusBorder.SetValue(Border.BorderBrushProperty, app.Resources["AccentBrush"]);
+        keyboardFocusBorder.SetValue(Border.BorderThicknessProperty, new System.Windows.Thickness(2.0));
+        var keyboardFocusVisual = new Style();
+        keyboardFocusVisual.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate { VisualTree = keyboardFocusBorder }));
+        buttonStyle.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, keyboardFocusVisual));
         app.Resources[typeof(System.Windows.Controls.Button)] = buttonStyle;
 
         // Specialised styles for rating segments and plain buttons.

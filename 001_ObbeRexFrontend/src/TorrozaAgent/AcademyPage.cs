@@ -197,10 +197,11 @@ public sealed class AcademyPage : ProductPage {
                 AutomationProperties.SetAutomationId(hero_progress_bar, "academy_progress");
                 hero_copy.Children.Add(hero_progress_bar);
                 // The bar is the inner hero width, capped at 380 and never below 1. For example, a
-                // 300-wide grid with 24 margins on each side gives 252.
+                // 300-wide grid with 24 margins on each side gives 252. The margin is the one the
+                // layout handler below sets for this width, since that handler runs after this one.
                 hero_grid.SizeChanged += (_, _) => hero_progress_bar.Width = Math.Max(
                     1,
-                    Math.Min(380, hero_grid.ActualWidth - hero_copy.Margin.Left - hero_copy.Margin.Right));
+                    Math.Min(380, hero_grid.ActualWidth - 2 * (hero_grid.ActualWidth < 600 ? 24 : 36)));
             }
             else {
                 var first_mission_status = ProductTheme.Text(

@@ -359,6 +359,7 @@ public sealed class WorksheetPage : ProductPage
             }
             // 마지막 영수증을 기다리는 동안 다시 바뀐 문항이라면 화면을 이동하기 전에 한 번 더 저장한다.
             while (upload_requested && !Cancellation.IsCancellationRequested);
+            if (upload_requested) throw new OperationCanceledException(Cancellation);
             // pending_edits is cleared only once every requested upload has finished with no
             // conflicts. On a failure, a cancellation or a conflict it stays set, so the local
             // drafts are still treated as unsaved.
