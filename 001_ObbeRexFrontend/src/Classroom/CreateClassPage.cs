@@ -108,8 +108,9 @@ public sealed class CreateClassPage : ProductPage
             // Each end takes the local UTC offset of its own date and time, so a range that crosses a
             // daylight-saving change keeps the wall-clock times typed, e.g. 09:00 stays 09:00 on
             // either side of the shift.
-            DateTimeOffset starts_at = new(start_day.Date + parsed_start.ToTimeSpan(), TimeZoneInfo.Local.GetUtcOffset(start_day.Date + parsed_start.ToTimeSpan()));
-            DateTimeOffset ends_at = new(end_day.Date + parsed_end.ToTimeSpan(), TimeZoneInfo.Local.GetUtcOffset(end_day.Date + parsed_end.ToTimeSpan()));
+            DateTime start_local = start_day.Date + parsed_start.ToTimeSpan(), end_local = end_day.Date + parsed_end.ToTimeSpan();
+            DateTimeOffset starts_at = new(start_local, TimeZoneInfo.Local.GetUtcOffset(start_local));
+            DateTimeOffset ends_at = new(end_local, TimeZoneInfo.Local.GetUtcOffset(end_local));
             // An equal start and end is rejected as well, so a class always has a positive length.
             if (ends_at <= starts_at) throw new ArgumentException(T("종료는 시작보다 뒤여야 해요.", "The end must be after the start."));
             await s.Classes.CreateAsync(name_input.Text, institution_input.Text, starts_at, ends_at, request_id, Cancellation);
