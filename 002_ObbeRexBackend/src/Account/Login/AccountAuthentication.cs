@@ -282,7 +282,7 @@ public sealed class PortalBrowserSignIn(
         string title = WebUtility.HtmlEncode(result_title);
         string description = WebUtility.HtmlEncode(result_description);
         // The same random nonce allows only this page's own style and script under the CSP header.
-        string style_nonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(18));
+        string nonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(18));
         string auto_close_script = succeeded
             ? "window.setTimeout(function(){window.close();},900);"
             : "";
@@ -294,14 +294,14 @@ public sealed class PortalBrowserSignIn(
             $$"""
             <!doctype html><html lang="ko"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1">
             <meta name="referrer" content="no-referrer"><title>ObbeRex · {{title}}</title>
-            <style nonce="{{style_nonce}}">
+            <style nonce="{{nonce}}">
             *{box-sizing:border-box}body{margin:0;min-height:100vh;display:grid;place-items:center;padding:24px;background:#f6f8fc;color:#172033;font:16px/1.6 "Segoe UI","Malgun Gothic",sans-serif}
             main{width:100%;max-width:480px;text-align:center;background:white;border:1px solid #e4e8f0;border-radius:24px;padding:40px 28px;box-shadow:0 16px 48px #20305a0a}
             svg{width:48px;height:48px;color:{{icon_color}}}h1{font-size:24px;line-height:1.4;margin:20px 0 12px}p{margin:0 0 24px;color:#637087}button{font:inherit;font-weight:600;color:white;background:#245dec;border:0;border-radius:12px;min-height:44px;padding:10px 26px;cursor:pointer}button:focus-visible{outline:3px solid #9bbaff;outline-offset:3px}.hint{font-size:13px;margin:20px 0 0}
             </style></head><body><main><svg viewBox="0 0 48 48" fill="none" aria-hidden="true"><circle cx="24" cy="24" r="21" stroke="currentColor" stroke-width="2.5"/><path d="{{icon_path_value}}" stroke="currentColor" stroke-width="3" stroke-linecap="round" stroke-linejoin="round"/></svg>
             <h1>{{title}}</h1><p>{{description}}</p><button type="button" id="close-window">이 창 닫기</button>
             <p class="hint">창이 자동으로 닫히지 않으면 이 탭이나 창을 직접 닫아 주세요.</p></main>
-            <script nonce="{{style_nonce}}">try{window.history.replaceState(null,"","/callback");}catch{}
+            <script nonce="{{nonce}}">try{window.history.replaceState(null,"","/callback");}catch{}
             document.getElementById("close-window").addEventListener("click",function(){window.close();});{{auto_close_script}}</script></body></html>
             """;
         byte[] response_body = Encoding.UTF8.GetBytes(response_document);
@@ -311,7 +311,7 @@ public sealed class PortalBrowserSignIn(
             "Cache-Control: no-store\r\n" +
             "Referrer-Policy: no-referrer\r\n" +
             "X-Content-Type-Options: nosniff\r\n" +
-            "Content-Security-Policy: default-src 'none'; script-src 'nonce-" + style_nonce + "'; style-src 'nonce-" + style_nonce + "'; base-uri 'none'; frame-ancestors 'none'; form-action 'none'\r\n" +
+            "Content-Security-Policy: default-src 'none'; script-src 'nonce-" + nonce + "'; style-src 'nonce-" + nonce + "'; base-uri 'none'; frame-ancestors 'none'; form-action 'none'\r\n" +
             $"Content-Length: {response_body.Length}\r\n" +
             "Connection: close\r\n\r\n");
         // 브라우저가 응답을 읽지 않거나 연결을 끊는 것이 검증된 로그인 세션 설정을 되돌리지 않게 짧은 응답 시한을 둔다.
