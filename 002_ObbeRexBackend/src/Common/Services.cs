@@ -122,9 +122,9 @@ public sealed class AppServiceClient : IDisposable
                 foreach (var item in array.Take(128))
                     if (item is JsonObject data_item && data_item["term"] is JsonValue term && term.TryGetValue<string>(out var value)
                         && value.Length is > 0 and <= 80
-                        && data_item["match_mode"] is JsonValue mode && mode.TryGetValue<string>(out var matched)
-                        && matched is "word" or "contains")
-                        matches.Add(new(value, matched));
+                        && data_item["match_mode"] is JsonValue mode && mode.TryGetValue<string>(out var match_mode)
+                        && match_mode is "word" or "contains")
+                        matches.Add(new(value, match_mode));
             throw new ServiceException((int)response.StatusCode, ServerJson.Text(parsed, "error", ""),
                 ServerJson.Text(parsed, "message", "요청을 완료하지 못했습니다. 다시 시도해 주세요."), matches);
         }

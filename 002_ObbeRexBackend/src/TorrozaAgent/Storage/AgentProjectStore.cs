@@ -259,7 +259,7 @@ public sealed class AgentProjectStore(
         if (node is null || !expected.StartsWith("agent_", StringComparison.Ordinal) ||
             ServerJson.Text(node, "activity_key") != expected || ServerJson.Number(node, "revision") < 1 ||
             node["payload"] is not JsonObject value || !Guid.TryParse(expected[6..], out var id) ||
-            !Guid.TryParse(ServerJson.Text(value, "id"), out var paylod_id) || paylod_id != id ||
+            !Guid.TryParse(ServerJson.Text(value, "id"), out var payload_id) || payload_id != id ||
             !Guid.TryParse(ServerJson.Text(node, "mutation_id"), out var mutation))
             throw new InvalidDataException("결과물 소유 키·버전을 확인하지 못했습니다.");
         return new CloudProjectRecord(expected, value.DeepClone(), ServerJson.Number(node, "revision"), mutation, false);
