@@ -12,9 +12,6 @@ public sealed record CommunityDraft(string OwnerAccountId, Guid RequestId, strin
 
 public sealed class CommunityService(AppServiceClient api, UserSession session, ScopedStorage storage)
 {
-    private readonly AppServiceClient api = api;
-    private readonly UserSession session = session;
-    private readonly ScopedStorage storage = storage;
     private static readonly string[] Boards = ["notices", "events", "everyday", "tips", "questions", "suggestions"];
     /// <summary>
     /// The board must be one of the fixed slugs and the page starts at 1; otherwise nothing is

@@ -8,7 +8,7 @@ namespace ObbeRex.Backend.LearningActivity;
 
 public sealed record LearningEvent(Guid EventId, Guid SessionId, Guid InstallationId, string EventType, string ContentId, Guid? ContentVersionId, Guid? AttemptId, Guid? WorkspaceId, string? StepId, DateTimeOffset OccurredAt, string Platform, string AppVersion, Dictionary<string, string> Metadata);
 
-// SYSTEM RULE [AA87B92B-5861-47DE-B2D4-17D380372333]: 활동 큐에서 중단되지 않은 항목은 순서와 내용을 바꾸지 않고 수락 ID가 확인될 때만 제거된다.
+// 활동 큐에서 중단되지 않은 항목은 순서와 내용을 바꾸지 않고 수락 ID가 확인될 때만 제거된다.
 public sealed class LearningActivityService(AppServiceClient api, UserSession session, ScopedStorage storage, AppPreferences preferences, AppConfiguration config, AdministratorAccessPreview access_preview = null)
 {
     private readonly SemaphoreSlim sending = new(1, 1);
@@ -19,7 +19,7 @@ public sealed class LearningActivityService(AppServiceClient api, UserSession se
     /// </summary>
     public void PausePresence() { sessionId = Guid.NewGuid(); sequence = 0; }
 
-    // NOTE [6BB99B1B-47EE-4AC7-8EAC-894EF6E132B7]: 학습 항목의 workspace는 계정별 저장소에 보관해 같은 계정의 활동 보고에 같은 UUID를 보낸다.
+    // 학습 항목의 workspace는 계정별 저장소에 보관해 같은 계정의 활동 보고에 같은 UUID를 보낸다.
     public void Record(string type, string? contentId = null, string? stepId = null, Guid? workspaceId = null)
     {
         if (session.Account is null || access_preview?.is_active == true) return;
@@ -32,7 +32,7 @@ public sealed class LearningActivityService(AppServiceClient api, UserSession se
         // Recording throws once 5000 events are pending, rather than growing the per-account queue
         // without bound.
         if (queue.Count >= 5000) throw new InvalidOperationException("학습 전송 대기열이 가득 찼습니다.");
-        // CONTRACT [DF6DBE45-B284-408D-AB2E-3FE87036171A]: 활동 수락 영수증으로 제거할 수 있도록 로컬 식별자는 서버 event_id가 만족하는 UUID 표현을 사용한다.
+        // 활동 수락 영수증으로 제거할 수 있도록 로컬 식별자는 서버 event_id가 만족하는 UUID 표현을 사용한다.
         queue.Add(new LearningEvent(Guid.NewGuid(), sessionId, preferences.InstallationId, type, contentId, null, null, workspaceId, stepId, DateTimeOffset.UtcNow, "windows", config.Version, type == "step_self_reviewed" ? new() { ["completion_kind"] = "self_reviewed" } : new()));
         storage.Write(session.Account.AccountId, "activity", "pending", queue);
     }
@@ -56,7 +56,7 @@ public sealed class LearningActivityService(AppServiceClient api, UserSession se
                 JsonNode response = await api.SendAsync("v3/account/activity-events", HttpMethod.Post, new { events = items }, ct);
                 ct.ThrowIfCancellationRequested();
 
-                // BUSINESS RULE [A4960E0E-BFA1-4135-B302-088C20A40F0C]: 서버 수락 영수증에 보낸 적 없는 학습 행동이 있으면 기기 큐를 제거하지 않고 계약 위반으로 중단한다.
+                // 서버 수락 영수증에 보낸 적 없는 학습 행동이 있으면 기기 큐를 제거하지 않고 계약 위반으로 중단한다.
                 System.Collections.Generic.HashSet<Guid> accepted = ServerJson.Items(response, "accepted_event_ids").Concat(ServerJson.Items(response, "duplicate_event_ids")).Select(x => x.GetValue<Guid>()).ToHashSet();
                 // A receipt naming any ID outside this batch aborts before the queue is touched,
                 // so nothing is dropped on a mismatched reply.

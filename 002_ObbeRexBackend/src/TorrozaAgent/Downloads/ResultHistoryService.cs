@@ -78,7 +78,7 @@ public sealed class ResultHistoryService
             if (ServerJson.Text(response, "status") != "recorded"
                 || ServerJson.Text(response, "event_id") != item.EventId.ToString()
                 || ServerJson.Text(response, "project_id") != item.ProjectId.ToString()
-                || ServerJson.Number(response, "download_count") < 1L)
+                || ServerJson.Number(response, "download_count") < 1)
                 throw new InvalidDataException("파일 저장 통계를 확인하지 못했습니다.");
             // Storage is re-read before removal so saves queued during the await survive; only the
             // confirmed event id is dropped.

@@ -16,9 +16,6 @@ namespace ObbeRex.Backend.TorrozaAgent.Workspace;
 
 public sealed class AgentService(AppServiceClient api, UserSession session, AppConfiguration config, TimeSpan? request_timeout = null)
 {
-    private readonly AppServiceClient api = api;
-    private readonly UserSession session = session;
-    private readonly AppConfiguration config = config;
     private readonly TimeSpan generation_timeout = request_timeout ?? TimeSpan.FromMinutes(4);
 
     public static AgentReply ParseOutput(string output)
