@@ -98,11 +98,11 @@ public sealed class AgentResultsPage : ProductPage
         catch (Exception error) { result_status.Text = error.Message; return; }
         // Only projects with non-blank HTML count as results. A null LearningPackId is grouped
         // under the empty key, and groups are ordered by the newest UpdatedAt inside each.
-        foreach (var product_group in projects.Where(project => !string.IsNullOrWhiteSpace(project.Html)).GroupBy(project => project.LearningPackId ?? "").OrderByDescending(group => group.Max(project => project.UpdatedAt)))
+        foreach (var pack_group in projects.Where(project => !string.IsNullOrWhiteSpace(project.Html)).GroupBy(project => project.LearningPackId ?? "").OrderByDescending(group => group.Max(project => project.UpdatedAt)))
         {
             // When no pack has a matching "id", the group is shown as personal projects with the
             // fallback folder artwork.
-            var pack = Services.Learning.Packs.FirstOrDefault(pack => ServerJson.Text(pack, "id", "") == product_group.Key);
+            var pack = Services.Learning.Packs.FirstOrDefault(pack => ServerJson.Text(pack, "id", "") == pack_group.Key);
             var group_panel = new StackPanel();
             var group_header = new Grid();
             group_header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -116,7 +116,7 @@ public sealed class AgentResultsPage : ProductPage
             group_heading.Children.Add(ProductTheme.Text(pack is null ? T("나만의 프로젝트", "Personal projects") : LearningCatalog.Localized(pack["title"], Services.Preferences.Language), 25, true));
             // The count is capped at 2 to match the Take(2) below, so a group of 5 projects shows
             // "2 results".
-            var result_count = Math.Min(2, product_group.Count());
+            var result_count = Math.Min(2, pack_group.Count());
             var count_text = ProductTheme.Text(T($"결과물 {result_count}개", result_count == 1 ? "1 result" : $"{result_count} results"), 16);
             count_text.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
             group_heading.Children.Add(count_text);
@@ -131,7 +131,7 @@ public sealed class AgentResultsPage : ProductPage
             { var compact = group_header.ActualWidth < 390; Grid.SetRow(group_heading, compact ? 1 : 0); Grid.SetColumn(group_heading, compact ? 0 : 1); group_header.ColumnDefinitions[0].Width = compact ? new GridLength(1, GridUnitType.Star) : GridLength.Auto; cover_image.HorizontalAlignment = HorizontalAlignment.Left; };
             // ThenBy Id gives a fixed order when two projects share an UpdatedAt, so the same two
             // are picked on every render.
-            foreach (var result_project in product_group.OrderByDescending(project => project.UpdatedAt).ThenBy(project => project.Id).Take(2))
+            foreach (var result_project in pack_group.OrderByDescending(project => project.UpdatedAt).ThenBy(project => project.Id).Take(2))
             {
                 group_panel.Children.Add(new Border { Height = 1, Background = Brushes.LightGray, Margin = new Thickness(0, 10, 0, 16) });
                 var result_heading = new Grid();
