@@ -281,12 +281,12 @@ public sealed class AdministrationPage : ProductPage
             {
                 // Pie values are divided by this constant before display. For example, a value of
                 // 120 shows as "2.0" followed by the chart's unit.
-                const double equal_day_count = 60;
+                const double seconds_per_minute = 60;
                 // Percent rows show "completed / total" counts, not a percentage. A missing or
                 // zero total shows as not collected instead of dividing by zero.
                 var value = definition.Item3 == "percent"
                     ? point.Total is > 0 ? point.Value.ToString("N0") + " / " + point.Total!.Value.ToString("N0") : T("미집계", "Not collected")
-                    : (definition.Item3 == "pie" ? point.Value / equal_day_count : point.Value).ToString("N1") + " " + definition.Item4;
+                    : (definition.Item3 == "pie" ? point.Value / seconds_per_minute : point.Value).ToString("N1") + " " + definition.Item4;
                 values.Children.Add(ProductTheme.Text($"{point.Label} · {value}", 16));
                 // The verified count is optional and is shown only when the point carries one.
                 if (point.Verified is { } verified) values.Children.Add(ProductTheme.Text(T("서버 검증 완료 ", "Server verified: ") + verified.ToString("N0"), 12));
@@ -490,7 +490,7 @@ public sealed class AdministrationPage : ProductPage
             content.Children.Add(ProductTheme.Text(ServerJson.Text(term, "term"), 22, true));
             content.Children.Add(ProductTheme.Text(T(ServerJson.Flag(term, "enabled") ? "차단 중" : "비활성", ServerJson.Flag(term, "enabled") ? "Enabled" : "Disabled") + " · " + T(ServerJson.Text(term, "match_mode") == "word" ? "단어 일치" : "포함 일치", ServerJson.Text(term, "match_mode") == "word" ? "Whole word" : "Contains"), 13));
             // Unknown scope values are shown under one generic label instead of failing.
-            content.Children.Add(ProductTheme.Text(string.Join(" · ", ServerJson.Items(term, "scopes").Select(scope => (string)scope.GetValue<string>() switch { "community" => T("커뮤니티", "Community"), "agent" => "Agent", "project" => "Project", _ => T("기타 기능", "Other feature") })), 13));
+            content.Children.Add(ProductTheme.Text(string.Join(" · ", ServerJson.Items(term, "scopes").Select(scope => scope.GetValue<string>() switch { "community" => T("커뮤니티", "Community"), "agent" => "Agent", "project" => "Project", _ => T("기타 기능", "Other feature") })), 13));
             if (Services.AccessPreview.can_manage_operations) content.Children.Add(Action(T("수정", "Edit"), () => { Services.open_modal(new FilterEditorPage(Services, term)); return Task.CompletedTask; }, true));
             results.Children.Add(ProductTheme.grouped_card_create(content));
         }
@@ -507,7 +507,7 @@ public sealed class AdministrationPage : ProductPage
             if (Services.AccessPreview.can_manage_operations)
             {
                 // GetValue throws if an entry is not a string.
-                var allowed_actions = ServerJson.Items(report, "allowed_actions").Select(item => (string)item.GetValue<string>()).ToArray();
+                var allowed_actions = ServerJson.Items(report, "allowed_actions").Select(item => item.GetValue<string>()).ToArray();
                 var actions = new WrapPanel();
                 foreach (var decision in new[] { ("reviewed", T("검토 완료", "Reviewed")), ("dismissed", T("반려", "Dismiss")), ("hidden", T("숨김", "Hide")) })
                 {

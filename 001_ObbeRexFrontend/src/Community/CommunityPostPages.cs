@@ -88,7 +88,7 @@ public sealed class PostEditorPage:ProductPage{
             // The pixel product is widened to long so a large width times height cannot overflow
             // int. For example, 12000×9000 is 108,000,000, which is over the 100,000,000 limit and
             // is rejected.
-            var s=original.PixelWidth;var height=original.PixelHeight;if(s<=0||height<=0||(long)s*height>100000000)throw new ArgumentException(T("1억 화소 이하의 사진을 선택해 주세요.","Choose a photo up to 100 megapixels."));
+            var width=original.PixelWidth;var height=original.PixelHeight;if(width<=0||height<=0||(long)width*height>100000000)throw new ArgumentException(T("1억 화소 이하의 사진을 선택해 주세요.","Choose a photo up to 100 megapixels."));
             // EXIF tag 274 is the orientation. Without it the value stays 1, which means no
             // change.
             var orientation=1;if(original.Metadata is System.Windows.Media.Imaging.BitmapMetadata metadata&&metadata.ContainsQuery("/app1/ifd/{ushort=274}"))orientation=Convert.ToInt32(metadata.GetQuery("/app1/ifd/{ushort=274}"),System.Globalization.CultureInfo.InvariantCulture);
@@ -96,7 +96,7 @@ public sealed class PostEditorPage:ProductPage{
             // side is capped at 2048 px, and the shorter side scales with it: a 4000×3000 photo
             // decodes to 2048×1536. OnLoad reads the whole image before the stream is disposed at
             // the end of the loop.
-            stream.Position=0;var decoded=new System.Windows.Media.Imaging.BitmapImage();decoded.BeginInit();decoded.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;decoded.StreamSource=stream;if(s>=height)decoded.DecodePixelWidth=Math.Min(2048,s);else decoded.DecodePixelHeight=Math.Min(2048,height);decoded.EndInit();decoded.Freeze();
+            stream.Position=0;var decoded=new System.Windows.Media.Imaging.BitmapImage();decoded.BeginInit();decoded.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;decoded.StreamSource=stream;if(width>=height)decoded.DecodePixelWidth=Math.Min(2048,width);else decoded.DecodePixelHeight=Math.Min(2048,height);decoded.EndInit();decoded.Freeze();
             var transform=new System.Windows.Media.TransformGroup();
             // Odd orientations 5 and 7 combine a rotation with a horizontal mirror. The mirror is
             // added after the rotation.
@@ -227,8 +227,8 @@ public sealed class ReportPage:ProductPage{
         detail.MaxLength=3000;
         Body.Children.Add(ProductTheme.Text(T("신고자 정보는 상대에게 공개되지 않아요.","Your identity is not disclosed to the reported user.")));
         // One request id is kept for the page's lifetime, so repeated submits send the same id.
-        var request=Guid.NewGuid();
-        var submit=Action(T("신고 접수","Submit report"),async()=>{if(!Confirm(T("이 내용으로 신고할까요?","Submit this report?")))return;if(s.AccessPreview.is_active)throw new InvalidOperationException(T("미리보기에서는 실제 변경하지 않아요. 모든 권한으로 돌아가 주세요.","Changes are disabled in preview. Return to All access."));await s.Community.ReportAsync(kind,id,ProductTheme.Selected(reason),detail.Text,request,Cancellation);Notice(T("신고를 접수했어요.","Report received."));},false);
+        var request_id=Guid.NewGuid();
+        var submit=Action(T("신고 접수","Submit report"),async()=>{if(!Confirm(T("이 내용으로 신고할까요?","Submit this report?")))return;if(s.AccessPreview.is_active)throw new InvalidOperationException(T("미리보기에서는 실제 변경하지 않아요. 모든 권한으로 돌아가 주세요.","Changes are disabled in preview. Return to All access."));await s.Community.ReportAsync(kind,id,ProductTheme.Selected(reason),detail.Text,request_id,Cancellation);Notice(T("신고를 접수했어요.","Report received."));},false);
         submit.IsEnabled=!s.AccessPreview.is_active;
         submit.HorizontalAlignment=HorizontalAlignment.Right;Body.Children.Add(submit);
     }

@@ -57,8 +57,8 @@ await Run(async()=>
 {
 // A missing "post" object fails the whole render with a localized message instead of showing an
 // empty page.
-JsonNode p=await s.Community.ReadAsync(id,Cancellation);if(Cancellation.IsCancellationRequested)return;var post=
-p["post"]??throw new InvalidDataException(
+JsonNode response=await s.Community.ReadAsync(id,Cancellation);if(Cancellation.IsCancellationRequested)return;var post=
+response["post"]??throw new InvalidDataException(
 T("게시글을 확인하지 못했어요.","The post could not be verified."));
 page_title_text=ServerJson.Text(post,"title");
 TextBlock author_information=ProductTheme.Text(
@@ -84,7 +84,7 @@ body.LineHeight=27;
 body.Margin=new(0,0,0,20);
 AutomationProperties.SetAutomationId(body,"community_post_body");
 Body.Children.Add(body);
-foreach(JsonNode attachment in ServerJson.Items(p,"attachments"))
+foreach(JsonNode attachment in ServerJson.Items(response,"attachments"))
 {string image_data=ServerJson.Text(attachment,"image_data");
 // A non-empty url takes precedence over inline image_data: the fetched bytes are re-encoded to
 // base64 so both sources share one decode path.
@@ -120,9 +120,9 @@ if(account is not null)
     // Bookmark is always offered to a signed-in user, while like and dislike appear only when the
     // server sets can_react.
     foreach((string kind,string active,string label) reaction in reactions)
-    if(reaction.kind=="bookmark"||ServerJson.Flag(p,"can_react"))
+    if(reaction.kind=="bookmark"||ServerJson.Flag(response,"can_react"))
     {
-        bool selected=ServerJson.Flag(p,reaction.active);
+        bool selected=ServerJson.Flag(response,reaction.active);
         Button button=Action(reaction.label+(selected?" ✓":""),
             async()=>
             {
@@ -197,7 +197,7 @@ if(account is not null)
     }
     // Join is shown only on events posts the user has not yet joined; after joining it stays
     // visible until the page is reopened.
-    if(ServerJson.Text(post,"board")=="events"&&!ServerJson.Flag(p,"joined_by_me"))
+    if(ServerJson.Text(post,"board")=="events"&&!ServerJson.Flag(response,"joined_by_me"))
     {
         string event_label=T("이벤트 참여","Join event");
         Button event_button=Action(event_label,async()=>
@@ -223,7 +223,7 @@ TextBlock reply_label=ProductTheme.Text("",12);
 // Reset before comments are built so reply handlers focus nothing until the input exists; Focus is
 // null-conditional for that reason.
 comment_input=null;
-JsonNode[] comments=ServerJson.Items(p,"comments").ToArray();if(comments.Length==0)Body.Children.Add(ProductTheme.Text(T("첫 댓글을 남겨 보세요.","Be the first to comment."),16));
+JsonNode[] comments=ServerJson.Items(response,"comments").ToArray();if(comments.Length==0)Body.Children.Add(ProductTheme.Text(T("첫 댓글을 남겨 보세요.","Be the first to comment."),16));
 foreach(JsonNode comment in comments)
 {
 StackPanel comment_content=new();
@@ -238,7 +238,7 @@ WrapPanel comment_actions=new();
 if(account is not null)comment_actions.Children.Add(Action(T("댓글 신고","Report comment"),
 async()=>s.open_modal(new ReportPage(s,"comment",ServerJson.RequiredText(comment,"id"))),true));
 // Replying and writing need can_write, a signed-in account and a non-tester account.
-if(ServerJson.Flag(p,"can_write")&&account is not null&&!account.IsTester)
+if(ServerJson.Flag(response,"can_write")&&account is not null&&!account.IsTester)
 comment_actions.Children.Add(Action(T("답글","Reply"),async()=>
 {reply_parent_id=ServerJson.RequiredText(comment,"id");
 reply_label.Text=T("답글 대상: ","Replying to: ")+ServerJson.Text(comment,"author_name");
@@ -249,7 +249,7 @@ comment_content.Children.Add(comment_actions);Border card=ProductTheme.Card(comm
 if(ServerJson.Text(comment,"parent_id").Length>0)card.Margin=new(24,0,0,12);
 Body.Children.Add(card);
 }
-if(ServerJson.Flag(p,"can_write")&&account is not null&&!account.IsTester)
+if(ServerJson.Flag(response,"can_write")&&account is not null&&!account.IsTester)
 {
 Body.Children.Add(reply_label);
 comment_input=Field(Body,T("댓글 쓰기","Write a comment"),

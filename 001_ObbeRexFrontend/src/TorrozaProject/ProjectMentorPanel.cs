@@ -322,10 +322,10 @@ internal sealed class ProjectMentorPanel : System.Windows.Controls.Border, IDisp
             // User messages sent with answer context are stored as "<context>\n\n내
             // 요청:\n<request>". The last occurrence splits them. For "ctx\n\n내 요청:\nHi", the card
             // shows "Hi" and the expander holds "ctx".
-            var request = "\n\n내 요청:\n";
-            var separator = content.LastIndexOf(request, StringComparison.Ordinal);
+            var request_marker = "\n\n내 요청:\n";
+            var separator = content.LastIndexOf(request_marker, StringComparison.Ordinal);
             // Assistant messages are shown whole, even if they contain the marker.
-            var shown = !assistant && separator >= 0 ? content[(separator + request.Length)..] : content;
+            var shown = !assistant && separator >= 0 ? content[(separator + request_marker.Length)..] : content;
             body.Children.Add(NativeMarkdownView.markdown_render(shown, 16));
             if (!assistant && separator >= 0)
             {

@@ -230,12 +230,12 @@ public sealed class WorksheetPage : ProductPage
         foreach (var question in section.questions)
         {
             var question_id = question.RequiredText("id");
-            var section_panel = new StackPanel();
-            section_panel.Children.Add(ProductTheme.Text(question_id, 13));
-            section_panel.Children.Add(ProductTheme.Text(question.Text("title", question.Text("label")), 21, true));
-            section_panel.Children.Add(NativeMarkdownView.markdown_render(ProjectCurriculumPresentation.paragraphs_get(question["description"]), 16));
+            var question_panel = new StackPanel();
+            question_panel.Children.Add(ProductTheme.Text(question_id, 13));
+            question_panel.Children.Add(ProductTheme.Text(question.Text("title", question.Text("label")), 21, true));
+            question_panel.Children.Add(NativeMarkdownView.markdown_render(ProjectCurriculumPresentation.paragraphs_get(question["description"]), 16));
             var question_example = curriculum["examples"]?[question_id];
-            if (question_example != null) section_panel.Children.Add(new Expander { Header = T("작성 팁과 예시", "Tips and examples"), Content = ProjectCurriculumPresentation.example_render(question_example), Margin = new Thickness(0, 8, 0, 16) });
+            if (question_example != null) question_panel.Children.Add(new Expander { Header = T("작성 팁과 예시", "Tips and examples"), Content = ProjectCurriculumPresentation.example_render(question_example), Margin = new Thickness(0, 8, 0, 16) });
             var answer_input = ProductTheme.Input(T("내 생각을 적어 주세요.", "Write your thoughts."), Services.Projects.Answer(question_id), true);
             answer_input.MinHeight = 150; answer_input.MaxHeight = 420; answer_input.MaxLength = 10000;
             // Inputs are read-only in preview and whenever the snapshot does not explicitly allow
@@ -243,14 +243,14 @@ public sealed class WorksheetPage : ProductPage
             answer_input.IsReadOnly = worksheet_preview_read_only || Services.Projects.Snapshot?.Flag("can_edit") != true;
             AutomationProperties.SetName(answer_input, question.Text("label"));
             visible_answer_inputs[question_id] = answer_input;
-            section_panel.Children.Add(answer_input);
+            question_panel.Children.Add(answer_input);
             var question_review = Action(T("이 답변 AI에게 점검받기", "Review this answer with AI"), async () => { if (!worksheet_preview_read_only) { mentor_panel_open(); if (mentor_panel != null) await mentor_panel.review_start(question_id); } }, true);
             question_review.IsEnabled = !answer_input.IsReadOnly;
             question_review.FontSize = 14;
             question_review.Padding = new Thickness(14, 8, 14, 8);
             question_review.HorizontalAlignment = HorizontalAlignment.Right;
             AutomationProperties.SetAutomationId(question_review, "project_review_" + question_id.Replace('-', '_'));
-            section_panel.Children.Add(question_review);
+            question_panel.Children.Add(question_review);
             answer_input.TextChanged += (_, _) =>
             {
                 // Programmatic text changes, read-only inputs and preview mode must not create
@@ -275,7 +275,7 @@ public sealed class WorksheetPage : ProductPage
                 }
                 catch (Exception exception) { save_status.Text = T("기기 초안을 저장하지 못했어요. ", "Unable to save the local draft. ") + exception.Message; }
             };
-            var question_card = ProductTheme.Card(section_panel);
+            var question_card = ProductTheme.Card(question_panel);
             question_card.SetResourceReference(Border.BackgroundProperty, "PageBrush");
             question_card.CornerRadius = new CornerRadius(24);
             selected_questions.Children.Add(question_card);
