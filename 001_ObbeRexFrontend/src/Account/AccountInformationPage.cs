@@ -28,8 +28,7 @@ public sealed class AccountInformationPage : ProductPage
         // Falls back to the user id when no email is on record, so the field is never blank.
         if (s.Session.Account is not null)
         {
-            var email = AccountFieldLayout.row_create(T("이메일", "Email"), ProductTheme.Text(s.Session.Account.Email ?? s.Session.Account.AccountId, 16, false), false);
-            Body.Children.Add(email);
+            Body.Children.Add(AccountFieldLayout.row_create(T("이메일", "Email"), ProductTheme.Text(s.Session.Account.Email ?? s.Session.Account.AccountId, 16, false), false));
         }
         Body.Children.Add(ProductTheme.Text(T("비밀번호 변경은 준비 중이에요. 가입 이메일의 '비밀번호 재설정'을 이용해 주세요.", "Password changes are not available yet. Please use Password Reset from the login screen."), 15, false));
         Body.Children.Add(ProductTheme.Text(T("계정을 삭제하려면 1:1 질문으로 문의하세요.", "To delete your account, send a 1:1 question."), 15, false));

@@ -15,18 +15,18 @@ internal sealed class SocialProviderOptions : StackPanel
             // A provider is clickable only when it is marked available, a sign-in callback was
             // given and no access preview is active; NAVER is always disabled here.
             bool enabled = provider.Item4 && provider_sign_in is not null && !services.AccessPreview.is_active;
-            string disabled_reason = enabled
+            string provider_help_text = enabled
                 ? services.Preferences.Text(label + " 계정으로 브라우저에서 로그인해요.", "Sign in with " + label + " in your browser.")
                 : services.Preferences.Text(label + " 로그인은 이 화면에서 사용할 수 없어요.", label + " sign-in is unavailable on this screen.");
             // Opacity stays at 1 so disabled icons are not dimmed; unavailability is conveyed by
             // the tooltip, help text and lost focus instead.
-            var button = new Button { Name="account_social_" + provider.Item1, Content=content, Opacity=1, IsEnabled=enabled, Focusable=enabled, IsTabStop=enabled, Background=Brushes.Transparent, Foreground=(Brush)Application.Current.Resources["TextBrush"], BorderThickness=new Thickness(0), Padding=new Thickness(0), Margin=new Thickness(4), ToolTip=disabled_reason };
+            var button = new Button { Name="account_social_" + provider.Item1, Content=content, Opacity=1, IsEnabled=enabled, Focusable=enabled, IsTabStop=enabled, Background=Brushes.Transparent, Foreground=(Brush)Application.Current.Resources["TextBrush"], BorderThickness=new Thickness(0), Padding=new Thickness(0), Margin=new Thickness(4), ToolTip=provider_help_text };
             // Tooltips are kept on disabled buttons so users still learn why a provider cannot be
             // used.
             ToolTipService.SetShowOnDisabled(button, true);
             AutomationProperties.SetAutomationId(button, "account_social_" + provider.Item1);
             AutomationProperties.SetName(button, services.Preferences.Text(label + " 로그인", label + " sign-in"));
-            AutomationProperties.SetHelpText(button, disabled_reason);
+            AutomationProperties.SetHelpText(button, provider_help_text);
             // The handler is only attached when enabled, which is why the null-forgiving call on
             // the callback cannot hit null.
             if (enabled) button.Click += async (_,_) => await provider_sign_in!(provider.Item1);

@@ -2,7 +2,6 @@ using System.Windows; using System.Windows.Controls; using ObbeRex.Frontend.App;
 namespace ObbeRex.Frontend.Account;
 public sealed partial class LoginPage
 {
- readonly AppServices s_app;
  readonly TextBox email_input;
  readonly PasswordBox password_input=new(){MinHeight=44,Padding=new Thickness(12),Margin=new Thickness(0,4,0,16),MaxLength=1024};
  // Collapsed until the server answers consent_required; SignIn shows it.
@@ -15,7 +14,6 @@ public sealed partial class LoginPage
  readonly Image login_character=VectorIconView.Create("login_character",120);
  public LoginPage(AppServices s) : base(s,s.Preferences.Text("로그인","Sign in"),"")
  {
-  s_app=s;
   set_page_heading_visibility(false);
   Body.MaxWidth=480; Body.HorizontalAlignment=HorizontalAlignment.Center; Body.VerticalAlignment=VerticalAlignment.Center;
   Body.Children.Add(login_character);

@@ -39,8 +39,7 @@ public sealed class ProfileEditorPage : ProductPage
                 // A missing profile object fails the whole load rather than rendering empty
                 // fields.
                 var p = response["profile"] ?? throw new InvalidDataException(T("프로필 정보를 확인하지 못했어요.", "Profile information was not confirmed."));
-                TextBox nickname_input = null!;
-                nickname_input = ProductTheme.Input(T("닉네임", "Nickname"), ServerJson.Text(p, "display_name"), false);
+                TextBox nickname_input = ProductTheme.Input(T("닉네임", "Nickname"), ServerJson.Text(p, "display_name"), false);
                 nickname_input.MaxLength = 100;
                 account_editor_panel.Children.Add(AccountFieldLayout.row_create(T("닉네임", "Nickname"), nickname_input));
                 account_editor_panel.Children.Add(AccountFieldLayout.row_create(T("인증 이메일", "Verified email"), ProductTheme.Text(ServerJson.Text(p, "email", s.Session.Account.Email ?? "—"), 16, false), false));
@@ -54,15 +53,14 @@ public sealed class ProfileEditorPage : ProductPage
                 editor_panel.Children.Add(AccountFieldLayout.row_create(T("성별", "Gender"), ProductTheme.Text(gender, 16, false)));
                 editor_panel.Children.Add(AccountFieldLayout.row_create(T("연락처", "Phone"), ProductTheme.Text(ServerJson.Text(p, "phone", "—"), 16, false)));
                 editor_panel.Children.Add(ProductTheme.Text(T("이름·연락처 편집은 Windows 저장 연결 준비 중이에요. 본인인증 여부를 임의로 바꾸지 않아요.", "Name and phone editing are being prepared for Windows. Identity verification status is preserved."), 14, false));
-                TextBox occ = null!, inst = null!;
-                occ = ProductTheme.Input(T("직업", "Occupation"), ServerJson.Text(p, "occupation"), false); inst = ProductTheme.Input(T("소속 기관", "Institution"), ServerJson.Text(p, "institution_name"), false);
-                editor_panel.Children.Add(AccountFieldLayout.row_create(T("직업", "Occupation"), occ));
-                editor_panel.Children.Add(AccountFieldLayout.row_create(T("소속 기관", "Institution"), inst, false));
+                TextBox occupation_input = ProductTheme.Input(T("직업", "Occupation"), ServerJson.Text(p, "occupation"), false); TextBox institution_input = ProductTheme.Input(T("소속 기관", "Institution"), ServerJson.Text(p, "institution_name"), false);
+                editor_panel.Children.Add(AccountFieldLayout.row_create(T("직업", "Occupation"), occupation_input));
+                editor_panel.Children.Add(AccountFieldLayout.row_create(T("소속 기관", "Institution"), institution_input, false));
                 editor_panel.Children.Add(ProductTheme.Text(T("직업과 기관을 바꿔도 이용 권한은 그대로예요.", "Changing your institution or occupation does not change your permissions."), 14, false));
                 // Preview is checked again at click time because it may have turned on after
                 // loading. Real name and phone are not sent, and the second generation check keeps
                 // navigation from happening for a replaced session.
-                var save = Action(T("저장", "Save"), async () => { if (s.AccessPreview.is_active) throw new InvalidOperationException(T("미리보기에서는 프로필을 저장하지 않아요.", "Profile saving is disabled in preview.")); s.Session.VerifyGeneration(expected_generation); await s.Profile.SaveAsync(nickname_input.Text, occ.Text, inst.Text, null, Cancellation); s.Session.VerifyGeneration(expected_generation); s.Navigate(new ProfilePage(s)); }, false);
+                var save = Action(T("저장", "Save"), async () => { if (s.AccessPreview.is_active) throw new InvalidOperationException(T("미리보기에서는 프로필을 저장하지 않아요.", "Profile saving is disabled in preview.")); s.Session.VerifyGeneration(expected_generation); await s.Profile.SaveAsync(nickname_input.Text, occupation_input.Text, institution_input.Text, null, Cancellation); s.Session.VerifyGeneration(expected_generation); s.Navigate(new ProfilePage(s)); }, false);
                 save.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; Body.Children.Add(save);
             });
         };

@@ -58,11 +58,11 @@ public sealed class WithdrawalPage : ProductPage
         // The session generation is captured now, and each action checks it, so a sign-in change
         // after the page opened stops the action.
         s.Session.RequireSignIn(); long expected_generation=s.Session.Generation;
-        var schedule=new StackPanel();
+        var account_panel=new StackPanel();
         // Shows only the signed-in account's email; no other account can be chosen.
-        schedule.Children.Add(ProductTheme.Text(s.Session.Account.Email??"",18,true));
-        schedule.Children.Add(ProductTheme.Text(T("현재 계정의 이메일 인증 코드 또는 비밀번호로 다시 확인해 주세요. 다른 계정이나 이메일을 지정할 수 없어요.","Confirm the current account with its email verification code or password. A different account or email cannot be used."),16));
-        Body.Children.Add(ProductTheme.Text(T("탈퇴할 계정","Account to withdraw"),15,true)); Body.Children.Add(ProductTheme.grouped_card_create(schedule));
+        account_panel.Children.Add(ProductTheme.Text(s.Session.Account.Email??"",18,true));
+        account_panel.Children.Add(ProductTheme.Text(T("현재 계정의 이메일 인증 코드 또는 비밀번호로 다시 확인해 주세요. 다른 계정이나 이메일을 지정할 수 없어요.","Confirm the current account with its email verification code or password. A different account or email cannot be used."),16));
+        Body.Children.Add(ProductTheme.Text(T("탈퇴할 계정","Account to withdraw"),15,true)); Body.Children.Add(ProductTheme.grouped_card_create(account_panel));
         var consequence=new StackPanel();
         consequence.Children.Add(ProductTheme.Text(T("접수하면 계정 이용이 중단돼요. 30일 보류 뒤 자료 정리를 시작하며, 금융 거래·공동 소유 관계 확인에 따라 더 걸릴 수 있어요. 법정 보관 거래 자료, 공동 자료와 익명으로 보존하는 원문은 예외예요.","Submitting ends account access. Cleanup starts after a 30-day hold and may take longer for financial or shared-ownership checks. Legally retained transactions, shared materials and anonymized content are exceptions."),16));
         Body.Children.Add(ProductTheme.Text(T("데이터 보관 안내","Data retention"),15,true)); Body.Children.Add(ProductTheme.grouped_card_create(consequence));

@@ -57,10 +57,10 @@ public sealed class ClassroomPage : ObbeRex.Frontend.Common.ProductPage
         // guard for the same rule.
         join_button.IsEnabled = !s.AccessPreview.is_active && s.AccessPreview.visible_account?.IsTester != true;
         stack.Children.Add(join_button);
-        var teal_hint = ObbeRex.Frontend.Common.ProductTheme.Text(T("선생님이 신청을 승인하면 수업에 참여할 수 있어요.", "You can join after your teacher approves your request."), 16, false);
-        teal_hint.TextAlignment = System.Windows.TextAlignment.Center;
-        teal_hint.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "SecondaryTextBrush");
-        stack.Children.Add(teal_hint);
+        var approval_hint = ObbeRex.Frontend.Common.ProductTheme.Text(T("선생님이 신청을 승인하면 수업에 참여할 수 있어요.", "You can join after your teacher approves your request."), 16, false);
+        approval_hint.TextAlignment = System.Windows.TextAlignment.Center;
+        approval_hint.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "SecondaryTextBrush");
+        stack.Children.Add(approval_hint);
         var inner = ObbeRex.Frontend.Common.ProductTheme.Card(stack); inner.Padding = new System.Windows.Thickness(30); inner.CornerRadius = new System.Windows.CornerRadius(24); inner.BorderThickness = new System.Windows.Thickness(0);
         Body.Children.Add(inner);
         Body.Children.Add(ObbeRex.Frontend.Common.ProductTheme.Row(Action(T("새로고침", "Refresh"), classes_receive_from_server, true)));

@@ -75,7 +75,7 @@ public sealed class SurveyPage : ProductPage
             item.Children.Add(ProductTheme.Text($"{index + 1}. {title_text}", 17, true));
             // The average shows as "—" unless it parses as an invariant-culture number and at
             // least one response is complete. An average of 3.456 shows as "3.46 / 5".
-            string average = double.TryParse(question["average"]?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double raw_average) && ServerJson.Number(data, "completed_count") > 0 ? $"{raw_average:0.00} / 5" : "—";
+            string average = double.TryParse(question["average"]?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double raw_average) && completed > 0 ? $"{raw_average:0.00} / 5" : "—";
             Grid average_row = new() { Margin = new(0, 8, 0, 6) };
             average_row.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
             average_row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
@@ -188,7 +188,7 @@ public sealed class SurveyPage : ProductPage
                 if (submit_button != null)
                     submit_button.IsEnabled = !s.AccessPreview.is_active && !is_tester && selected_ratings.All(rating => rating is >= 1 and <= 5) && textLength <= 3000;
             }
-            void add_sliding_rating(Panel destination, int index)
+            void add_rating_question(Panel destination, int index)
             {
                 StackPanel container = new();
                 string question = s.Preferences.Language == "en" && english_questions.Length == questions.Length ? english_questions[index] : questions[index];
@@ -205,16 +205,15 @@ public sealed class SurveyPage : ProductPage
                     List<Button> rating_buttons = new();
                     foreach (int mark in Enumerable.Range(1, 5))
                     {
-                        int requested_rating = mark;
                         Button button = Action(mark.ToString(), () =>
                         {
-                            selected_ratings[index] = requested_rating;
+                            selected_ratings[index] = mark;
                             foreach (Button candidate in rating_buttons)
                             {
                                 // The buttons are matched by their Tag, which holds the mark as a
                                 // string. Only the clicked mark is drawn black, and the others
                                 // return to the theme brushes.
-                                bool selected = (string)candidate.Tag == requested_rating.ToString();
+                                bool selected = (string)candidate.Tag == mark.ToString();
                                 candidate.Background = selected ? Brushes.Black : (Brush)Application.Current.Resources["SegmentBrush"];
                                 candidate.Foreground = selected ? Brushes.White : (Brush)Application.Current.Resources["TextBrush"];
                             }
@@ -248,24 +247,24 @@ public sealed class SurveyPage : ProductPage
                 Body.Children.Add(title_text);
                 foreach (int index in ServerJson.Items(section, "question_indices").Select(item => item.GetValue<int>()))
                     if (index >= 0 && index < questions.Length && rendered_questions.Add(index))
-                        add_sliding_rating(Body, index);
+                        add_rating_question(Body, index);
                 string comment_prompt = s.Preferences.Language == "en" ? ServerJson.Text(section, "comment_prompt_en", ServerJson.Text(section, "comment_prompt")) : ServerJson.Text(section, "comment_prompt");
                 // A comment box exists only for sections that have a prompt, and never in the
                 // manager preview. Its section title becomes the comment's key and prefix.
                 if (comment_prompt.Length > 0 && !manage_preview)
                 {
-                    StackPanel source_comment = new();
-                    TextBox comment = Field(source_comment, $"{comment_prompt}{T(" · 선택", " · optional")}", "");
+                    StackPanel section_comment_panel = new();
+                    TextBox comment = Field(section_comment_panel, $"{comment_prompt}{T(" · 선택", " · optional")}", "");
                     comment.MaxLength = 3000;
-                    source_comment.Children.Add(ProductTheme.Text(T("비워 두면 수집하지 않아요. 이름·연락처 같은 개인정보는 적지 말아 주세요.", "Empty responses are not collected. Do not include your name or contact information."), 12));
+                    section_comment_panel.Children.Add(ProductTheme.Text(T("비워 두면 수집하지 않아요. 이름·연락처 같은 개인정보는 적지 말아 주세요.", "Empty responses are not collected. Do not include your name or contact information."), 12));
                     section_comments.Add(KeyValuePair.Create(title, comment));
                     comment.TextChanged += (_, _) => update_submit();
-                    Body.Children.Add(ProductTheme.grouped_card_create(source_comment));
+                    Body.Children.Add(ProductTheme.grouped_card_create(section_comment_panel));
                 }
             }
             for (int index = 0; index < questions.Length; index++)
                 if (rendered_questions.Add(index))
-                    add_sliding_rating(Body, index);
+                    add_rating_question(Body, index);
             if (manage_preview)
             {
                 Body.Children.Add(ProductTheme.Text(T("모든 수업에 같은 공통 문항을 사용해요. 시작 후에는 수업별로 문항을 바꾸거나 다시 시작할 수 없어요.", "All classes use the same shared questions. They cannot be changed or restarted after the survey starts."), 14));
