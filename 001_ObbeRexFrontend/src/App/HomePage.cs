@@ -35,7 +35,7 @@ public sealed class HomePage : ObbeRex.Frontend.Common.ProductPage
             access_prompt.Children.Add(prompt);
             Button login = new()
             {
-                Content = (object)T("로그인", "Log in"),
+                Content = T("로그인", "Log in"),
                 Style = (Style)Application.Current.Resources["PlainButtonStyle"],
                 Foreground = (System.Windows.Media.Brush)Application.Current.Resources["AccentBrush"],
                 FontSize = 19,
@@ -198,10 +198,10 @@ internal sealed class HomeLayoutPanel : System.Windows.Controls.Panel
     protected override Size ArrangeOverride(Size final_size)
     {
         // Center the whole first-screen work unit when it fits; never crop grown text.
-        double replacement_top = Math.Max(heading_height + 42, (final_size.Height - cards_height) / 2);
+        double cards_top = Math.Max(heading_height + 42, (final_size.Height - cards_height) / 2);
         // The heading sits 32 DIP above the cards and never closer than 12 DIP to the top edge.
-        Children[0].Arrange(new Rect((final_size.Width - reading_width) / 2, Math.Max(12, replacement_top - heading_height - 32), reading_width, heading_height));
-        Children[1].Arrange(new Rect((final_size.Width - reading_width) / 2, replacement_top, reading_width, cards_height));
+        Children[0].Arrange(new Rect((final_size.Width - reading_width) / 2, Math.Max(12, cards_top - heading_height - 32), reading_width, heading_height));
+        Children[1].Arrange(new Rect((final_size.Width - reading_width) / 2, cards_top, reading_width, cards_height));
         return final_size;
     }
     /// <summary>Height of the visible Home region.</summary>

@@ -4,9 +4,6 @@ using System.Windows.Data;
 
 namespace ObbeRex.Frontend.Common;
 
-// COMMON LAYER
-// Purpose:
-// ============
 // Shows a string placed in Button content as a TextBlock that wraps, is
 // centered, has zero margin, and inherits FontSize, FontWeight and Foreground
 // from the enclosing Button. Any other content gets no template from here.

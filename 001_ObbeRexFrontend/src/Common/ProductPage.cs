@@ -8,9 +8,6 @@ using System.Windows.Media;
 
 namespace ObbeRex.Frontend.Common;
 
-// COMMON LAYER
-// Purpose:
-// ========
 // A scrolling page with a title, an optional subtitle and a status line. The
 // title text is exposed as a notifying property. Child pages add their content
 // to the protected Body. Heading actions, once set, sit beside the title or
@@ -168,8 +165,8 @@ public abstract class ProductPage : ScrollViewer, IDisposable, INotifyPropertyCh
         if (owner is null) return;
         // A negative setting means page scrolling, so one notch moves a viewport; otherwise each
         // line is 40 units, so a 120 delta with 3 lines moves 120 up.
-        double rows = SystemParameters.WheelScrollLines < 0 ? owner.ViewportHeight : SystemParameters.WheelScrollLines * 40;
-        owner.ScrollToVerticalOffset(owner.VerticalOffset - wheel_arguments.Delta / 120.0 * rows);
+        double notch_distance = SystemParameters.WheelScrollLines < 0 ? owner.ViewportHeight : SystemParameters.WheelScrollLines * 40;
+        owner.ScrollToVerticalOffset(owner.VerticalOffset - wheel_arguments.Delta / 120.0 * notch_distance);
         wheel_arguments.Handled = true;
     }    protected string T(string ko, string en) => Services.Preferences.Text(ko, en);
 

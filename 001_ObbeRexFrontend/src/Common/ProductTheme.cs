@@ -17,14 +17,14 @@ public static class ProductTheme
         var page = dark ? System.Windows.Media.Color.FromRgb(0x12, 0x12, 0x14) : System.Windows.Media.Colors.White;
         var text = dark ? System.Windows.Media.Colors.White : System.Windows.Media.Color.FromRgb(0x14, 0x14, 0x16);
         var card = dark ? System.Windows.Media.Color.FromRgb(0x20, 0x20, 0x23) : System.Windows.Media.Color.FromRgb(0xF7, 0xF7, 0xF9);
-        var second = dark ? System.Windows.Media.Color.FromRgb(0xAC, 0xAC, 0xB3) : System.Windows.Media.Color.FromRgb(0x7E, 0x7E, 0x86);
+        var secondary = dark ? System.Windows.Media.Color.FromRgb(0xAC, 0xAC, 0xB3) : System.Windows.Media.Color.FromRgb(0x7E, 0x7E, 0x86);
         var outline = dark ? System.Windows.Media.Color.FromRgb(0x43, 0x43, 0x48) : System.Windows.Media.Color.FromRgb(0xDE, 0xDE, 0xE2);
         var selection = dark ? System.Windows.Media.Color.FromRgb(0x1F, 0x33, 0x4E) : System.Windows.Media.Color.FromRgb(0xE4, 0xF1, 0xFF);
 
         app.Resources["PageBrush"] = new System.Windows.Media.SolidColorBrush(page);
         app.Resources["TextBrush"] = new System.Windows.Media.SolidColorBrush(text);
         app.Resources["CardBrush"] = new System.Windows.Media.SolidColorBrush(card);
-        app.Resources["SecondaryTextBrush"] = new System.Windows.Media.SolidColorBrush(second);
+        app.Resources["SecondaryTextBrush"] = new System.Windows.Media.SolidColorBrush(secondary);
         app.Resources["OutlineBrush"] = new System.Windows.Media.SolidColorBrush(outline);
         app.Resources["SelectionBrush"] = new System.Windows.Media.SolidColorBrush(selection);
         app.Resources["AccentBrush"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x30, 0x7D, 0xF5));
@@ -175,7 +175,7 @@ public static class ProductTheme
         var textBoxTemplate = new ControlTemplate(typeof(System.Windows.Controls.TextBox)) { VisualTree = textBoxBorder };
         // The hint becomes visible only while Text equals the empty string. As soon as one
         // character is typed, the hint collapses again.
-        var emptyTriggerL = new Trigger { Property = System.Windows.Controls.TextBox.TextProperty, Value = "" }; emptyTriggerL.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "Hint")); textBoxTemplate.Triggers.Add(emptyTriggerL);
+        var emptyTextTrigger = new Trigger { Property = System.Windows.Controls.TextBox.TextProperty, Value = "" }; emptyTextTrigger.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "Hint")); textBoxTemplate.Triggers.Add(emptyTextTrigger);
         textBoxStyle.Setters.Add(new Setter(Control.TemplateProperty, textBoxTemplate));
         app.Resources[typeof(System.Windows.Controls.TextBox)] = textBoxStyle;
         var passwordBoxStyle = new Style(typeof(System.Windows.Controls.PasswordBox));

@@ -56,12 +56,13 @@ public static class VectorIconView
             }
             else
             {
-                source = new BitmapImage();
-                ((BitmapImage)source).BeginInit();
-                ((BitmapImage)source).CacheOption = BitmapCacheOption.OnLoad;
-                ((BitmapImage)source).UriSource = new(path);
-                ((BitmapImage)source).EndInit();
-                source.Freeze();
+                BitmapImage bitmap = new();
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.UriSource = new(path);
+                bitmap.EndInit();
+                bitmap.Freeze();
+                source = bitmap;
             }
             // Cached by resolved path, so names sharing one file share one frozen source.
             image_cache[path] = source;
@@ -126,12 +127,12 @@ public static class VectorIconView
         // sized by its own content.
         if (values.Length == 4)
         {
-            var values_0 = values.Select(value => double.Parse(value, CultureInfo.InvariantCulture)).ToArray();
+            var numbers = values.Select(value => double.Parse(value, CultureInfo.InvariantCulture)).ToArray();
             // Non-finite or non-positive sizes would produce an unusable clip rectangle, so they
             // fall back to the raw drawing.
-            if (values_0.All(double.IsFinite) && values_0[2] > 0 && values_0[3] > 0)
+            if (numbers.All(double.IsFinite) && numbers[2] > 0 && numbers[3] > 0)
             {
-                Rect view_box = new(values_0[0], values_0[1], values_0[2], values_0[3]);
+                Rect view_box = new(numbers[0], numbers[1], numbers[2], numbers[3]);
                 view_box_drawing = new() { ClipGeometry = new RectangleGeometry(view_box) };
                 // The transparent rectangle makes the drawing's bounds span the whole viewBox,
                 // keeping empty margins that the content alone would not cover.
